@@ -59,6 +59,7 @@ namespace TenthWorld
             List<string> failed = new List<string>();
             foreach (Type type in AccessTools.GetTypesFromAssembly(asm))
             {
+                if (!type.GetCustomAttributes(typeof(HarmonyAttribute), false).Any()) continue;
                 try
                 {
                     List<MethodInfo> applied = harmony.CreateClassProcessor(type).Patch();

@@ -55,7 +55,7 @@ namespace TenthWorld.Bestiary
             var plan = Plan(def);
             foreach (string prefab in plan) SpawnOne(prefab);
             if (plan.Count > 0)
-                TW.Core.TWLog.Debug($"[Bestiary] {def.Prefab} brought {plan.Count} companion(s): {string.Join(", ", plan.ToArray())}");
+                TenthWorld.Core.TWLog.Debug($"[Bestiary] {def.Prefab} brought {plan.Count} companion(s): {string.Join(", ", plan.ToArray())}");
         }
 
         // ---- composition ----------------------------------------------------------
@@ -129,7 +129,7 @@ namespace TenthWorld.Bestiary
         {
             if (ZNetScene.instance == null) return;
             var prefab = ZNetScene.instance.GetPrefab(prefabName);
-            if (prefab == null) { TW.Core.TWLog.Warn("[Bestiary] companion prefab '" + prefabName + "' is not registered"); return; }
+            if (prefab == null) { TenthWorld.Core.TWLog.Warn("[Bestiary] companion prefab '" + prefabName + "' is not registered"); return; }
             // Companions land on a ring 2–4 m from the leader, at a random direction.
             Vector2 ring = Random.insideUnitCircle.normalized * Random.Range(2f, 4f);
             Vector3 pos = transform.position + new Vector3(ring.x, 0f, ring.y);

@@ -85,7 +85,7 @@ namespace TenthWorld.Core
             {
                 if (!r.Choices.ContainsKey(k) || ClassData.ValidateChoice(k, r.Choices[k]) != null) r.Choices[k] = ClassData.ChoiceDefaults[k];
             }
-            if (r.Race != RaceId.none && r.Class != ClassId.none && !r.Confirmed)
+            if (r.Race != RaceId.None && r.Class != ClassId.None && !r.Confirmed)
             {
                 if (r.BaseStats.All(b => b == 8)) r.BaseStats = DefaultBaseStats(cd);
                 r.Confirmed = true;     // once; later Finish calls must not re-roll the scores
@@ -152,7 +152,7 @@ namespace TenthWorld.Core
         {
             CharacterRecord r = Rec(out string err);
             if (r == null) return err;
-            if (args.Length < 1 || !TryParseEnum(args[0], out RaceId race) || race == RaceId.none)
+            if (args.Length < 1 || !TryParseEnum(args[0], out RaceId race) || race == RaceId.None)
                 return "usage: tw_setrace <" + string.Join("|", Enum.GetNames(typeof(RaceId)).Skip(1)) + ">";
             r.Race = race;
             r.Choices.Remove("dragon_element");   // re-pick for the new race
@@ -166,7 +166,7 @@ namespace TenthWorld.Core
         {
             CharacterRecord r = Rec(out string err);
             if (r == null) return err;
-            if (args.Length < 1 || !TryParseEnum(args[0], out ClassId cls) || cls == ClassId.none)
+            if (args.Length < 1 || !TryParseEnum(args[0], out ClassId cls) || cls == ClassId.None)
                 return "usage: tw_setclass <" + string.Join("|", Enum.GetNames(typeof(ClassId)).Skip(1)) + ">";
             r.Class = cls;
             foreach (string key in new[] { "fighting_style", "favored_biome", "invocations" }) r.Choices.Remove(key);

@@ -1,5 +1,4 @@
 using System.Globalization;
-using TenthWorld.Races;
 
 namespace TenthWorld.Core
 {

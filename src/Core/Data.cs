@@ -78,8 +78,8 @@ namespace TenthWorld.Core
     {
         public int Version = 1;
         public bool Confirmed;
-        public RaceId Race = RaceId.none;
-        public ClassId Class = ClassId.none;
+        public RaceId Race = RaceId.None;
+        public ClassId Class = ClassId.None;
         public int Level = 1;
         public int Xp;
         public int[] BaseStats = new int[] { 8, 8, 8, 8 };

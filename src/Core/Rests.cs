@@ -255,20 +255,20 @@ namespace TenthWorld.Core
             // Without a config file, binding is retried and getters return their defaults.
             if (_floor != null || TWConfig.File == null) return;
             _cantripPower = TWConfig.Bind("Scaling", "CantripPowerPerDicePoint", 2.5f,
-                "Power per dice point for cantrips.", new AcceptableValueRange<float>(0f, 20f), isCore: true);
+                "Power per dice point for cantrips.", new AcceptableValueRange<float>(0f, 20f), synced: true);
             _cantripTrainOnlyOnHit = TWConfig.Bind("Scaling", "CantripTrainOnlyOnHit", true,
-                "Cantrips train on creature hits; Light never trains and Shillelagh is rate limited.", isCore: true);
+                "Cantrips train on creature hits; Light never trains and Shillelagh is rate limited.", synced: true);
             _shillelaghTrainingInterval = TWConfig.Bind("Scaling", "ShillelaghTrainingInterval", 60f,
-                "Minimum seconds between Shillelagh skill gains.", new AcceptableValueRange<float>(0f, 3600f), isCore: true);
+                "Minimum seconds between Shillelagh skill gains.", new AcceptableValueRange<float>(0f, 3600f), synced: true);
             _floor = TWConfig.Bind("Scaling", "SkillFloor", 0.4f,
                 "Fraction of an ability's full power at skill 0 (vanilla weapons use 0.4). Power grows linearly to 100% at skill 100.",
-                new AcceptableValueRange<float>(0.05f, 1f), isCore: true);
+                new AcceptableValueRange<float>(0.05f, 1f), synced: true);
             _variance = TWConfig.Bind("Scaling", "Variance", 0f,
                 "Random spread around the scaled value (0 = deterministic; vanilla weapons use 0.15).",
-                new AcceptableValueRange<float>(0f, 0.5f), isCore: true);
+                new AcceptableValueRange<float>(0f, 0.5f), synced: true);
             _trainPerUse = TWConfig.Bind("Scaling", "SkillGainPerUse", 1f,
                 "Skill experience granted to the governing skill each time a spell or class ability is used.",
-                new AcceptableValueRange<float>(0f, 10f), isCore: true);
+                new AcceptableValueRange<float>(0f, 10f), synced: true);
         }
 
         public static float CantripPowerPerDicePoint { get { EnsureBound(); return _cantripPower?.Value ?? 2.5f; } }
@@ -353,10 +353,10 @@ namespace TenthWorld.Core
             _tierCurve = TWConfig.Bind("Scaling", "TierCurve",
                 "1:1.0,3:1.45,5:1.9,7:2.35,10:2.6,13:3.4,16:3.95,19:4.8",
                 "Character level : power multiplier anchors (linear in between). Calibrated on vanilla weapon damage per biome.",
-                isCore: true);
+                synced: true);
             _powerPerPoint = TWConfig.Bind("Scaling", "PowerPerDicePoint", 4f,
                 "Converts the SRD dice maximum into Valheim power at the spell's home tier (a Fire Bolt ~ a same-biome bow shot).",
-                new AcceptableValueRange<float>(0.5f, 20f), isCore: true);
+                new AcceptableValueRange<float>(0.5f, 20f), synced: true);
         }
         public static float PowerPerDicePoint { get { EnsureTierBound(); return _powerPerPoint == null ? 4f : _powerPerPoint.Value; } }
 

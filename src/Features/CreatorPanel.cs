@@ -416,7 +416,8 @@ internal sealed class CreatorPanel {
         var d = _bg.TransformVector(Vector3.up);
         // Captured after Restore, before anything moves. Horn clones later take the positions
         // their hair rows had.
-        var entry = _elems.Select(e => e.position).ToList(), entryHorn = _hornClones.Select(kv => kv.Value.position).ToList();
+        var entry = _elems.Select(e => e.position).ToList();
+        var entryHorn = _hornClones.Select(kv => kv.Value.position).ToList();
         // The growth is scaled into parent units. Example: growth 40 at scale 0.5 lowers the
         // bottom edge by 20.
         _bg.offsetMin = _bgOffsetMin - new Vector2(0f, growth * _bg.localScale.y);

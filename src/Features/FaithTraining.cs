@@ -177,7 +177,7 @@ internal static class Patch_Faith_Brewing {
   static void Postfix(Fermenter __instance,long sender,bool __state){
     // An empty fermenter after the tap confirms the batch was taken; the tapping player is
     // credited.
-    if(__state&&__instance.GetContent()==0) FaithTraining.Credit(sender,FaithTraining.BrewingXp.Value);
+    if(__state&&string.IsNullOrEmpty(__instance.GetContent())) FaithTraining.Credit(sender,FaithTraining.BrewingXp.Value);
   }
 }
 }

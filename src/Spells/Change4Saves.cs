@@ -25,9 +25,9 @@ public static class MageArmorRules {
     public static bool Expired(double now,double expiresAt)=>now>expiresAt;
     public static string DurationText(float hours)=>"Lasts "+ClampHours(hours).ToString("0.#",System.Globalization.CultureInfo.InvariantCulture)+" in-game hours (or until you die).";
     /// <summary>
-    /// Relies on enum order: any category up to LightArmor passes.
+    /// Relies on enum order: any category up to Light passes.
     /// </summary>
-    public static bool ArmorAllows(TenthWorld.Core.ArmorCategory worn)=>worn<=TenthWorld.Core.ArmorCategory.LightArmor;
+    public static bool ArmorAllows(TenthWorld.Core.ArmorCategory worn)=>worn<=TenthWorld.Core.ArmorCategory.Light;
     public static float Armor(float worn,float minimum,bool allowed)=>allowed?Math.Max(worn,minimum):worn;
 }
 /// <summary>

@@ -379,7 +379,7 @@ namespace TenthWorld.Spells
             return origin + Vector3.up * 0.35f + fwd * 0.55f;
         }
 
-        public static AimInfo Compute(Player p, float range, bool wantEnemy, bool wantAlly)
+        public static AimInfo Compute(Player p, float range, bool wantEnemy, bool wantAlly = false)
         {
             AimInfo r = new AimInfo();
             Transform cam = GameCamera.instance != null ? GameCamera.instance.transform : null;

@@ -221,7 +221,7 @@ namespace TenthWorld.Spells
             if (t == null || t.IsDead() || amount <= 0f) return SaveResult.NoSave;
             SaveResult res = SaveResult.NoSave;
             // Without a save rule, or with allowSave false, the result stays NoSave.
-            if (allowSave && c.S.Save != RuleSave.None) res = SpellMath.TargetSaves(c, t) ? SaveResult.Saved : SaveResult.Failed;
+            if (allowSave && c.S.Save != SaveType.None) res = SpellMath.TargetSaves(c, t) ? SaveResult.Saved : SaveResult.Failed;
             if (res == SaveResult.Saved)
             {
                 // A save without half-on-save deals nothing and applies no riders.

@@ -373,9 +373,9 @@ namespace TenthWorld.Spells {
         public override void ModifyDodgeStaminaUsage(float baseStaminaUse, ref float staminaUse) {
             var pl = m_character as Player;
             if (pl == null || pl != Player.m_localPlayer) return;
-            // Only chest armor classed at or below Shield qualifies; this relies on the order of
-            // the ArmorClass values.
-            if (ArmorClassifier.Classify(pl.m_chestItem) > ArmorClass.Shield) return;
+            // Only chest armor classed at or below Light qualifies; this relies on the order of
+            // the ArmorCategory values.
+            if (ArmorClassifier.Classify(pl.m_chestItem) > ArmorCategory.Light) return;
             if (!SpellUnlocks.Has(CharacterApi.Local, "mage_armor", "nimble")) return;
             // Subtracts a fraction of the base cost, e.g. base 10 with a reduction of 0.3 leaves 7
             // less 3 = 7 if staminaUse started at 10.

@@ -4,6 +4,7 @@ using TenthWorld.Core;
 using TenthWorld.Spells;
 using UnityEngine;
 using UnityEngine.UI;
+using Valheim.SettingsGui;
 
 namespace TenthWorld.UI
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TenthWorld.Core;
+using TenthWorld.Spells;
 
 namespace TenthWorld.UI
 {

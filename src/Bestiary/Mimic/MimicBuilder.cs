@@ -1,0 +1,105 @@
+using System.Collections.Generic;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using TenthWorld.Core;
+using UnityEngine;
+
+namespace TenthWorld.Bestiary.Mimic
+{
+    /// <summary>
+    /// Assembles the Mimic: the catalogue's base creature (a Neck: its body, bite and AI) wearing
+    /// the body of a forest-crypt treasure chest. Its bite roots the target (sticky).
+    /// </summary>
+    internal static class MimicBuilder
+    {
+        /// <summary>The chest the mimic passes itself off as; its meshes become the mimic's body.</summary>
+        public const string ChestPrefab = "TreasureChest_forestcrypt";
+
+        public static CustomCreature Build(CreatureDef def)
+        {
+            // No spawn rules: a mimic appears by chest conversion or from the console, never from
+            // the spawn system.
+            var custom = new CustomCreature(def.Prefab, def.Base, new CreatureConfig());
+            GameObject prefab = custom.Prefab;
+            if (prefab == null)
+            {
+                TWLog.Error("[Bestiary] base prefab '" + def.Base + "' for " + def.Prefab + " not found");
+                return null;
+            }
+            var character = prefab.GetComponent<Character>();
+            if (character == null)
+            {
+                TWLog.Error("[Bestiary] base prefab '" + def.Base + "' has no Character component");
+                return null;
+            }
+
+            character.m_name = "$" + def.NameKey;
+            character.m_health = def.Health;
+            if (def.Group != null)
+                character.m_group = def.Group;
+            if (def.Faction.HasValue)
+                character.m_faction = def.Faction.Value;
+
+            // Coins instead of the Neck's tail and trophy.
+            CreatureBuilder.ApplyDrops(prefab, def);
+            // Sticky bite: each damaging hit roots its target for MimicRootSeconds.
+            Variants.Hit(prefab, TWHitKind.MimicRoot);
+            DressAsChest(prefab);
+
+            return custom;
+        }
+
+        /// <summary>
+        /// Hides the base creature's body and puts copies of the chest's meshes (its first level of
+        /// detail only) in its place. The creature keeps its own collider, animator and bite.
+        /// </summary>
+        private static void DressAsChest(GameObject prefab)
+        {
+            GameObject chest = PrefabManager.Instance.GetPrefab(ChestPrefab);
+            var pieces = new List<MeshRenderer>();
+            if (chest != null)
+            {
+                // Renderers of the lower levels of detail would draw on top of the first one.
+                var lowerLods = new HashSet<Renderer>();
+                foreach (LODGroup group in chest.GetComponentsInChildren<LODGroup>(true))
+                {
+                    LOD[] lods = group.GetLODs();
+                    for (int i = 1; i < lods.Length; i++)
+                        foreach (Renderer r in lods[i].renderers)
+                            if (r != null) lowerLods.Add(r);
+                }
+                foreach (MeshRenderer r in chest.GetComponentsInChildren<MeshRenderer>(true))
+                {
+                    MeshFilter filter = r.GetComponent<MeshFilter>();
+                    if (filter != null && filter.sharedMesh != null && !lowerLods.Contains(r))
+                        pieces.Add(r);
+                }
+            }
+            if (pieces.Count == 0)
+            {   // better the base body than an invisible monster
+                TWLog.Warn("[Bestiary] chest '" + ChestPrefab + "' not found or has no meshes - the Mimic keeps its base body");
+                return;
+            }
+
+            foreach (Renderer r in prefab.GetComponentsInChildren<Renderer>(true))
+                if (r is SkinnedMeshRenderer || r is MeshRenderer) r.enabled = false;
+
+            var body = new GameObject("TW_MimicChest");
+            body.transform.SetParent(prefab.transform, false);
+            Transform chestRoot = chest.transform;
+            Quaternion toChest = Quaternion.Inverse(chestRoot.rotation);
+            foreach (MeshRenderer source in pieces)
+            {
+                // Only mesh and materials are copied: no collider, container or network object.
+                var piece = new GameObject(source.name, typeof(MeshFilter), typeof(MeshRenderer));
+                piece.transform.SetParent(body.transform, false);
+                piece.transform.localPosition = chestRoot.InverseTransformPoint(source.transform.position);
+                piece.transform.localRotation = toChest * source.transform.rotation;
+                piece.transform.localScale = source.transform.lossyScale;
+                piece.GetComponent<MeshFilter>().sharedMesh = source.GetComponent<MeshFilter>().sharedMesh;
+                piece.GetComponent<MeshRenderer>().sharedMaterials = source.sharedMaterials;
+            }
+        }
+    }
+}

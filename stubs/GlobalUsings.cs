@@ -1,0 +1,22 @@
+// Namespaces every stand-in file sees (the stand-ins refer to each other across libraries).
+global using System;
+global using System.Collections;
+global using System.Collections.Generic;
+global using System.Runtime.CompilerServices;
+global using UnityEngine;
+global using UnityEngine.UI;
+global using UnityEngine.EventSystems;
+global using UnityEngine.Events;
+global using UnityEngine.Rendering;
+global using TMPro;
+global using BepInEx;
+global using BepInEx.Configuration;
+global using BepInEx.Logging;
+global using Jotunn;
+global using Jotunn.Configs;
+global using Jotunn.Entities;
+global using Jotunn.Managers;
+global using Jotunn.Utils;
+global using Valheim.SettingsGui;
+global using HarmonyLib;
+global using Object = UnityEngine.Object;
