@@ -104,6 +104,10 @@ public static class GameHost
             chest.AddComponent<ZNetView>();
             chest.AddComponent<Container>();
         }
+        // The forest-crypt chest's body: a placeholder mesh (the mimic wears a copy of it).
+        var chestBody = new GameObject("chest", typeof(MeshFilter), typeof(MeshRenderer));
+        chestBody.transform.SetParent(ZNetScene.instance.GetPrefab("TreasureChest_forestcrypt").transform, false);
+        chestBody.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "chest" };
         foreach (string name in new[] { "Hair1", "Hair2", "Beard1", "Beard2" }) Item(name, ItemDrop.ItemData.ItemType.Customization, s => { });
 
         // Creatures.

@@ -11,7 +11,6 @@ public class Terminal : MonoBehaviour
 
     public void TryRunCommand(string line)
     {
-        AddString(line);
         string[] parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return;
         string name = parts[0].ToLowerInvariant();
