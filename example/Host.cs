@@ -61,6 +61,22 @@ namespace TenthWorld.Example
                 case "click": Ui(rest, UiHost.Click); return;
                 case "hover": Ui(rest, UiHost.Hover); return;
                 case "screen": foreach (string l in UiHost.Dump()) System.Console.WriteLine("  | " + l); return;
+                // Player actions (HOST.md §1.6), through the game's own calls on the local player.
+                case "biome":
+                    Heightmap.HostBiome = (Heightmap.Biome)Enum.Parse(typeof(Heightmap.Biome), rest, true);
+                    Player.m_localPlayer.AddKnownBiome(new BiomeSector(Heightmap.HostBiome)); Frames(1); return;
+                case "sleep":
+                    Player.m_localPlayer.AttachStart(Player.m_localPlayer.transform, null, true, true, false, "attach_bed", Vector3.zero);
+                    Player.m_localPlayer.SetSleeping(true); Frames(1); return;
+                case "wake": Player.m_localPlayer.SetSleeping(false); Player.m_localPlayer.AttachStop(); Frames(1); return;
+                case "sit": Player.m_localPlayer.StartEmote("sit"); Frames(1); return;
+                case "use": Use(parts[1]); Frames(1); return;
+                case "give": Player.m_localPlayer.GetInventory().AddItem(parts[1], parts.Length > 2 ? int.Parse(parts[2]) : 1, 1, 0, 0L, ""); Frames(1); return;
+                case "attack": ZInput.HostPress(KeyCode.Mouse0); Frames(1); ZInput.HostRelease(KeyCode.Mouse0); Frames(1); return;
+                case "interact": case "interact-hold": Interact(rest, parts[0].EndsWith("hold")); Frames(1); return;
+                case "power": Player.m_localPlayer.StartGuardianPower(); Frames(1); return;
+                case "relog": case "enterworld": GameHost.SpawnLocalPlayer(); Frames(1); return;
+                case "newcharacter": GameHost.OpenCharacterCreator(); Frames(1); return;
                 default: global::Console.instance.TryRunCommand(line); Frames(1); return;
             }
         }
@@ -70,6 +86,29 @@ namespace TenthWorld.Example
             GameObject go = UiHost.Find(what);
             if (go == null) System.Console.WriteLine($"(nothing on screen called '{what}')");
             else { act(go); Frames(1); }
+        }
+
+        /// <summary>Uses (eats, drinks) an item of that prefab from the inventory, taking one from ObjectDB if none is there.</summary>
+        private static void Use(string prefab)
+        {
+            Player player = Player.m_localPlayer;
+            Inventory inventory = player.GetInventory();
+            ItemDrop.ItemData item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && Utils.GetPrefabName(i.m_dropPrefab) == prefab)
+                ?? inventory.AddItem(prefab, 1, 1, 0, 0L, "");
+            if (item == null) System.Console.WriteLine($"(no item called '{prefab}')");
+            else player.ConsumeItem(inventory, item);
+        }
+
+        /// <summary>Interacts with the nearest instance of that prefab (other than the player).</summary>
+        private static void Interact(string prefab, bool hold)
+        {
+            Player player = Player.m_localPlayer;
+            GameObject go = ZNetScene.instance.m_instances.Values
+                .Where(v => v != null && v.gameObject != player.gameObject && Utils.GetPrefabName(v.gameObject) == prefab)
+                .OrderBy(v => Vector3.Distance(v.transform.position, player.transform.position))
+                .Select(v => v.gameObject).FirstOrDefault();
+            if (go == null) System.Console.WriteLine($"(no '{prefab}' nearby)");
+            else player.Interact(go, hold, false);
         }
 
         private static KeyCode Key(string name)

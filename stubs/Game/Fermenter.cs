@@ -52,9 +52,17 @@ public class Fermenter : MonoBehaviour
         m_nview.GetZDO().Set("StartTime", ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0L);
     }
 
+    /// <summary>An empty barrel takes a mead base from the user's inventory; a ready one is tapped.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || GetStatus() != Status.Ready) return false;
+        if (hold) return false;
+        if (GetStatus() == Status.Empty)
+        {
+            foreach (ItemDrop.ItemData item in user.GetInventory().GetAllItems())
+                if (item.m_dropPrefab != null && GetItemConversion(item.m_dropPrefab.name) != null) return AddItem(user, item);
+            return false;
+        }
+        if (GetStatus() != Status.Ready) return false;
         m_nview.InvokeRPC("RPC_Tap");
         return true;
     }

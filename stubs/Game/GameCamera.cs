@@ -3,4 +3,13 @@
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
+
+    /// <summary>The view follows the local player: from its eyes, where it looks.</summary>
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        transform.position = player.GetEyePoint();
+        transform.rotation = Quaternion.LookRotation(player.GetLookDir());
+    }
 }

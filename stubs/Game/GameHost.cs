@@ -2,6 +2,8 @@
 // clones or reads), the world's singletons, the local player, and the frame step. The host (example/, tests) calls these
 // in the game's order and raises Jotunn's events between them.
 
+using System.Linq;
+
 public static class GameHost
 {
     /// <summary>Inactive parent of every prefab, so prefabs run no Awake/Start of their own.</summary>
@@ -65,7 +67,11 @@ public static class GameHost
             Weapon(name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic, fire: 10f);
         GameObject staffShield = Weapon("StaffShield", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic, blunt: 5f);
         staffShield.GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack = new Attack();   // this staff has no secondary attack
-        new GameObject("attach").transform.SetParent(staffShield.transform, false);
+        var staffAttach = new GameObject("attach").transform;
+        staffAttach.SetParent(staffShield.transform, false);
+        var staffModel = new GameObject("staff", typeof(MeshFilter), typeof(MeshRenderer));   // a placeholder rod of a staff's size
+        staffModel.transform.SetParent(staffAttach, false);
+        staffModel.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "staff", bounds = new Bounds { center = new Vector3(0f, 0.9f, 0f), size = new Vector3(0.08f, 1.8f, 0.08f) } };
         foreach (string name in new[] { "ShieldWood", "ShieldWoodTower", "ShieldBronzeBuckler", "ShieldBoneTower", "ShieldBanded", "ShieldIronBuckler", "ShieldIronTower",
             "ShieldSilver", "ShieldSerpentscale", "ShieldBlackmetal", "ShieldBlackmetalTower", "ShieldCarapace", "ShieldCarapaceBuckler", "ShieldFlametal", "ShieldFlametalTower" })
             Item(name, ItemDrop.ItemData.ItemType.Shield, s => { s.m_blockPower = 20f; s.m_skillType = Skills.SkillType.Blocking; s.m_maxQuality = 4; });
@@ -98,6 +104,11 @@ public static class GameHost
         grave.m_height = 4;
         tombstone.AddComponent<TombStone>();
         tombstone.AddComponent<BoxCollider>();
+        GameObject firePit = Prefab("fire_pit");   // a campfire, lit when built
+        firePit.layer = LayerMask.NameToLayer("piece");
+        firePit.AddComponent<ZNetView>();
+        firePit.AddComponent<BoxCollider>();
+        firePit.AddComponent<Fireplace>();
         foreach (string name in new[] { "TreasureChest_forestcrypt", "TreasureChest_fCrypt", "TreasureChest_sunkencrypt" })
         {
             GameObject chest = Prefab(name);
@@ -108,12 +119,50 @@ public static class GameHost
         var chestBody = new GameObject("chest", typeof(MeshFilter), typeof(MeshRenderer));
         chestBody.transform.SetParent(ZNetScene.instance.GetPrefab("TreasureChest_forestcrypt").transform, false);
         chestBody.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "chest" };
-        foreach (string name in new[] { "Hair1", "Hair2", "Beard1", "Beard2" }) Item(name, ItemDrop.ItemData.ItemType.Customization, s => { });
+        foreach (string name in new[] { "HairNone", "Hair1", "Hair2", "BeardNone", "Beard1", "Beard2" }) Item(name, ItemDrop.ItemData.ItemType.Customization, s => { });
+
+        // Farm and field: a turnip sapling that grows into a pickable turnip, a raspberry bush that refills, a mead
+        // barrel (mead base to healing mead) and a copper vein.
+        Item("Turnip", ItemDrop.ItemData.ItemType.Material, s => s.m_maxStackSize = 50);
+        Item("MeadBaseHealthMinor", ItemDrop.ItemData.ItemType.Material, s => s.m_maxStackSize = 10);
+        GameObject Pick(string name, string item, float respawnMinutes)
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<BoxCollider>();
+            Pickable pickable = go.AddComponent<Pickable>();
+            pickable.m_itemPrefab = ZNetScene.instance.GetPrefab(item);
+            pickable.m_respawnTimeMinutes = respawnMinutes;
+            return go;
+        }
+        Pick("RaspberryBush", "Raspberry", 300f);
+        GameObject sapling = Prefab("sapling_turnip");
+        sapling.AddComponent<ZNetView>();
+        Plant plant = sapling.AddComponent<Plant>();
+        plant.m_growTime = 4000f;
+        plant.m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest | Heightmap.Biome.Plains;
+        plant.m_grownPrefabs = new[] { Pick("Pickable_Turnip", "Turnip", 0f) };
+        GameObject barrel = Prefab("fermenter");
+        barrel.AddComponent<ZNetView>();
+        barrel.AddComponent<BoxCollider>();
+        barrel.AddComponent<Fermenter>().m_conversion.Add(new Fermenter.ItemConversion
+        {
+            m_from = ZNetScene.instance.GetPrefab("MeadBaseHealthMinor").GetComponent<ItemDrop>(),
+            m_to = ZNetScene.instance.GetPrefab("MeadHealthMinor").GetComponent<ItemDrop>(),
+            m_producedItems = 6,
+        });
+        GameObject vein = Prefab("rock4_copper");
+        vein.AddComponent<ZNetView>();
+        vein.AddComponent<MineRock5>();
+        var rock = new GameObject("rock", typeof(MeshFilter), typeof(MeshRenderer));   // a placeholder boulder standing on the ground
+        rock.transform.SetParent(vein.transform, false);
+        rock.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "rock", bounds = new Bounds { center = new Vector3(0f, 1f, 0f), size = new Vector3(2f, 2f, 2f) } };
 
         // Creatures.
         GameObject ragdoll = Prefab("Player_ragdoll");
         ragdoll.AddComponent<Ragdoll>();
         CreatePlayerPrefab(ragdoll);
+        CreateDragonPrefab();
         Creature("Goblin", Character.Faction.PlainsMonsters, 175f, "Club");
         Creature("GoblinBrute", Character.Faction.PlainsMonsters, 800f, "Club");
         Creature("Greyling", Character.Faction.ForestMonsters, 20f, "KnifeFlint");
@@ -137,8 +186,13 @@ public static class GameHost
         Creature("Leech", Character.Faction.ForestMonsters, 60f, "KnifeFlint");
         Creature("Surtling", Character.Faction.Demon, 30f, "imp_fireball_attack");
         Creature("Skeleton", Character.Faction.Undead, 40f, "AxeStone", "skeleton_bow", "ShieldWood");
-        Creature("Skeleton_Friendly", Character.Faction.PlayerSpawned, 40f, "AxeStone");
-        Creature("Wolf_spiritcaller", Character.Faction.PlayerSpawned, 80f, "KnifeFlint");
+        GameObject skeleton = Creature("Skeleton_Friendly", Character.Faction.PlayerSpawned, 40f, "AxeStone");
+        GameObject wolf = Creature("Wolf_spiritcaller", Character.Faction.PlayerSpawned, 80f, "KnifeFlint");
+        foreach (GameObject summon in new[] { skeleton, wolf })   // summons start tamed; their Tameable commands and unsummons them
+        {
+            summon.GetComponent<Character>().m_tamed = true;
+            summon.AddComponent<Tameable>();
+        }
     }
 
     /// <summary>The world session: its singletons, then a first frame that runs Game.Start (whose postfixes register the routed RPCs).</summary>
@@ -157,7 +211,8 @@ public static class GameHost
         s_world.AddComponent<Console>();
         s_world.AddComponent<DamageText>();
         s_world.AddComponent<UnifiedPopup>();
-        GameCamera.instance = s_world.AddComponent<GameCamera>();
+        GameCamera.instance = new GameObject("_GameCamera").AddComponent<GameCamera>();   // its own object: it moves with the player
+        Object.DontDestroyOnLoad(GameCamera.instance.gameObject);
 
         var canvasGo = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
         canvasGo.transform.SetParent(s_world.transform, false);
@@ -200,6 +255,13 @@ public static class GameHost
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
         if (saved != null) foreach (var kv in saved) player.m_customData[kv.Key] = kv.Value;
+        // A character just made on the new-character screen enters with what its profile keeps, once.
+        if (FejdStartup.m_profile != null)
+        {
+            foreach (var kv in FejdStartup.m_profile.m_customData) player.m_customData[kv.Key] = kv.Value;
+            player.SetSkinColor(FejdStartup.m_profile.m_skinColor);
+            FejdStartup.m_profile = null;
+        }
         if (biomes != null) player.m_knownBiome.UnionWith(biomes);
         if (uniques != null) player.m_uniques.UnionWith(uniques);
         if (skills != null) player.GetSkills().m_skillData = skills;
@@ -207,6 +269,15 @@ public static class GameHost
         player.Load(player.m_customData);
         player.OnSpawned(false);
         return player;
+    }
+
+    /// <summary>Back at the start menu (the world's local player gone), the player opens the new-character screen.</summary>
+    public static FejdStartup OpenCharacterCreator()
+    {
+        if (Player.m_localPlayer != null) Object.DestroyImmediate(Player.m_localPlayer.gameObject);
+        FejdStartup menu = FejdStartup.instance != null ? FejdStartup.instance : new GameObject("FejdStartup").AddComponent<FejdStartup>();
+        menu.OnCharacterNew();
+        return menu;
     }
 
     public static void Frame(float dt) => EngineLoop.Step(dt);
@@ -218,12 +289,12 @@ public static class GameHost
         go.AddComponent<ZNetView>();
         go.AddComponent<ZSyncTransform>();
         go.AddComponent<ZSyncAnimation>();
-        go.AddComponent<Rigidbody>();
+        go.AddComponent<Rigidbody>().mass = 10f;   // a body a hit pushes back a little, not across the field
         CapsuleCollider collider = go.AddComponent<CapsuleCollider>();
         collider.height = 1.8f;
         collider.radius = 0.4f;
         collider.center = new Vector3(0f, 0.9f, 0f);
-        go.AddComponent<VisEquipment>();
+        VisEquipment vis = go.AddComponent<VisEquipment>();
         go.AddComponent<Skills>();
         go.AddComponent<Talker>();
         Player player = go.AddComponent<Player>();
@@ -235,10 +306,196 @@ public static class GameHost
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         player.m_eye = eye.transform;
         player.m_visual = visual;
+        BuildBody(visual.transform, vis);
         player.m_name = "Player";
         player.m_health = 25f;
         player.m_faction = Character.Faction.Players;
         player.m_deathEffects = new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } } };
+    }
+
+    // The player's body: a skeleton under the visual with the game's bone names (+x the character's right, +z
+    // forward), the helmet attach point under the head, and a skinned placeholder mesh per body model (0 man,
+    // 1 woman): a box along each bone and a ball for the head, every vertex bound to its own bone.
+    private static void BuildBody(Transform visual, VisEquipment vis)
+    {
+        var bones = new List<Transform>();
+        Transform Bone(string name, Transform parent, Vector3 at)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.position = visual.TransformPoint(at);
+            bones.Add(t);
+            return t;
+        }
+        var armature = new GameObject("Armature").transform;
+        armature.SetParent(visual, false);
+        Transform hips = Bone("Hips", armature, new Vector3(0f, 1f, 0f));
+        Transform spine2 = Bone("Spine2", Bone("Spine1", Bone("Spine", hips, new Vector3(0f, 1.1f, 0f)), new Vector3(0f, 1.25f, 0f)), new Vector3(0f, 1.4f, 0f));
+        Transform head = Bone("Head", Bone("Neck", spine2, new Vector3(0f, 1.5f, 0f)), new Vector3(0f, 1.6f, 0f));
+        foreach (var (side, x) in new[] { ("Left", -1f), ("Right", 1f) })
+        {
+            Transform shoulder = Bone(side + "Shoulder", spine2, new Vector3(0.06f * x, 1.45f, 0f));
+            Transform forearm = Bone(side + "ForeArm", Bone(side + "Arm", shoulder, new Vector3(0.18f * x, 1.45f, 0f)), new Vector3(0.45f * x, 1.45f, 0f));
+            Transform hand = Bone(side + "Hand", forearm, new Vector3(0.7f * x, 1.45f, 0f));
+            if (x > 0f) vis.m_rightHand = hand;
+            Transform leg = Bone(side + "Leg", Bone(side + "UpLeg", hips, new Vector3(0.1f * x, 0.95f, 0f)), new Vector3(0.1f * x, 0.5f, 0f));
+            Bone(side + "Foot", leg, new Vector3(0.1f * x, 0.08f, 0.05f));
+        }
+        var helmet = new GameObject("Helmet_attach").transform;
+        helmet.SetParent(head, false);
+        helmet.localPosition = new Vector3(0f, 0.1f, 0f);
+        vis.m_helmet = helmet;
+
+        var bodyGo = new GameObject("body", typeof(SkinnedMeshRenderer));
+        bodyGo.transform.SetParent(visual, false);
+        var body = bodyGo.GetComponent<SkinnedMeshRenderer>();
+        body.bones = bones.ToArray();
+        var material = new Material(Shader.Find("Custom/Player")) { name = "PlayerMaterial" };
+        material.SetColor("_SkinColor", Color.white);
+        body.sharedMaterial = material;
+        Mesh Model(string name, float girth, float headRadius)
+        {
+            var parts = new List<SkinPart>();
+            for (int b = 0; b < bones.Count; b++)
+            {
+                Transform child = bones[b] == head ? null : bones.FirstOrDefault(c => c.parent == bones[b]);
+                if (child != null) parts.Add(Box(b, 0, bones[b].position, child.position, girth));
+            }
+            parts.Add(Ball(bones.IndexOf(head), 0, head.position + new Vector3(0f, 0.1f, 0.02f), headRadius));
+            return SkinnedMesh(name, parts, bones, bodyGo.transform);
+        }
+        vis.m_models = new[]
+        {
+            new VisEquipment.PlayerModel { m_mesh = Model("body_male", 0.06f, 0.11f) },
+            new VisEquipment.PlayerModel { m_mesh = Model("body_female", 0.05f, 0.1f) },
+        };
+        body.sharedMesh = vis.m_models[0].m_mesh;
+        vis.m_bodyModel = body;
+    }
+
+    // The dragon (Moder): only its look, a skeleton with a head and jaw and a skinned placeholder mesh of two
+    // submeshes (body, head) that the Dragonborn head is cut from. It faces +z; spikes run back from the head.
+    private static void CreateDragonPrefab()
+    {
+        GameObject go = Prefab("Dragon");
+        go.AddComponent<ZNetView>();
+        var visual = new GameObject("Visual").transform;
+        visual.SetParent(go.transform, false);
+        var bones = new List<Transform>();
+        Transform Bone(string name, Transform parent, Vector3 at)
+        {
+            var t = new GameObject(name).transform;
+            t.SetParent(parent, false);
+            t.position = at;
+            bones.Add(t);
+            return t;
+        }
+        Transform root = Bone("Root", visual, new Vector3(0f, 2f, -1f));
+        Transform spine = Bone("Spine", root, new Vector3(0f, 2.2f, 0f));
+        Transform neck = Bone("Neck", spine, new Vector3(0f, 2.6f, 1f));
+        Transform head = Bone("Head", neck, new Vector3(0f, 3f, 1.8f));
+        Transform jaw = Bone("Jaw", head, new Vector3(0f, 2.9f, 2f));
+        var bodyGo = new GameObject("Dragon_body", typeof(SkinnedMeshRenderer));
+        bodyGo.transform.SetParent(visual, false);
+        var smr = bodyGo.GetComponent<SkinnedMeshRenderer>();
+        smr.bones = bones.ToArray();
+        smr.sharedMaterials = new[] { new Material(Shader.Find("Custom/Creature")) { name = "DragonBody" }, new Material(Shader.Find("Custom/Creature")) { name = "DragonHead" } };
+        var parts = new List<SkinPart>
+        {
+            Box(0, 0, root.position, spine.position, 0.5f),
+            Box(1, 0, spine.position, neck.position, 0.4f),
+            Box(2, 0, neck.position, head.position, 0.25f),
+            Box(3, 1, head.position, new Vector3(0f, 3.1f, 2.6f), 0.15f),
+            Box(4, 1, jaw.position, new Vector3(0f, 2.85f, 2.55f), 0.08f),
+            Box(3, 1, new Vector3(0.1f, 3.15f, 1.8f), new Vector3(0.15f, 3.3f, 1.2f), 0.03f),
+            Box(3, 1, new Vector3(-0.1f, 3.15f, 1.8f), new Vector3(-0.15f, 3.3f, 1.2f), 0.03f),
+        };
+        smr.sharedMesh = SkinnedMesh("Dragon", parts, bones, bodyGo.transform);
+    }
+
+    // One piece of a placeholder skinned mesh: its vertices (world space at build time), triangles, UVs, the one
+    // bone they follow and the submesh they go in.
+    private sealed class SkinPart
+    {
+        public int Bone, Submesh;
+        public Vector3[] Vertices;
+        public Vector2[] Uv;
+        public int[] Triangles;
+    }
+
+    // A box around the segment a-b, reaching half past each end.
+    private static SkinPart Box(int bone, int submesh, Vector3 a, Vector3 b, float half)
+    {
+        Vector3 min = Vector3.Min(a, b) - Vector3.one * half, max = Vector3.Max(a, b) + Vector3.one * half;
+        var vertices = new Vector3[8];
+        var uv = new Vector2[8];
+        for (int c = 0; c < 8; c++)
+        {
+            vertices[c] = new Vector3((c & 1) == 0 ? min.x : max.x, (c & 2) == 0 ? min.y : max.y, (c & 4) == 0 ? min.z : max.z);
+            uv[c] = new Vector2((c & 1) * 0.25f, (c & 2) * 0.125f);
+        }
+        int[] faces = { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        return new SkinPart { Bone = bone, Submesh = submesh, Vertices = vertices, Uv = uv, Triangles = faces };
+    }
+
+    // A ball of 12 meridians and 7 rings between the poles; its UVs lie in the head's corner of the texture.
+    private static SkinPart Ball(int bone, int submesh, Vector3 centre, float radius)
+    {
+        const int around = 12, rings = 8;
+        var vertices = new List<Vector3> { centre + Vector3.up * radius };
+        var uv = new List<Vector2> { new Vector2(0.45f, 0.9f) };
+        for (int r = 1; r < rings; r++)
+        {
+            float polar = (float)Math.PI * r / rings;
+            for (int m = 0; m < around; m++)
+            {
+                float azimuth = 2f * (float)Math.PI * m / around;
+                vertices.Add(centre + radius * new Vector3(Mathf.Sin(polar) * Mathf.Cos(azimuth), Mathf.Cos(polar), Mathf.Sin(polar) * Mathf.Sin(azimuth)));
+                uv.Add(new Vector2(0.4f + 0.1f * m / around, 0.9f - 0.1f * r / rings));
+            }
+        }
+        vertices.Add(centre - Vector3.up * radius);
+        uv.Add(new Vector2(0.45f, 0.8f));
+        int last = vertices.Count - 1;
+        var triangles = new List<int>();
+        for (int m = 0; m < around; m++)
+        {
+            int next = (m + 1) % around;
+            triangles.AddRange(new[] { 0, 1 + next, 1 + m });
+            for (int r = 0; r < rings - 2; r++)
+            {
+                int a = 1 + r * around + m, b = 1 + r * around + next, c = a + around, d = b + around;
+                triangles.AddRange(new[] { a, b, c, b, d, c });
+            }
+            triangles.AddRange(new[] { last, 1 + (rings - 2) * around + m, 1 + (rings - 2) * around + next });
+        }
+        return new SkinPart { Bone = bone, Submesh = submesh, Vertices = vertices.ToArray(), Uv = uv.ToArray(), Triangles = triangles.ToArray() };
+    }
+
+    // The parts as one readable mesh in the renderer's space, each vertex fully on its part's bone, with the bones'
+    // bind poses as they stand now.
+    private static Mesh SkinnedMesh(string name, List<SkinPart> parts, List<Transform> bones, Transform renderer)
+    {
+        var vertices = new List<Vector3>();
+        var uv = new List<Vector2>();
+        var weights = new List<BoneWeight>();
+        var submeshes = new List<List<int>>();
+        foreach (SkinPart part in parts)
+        {
+            while (submeshes.Count <= part.Submesh) submeshes.Add(new List<int>());
+            int first = vertices.Count;
+            vertices.AddRange(part.Vertices.Select(renderer.InverseTransformPoint));
+            uv.AddRange(part.Uv);
+            weights.AddRange(part.Vertices.Select(_ => new BoneWeight { boneIndex0 = part.Bone, weight0 = 1f }));
+            submeshes[part.Submesh].AddRange(part.Triangles.Select(t => first + t));
+        }
+        var mesh = new Mesh { name = name, vertices = vertices.ToArray(), uv = uv.ToArray(), boneWeights = weights.ToArray() };
+        mesh.subMeshCount = submeshes.Count;
+        for (int s = 0; s < submeshes.Count; s++) mesh.SetTriangles(submeshes[s].ToArray(), s);
+        mesh.bindposes = bones.Select(b => b.worldToLocalMatrix * renderer.localToWorldMatrix).ToArray();
+        mesh.RecalculateNormals();
+        mesh.RecalculateBounds();
+        return mesh;
     }
 
     private static GameObject Creature(string name, Character.Faction faction, float health, string weapon, string bow = null, string shield = null)
@@ -246,7 +503,7 @@ public static class GameHost
         GameObject go = Prefab(name);
         go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
+        go.AddComponent<Rigidbody>().mass = 10f;   // a body a hit pushes back a little, not across the field
         CapsuleCollider collider = go.AddComponent<CapsuleCollider>();
         collider.height = 1.8f;
         collider.radius = 0.5f;

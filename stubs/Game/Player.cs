@@ -390,8 +390,9 @@ public class Player : Humanoid
 
     // ---- input ----
 
+    // As in the game, no input reaches the player while a menu (the settings window) is open.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TakeInput() => !IsDead() && !m_sleeping && !InCutscene() && !IsTeleporting();
+    public bool TakeInput() => !IsDead() && !m_sleeping && !InCutscene() && !IsTeleporting() && Settings.instance == null;
 
     /// <summary>The controls for this frame (PlayerController reads them from the input).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -513,6 +514,8 @@ public class Player : Humanoid
         if (m_sleeping == sleep) return;
         m_sleeping = sleep;
         if (m_zanim != null) m_zanim.SetBool("sleeping", sleep);
+        // A night in a bed leaves the player rested.
+        if (!sleep && InBed()) GetSEMan().AddStatusEffect(SEMan.s_statusEffectRested, true);
     }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)

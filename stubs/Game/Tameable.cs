@@ -1,5 +1,6 @@
 // Stand-in for the game's own classes: Tameable, what lets a creature be tamed, commanded to follow or stay, and (for
 // summons) unsummoned.
+using System.Linq;
 
 public class Tameable : MonoBehaviour
 {
@@ -16,6 +17,19 @@ public class Tameable : MonoBehaviour
         m_character = GetComponent<Character>();
         m_monsterAI = GetComponent<MonsterAI>();
         m_nview = GetComponent<ZNetView>();
+    }
+
+    /// <summary>A summon with a limit on its kind (ZDO max instances): the oldest of that kind go beyond the limit.</summary>
+    private void Start()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        int max = m_nview.GetZDO().GetInt(ZDOVars.s_maxInstances, 0);
+        if (max <= 0) return;
+        string prefab = Utils.GetPrefabName(gameObject);
+        List<Tameable> older = Character.GetAllCharacters()
+            .Where(c => c != null && c.gameObject != gameObject && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == prefab)
+            .Select(c => c.GetComponent<Tameable>()).Where(t => t != null).ToList();
+        for (int i = 0; i <= older.Count - max; i++) older[i].UnSummon();
     }
 
     /// <summary>Tames the creature on its owner: it joins the players' side and drops its target.</summary>

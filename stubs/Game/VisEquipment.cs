@@ -87,6 +87,10 @@ public class VisEquipment : MonoBehaviour
         if (m_bodyModel != null && m_modelIndex >= 0 && m_modelIndex < m_models.Length && m_models[m_modelIndex] != null
             && m_models[m_modelIndex].m_mesh != null && m_bodyModel.sharedMesh != m_models[m_modelIndex].m_mesh)
             m_bodyModel.sharedMesh = m_models[m_modelIndex].m_mesh;
+        // The skin colour goes on the body's own copy of its material.
+        Color skin = new Color(m_skinColor.x, m_skinColor.y, m_skinColor.z);
+        if (m_bodyModel != null && m_bodyModel.sharedMaterial != null && m_bodyModel.sharedMaterial.GetColor("_SkinColor") != skin)
+            m_bodyModel.materials[0].SetColor("_SkinColor", skin);
         int helmetHash = string.IsNullOrEmpty(m_helmetItem) ? 0 : m_helmetItem.GetStableHashCode();
         SetHelmetEquipped(helmetHash, m_hairItem);
         SetAttachedItem(ref m_currentHairItemHash, ref m_hairItemInstance, m_hairItem);

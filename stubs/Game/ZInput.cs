@@ -10,7 +10,7 @@ public class ZInput
     private readonly Dictionary<string, ButtonDef> m_buttons = new Dictionary<string, ButtonDef>
     {
         ["Attack"] = new ButtonDef("<Mouse>/leftButton"), ["JoyAttack"] = new ButtonDef("<Gamepad>/rightTrigger"),
-        ["JoyButtonB"] = new ButtonDef("<Gamepad>/buttonEast"),
+        ["JoyButtonB"] = new ButtonDef("<Gamepad>/buttonEast"), ["Crouch"] = new ButtonDef("<Keyboard>/leftcontrol"),
     };
 
     public static void HostPress(KeyCode key) { s_held.Add(key); s_pressedFrame[key] = Time.frameCount + 1; }

@@ -27,6 +27,8 @@ namespace UnityEngine.EventSystems
                 foreach (IPointerExitHandler handler in Handlers<IPointerExitHandler>(left))
                     Run(() => handler.OnPointerExit(data));
             s_hovered = go;
+            // The pointer now rests on the element's centre, for code that reads ZInput.pointerPosition.
+            if (go != null && go.transform is RectTransform rt) ZInput.pointerPosition = ScreenCentre(rt);
             foreach (GameObject entered in after.Where(g => !before.Contains(g)))
                 foreach (IPointerEnterHandler handler in Handlers<IPointerEnterHandler>(entered))
                     Run(() => handler.OnPointerEnter(data));
@@ -67,6 +69,18 @@ namespace UnityEngine.EventSystems
             var lines = new List<string>();
             foreach (Canvas canvas in RootCanvases()) Write(canvas.transform, 0, lines);
             return lines;
+        }
+
+        // The centre of a rectangle in screen pixels, its root canvas spanning the screen.
+        private static Vector2 ScreenCentre(RectTransform rt)
+        {
+            RectTransform root = rt;
+            while (root.parent is RectTransform up) root = up;
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            Vector3 onRoot = root.InverseTransformPoint((corners[0] + corners[2]) * 0.5f);
+            Rect screen = root.rect;
+            return new Vector2((onRoot.x - screen.xMin) / screen.width * Screen.width, (onRoot.y - screen.yMin) / screen.height * Screen.height);
         }
 
         private static bool EndsWithPath(Transform t, string[] names)
