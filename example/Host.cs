@@ -60,6 +60,8 @@ namespace TenthWorld.Example
                 case "release": ZInput.HostRelease(Key(rest)); Frames(1); return;
                 case "click": Ui(rest, UiHost.Click); return;
                 case "hover": Ui(rest, UiHost.Hover); return;
+                case "rightclick": Ui(rest, UiHost.RightClick); return;
+                case "settings": new GameObject("Settings").AddComponent<Valheim.SettingsGui.Settings>(); Frames(1); return;
                 case "screen": foreach (string l in UiHost.Dump()) System.Console.WriteLine("  | " + l); return;
                 // Player actions (HOST.md §1.6), through the game's own calls on the local player.
                 case "biome":
