@@ -10,34 +10,67 @@ using Object = UnityEngine.Object;
 namespace TenthWorld.Tests
 {
     /// <summary>The spells (J36-J59): casting every archetype through tw_cast, learning, picks, foci and the spell rules.</summary>
-    public class SpellTests
+    public class SpellTests : IDisposable
     {
-        // ---- setup: a fresh local player and character, creatures placed in front of it ----
+        private static readonly Skills.SkillType[] MagicSkills = { Skills.SkillType.ElementalMagic, Skills.SkillType.BloodMagic, TenthWorld.Core.Faith.Skill };
+        private readonly Dictionary<Skills.SkillType, float> _skillsBefore = new Dictionary<Skills.SkillType, float>();
 
-        /// <summary>A new local player (the spell session resets), an empty world around it and a new character.</summary>
-        private static Player Fresh(string race, string cls, int level = 1)
+        /// <summary>Leaves the world as other tests expect it: no creatures or other players of ours, the skills as they were.</summary>
+        public void Dispose()
         {
-            TestGame.Do("relog");
+            ClearWorld();
+            foreach (var kv in _skillsBefore) TestGame.Player.GetSkills().GetSkill(kv.Key).m_level = kv.Value;
+        }
+
+        private static void ClearWorld()
+        {
             foreach (Character c in Character.GetAllCharacters().Where(c => c != null && !c.IsPlayer()).ToList())
                 Object.DestroyImmediate(c.gameObject);
             foreach (Player other in Player.GetAllPlayers().Where(p => p != TestGame.Player).ToList())
                 Object.DestroyImmediate(other.gameObject);
+        }
+
+        // ---- setup: a fresh local player and character, creatures placed in front of it ----
+
+        /// <summary>Where the spell tests stand: open ground away from what other tests build near the spawn point.</summary>
+        private static readonly Vector3 Field = new Vector3(700f, 0f, 700f);
+
+        /// <summary>A new local player (the spell session resets) out in the field, no creatures about, a new character.</summary>
+        private static Player Fresh(string race, string cls, int level = 1)
+        {
+            Player player = Relog();
+            ClearWorld();
+            Game.m_localDamgeTakenRate = 1f;                                   // normal difficulty
             TestGame.NewCharacter(race, cls);
             if (level > 1) TestGame.Do("tw_setlevel " + level);
-            Player player = TestGame.Player;
             player.SetHealth(player.GetMaxHealth());
+            return player;
+        }
+
+        /// <summary>The local player logs in again (a new Player: the spell session resets) and walks out to the field.</summary>
+        private static Player Relog()
+        {
+            TestGame.Do("relog");
+            Player player = TestGame.Player;
+            player.transform.position = Field;
+            player.transform.rotation = Quaternion.identity;
+            player.m_body.position = Field;
+            TestGame.Do("wait 0.05");
             return player;
         }
 
         /// <summary>A high-level caster of this class with its spells learned, a top staff in hand and trained skills
         /// (so the save DC is at its highest and a save succeeds one time in twenty).</summary>
-        private static Player Caster(string cls, params string[] spells)
+        private Player Caster(string cls, params string[] spells)
         {
             Player player = Fresh("Human", cls, 20);
             foreach (string spell in spells) TestGame.Do("tw_learn " + spell);
             Hold("TW_StaffAshwood");
-            foreach (Skills.SkillType skill in new[] { Skills.SkillType.ElementalMagic, Skills.SkillType.BloodMagic, TenthWorld.Core.Faith.Skill })
+            foreach (Skills.SkillType skill in MagicSkills)
+            {
+                if (!_skillsBefore.ContainsKey(skill)) _skillsBefore[skill] = player.GetSkills().GetSkillLevel(skill);
                 player.GetSkills().GetSkill(skill).m_level = 100f;
+            }
             return player;
         }
 
@@ -82,9 +115,8 @@ namespace TenthWorld.Tests
             return text;
         }
 
-        private static int Points() => SpellPointsLeft(TestGame.Text("tw_slots"));
-
-        private static int SpellPointsLeft(string slots) => int.Parse(slots.Split("spell points: ")[1].Split('/')[0]);
+        /// <summary>Spell points left, as tw_slots shows them.</summary>
+        private static int Points() => int.Parse(TestGame.Text("tw_slots").Split("spell points: ")[1].Split('/')[0]);
 
         // ---- J36: the cast pipeline ----
 
@@ -298,9 +330,9 @@ namespace TenthWorld.Tests
         public void HomingDartsFollowAMovingTarget()
         {
             Caster("Wizard", "magic_missile");
-            Character troll = Spawn("Troll", 15f);
-            TestGame.Do("tw_cast magic_missile", "wait 0.55");                // the darts are in the air
-            troll.transform.position += troll.transform.right * 3f;
+            Character troll = Spawn("Troll", 36f);
+            TestGame.Do("tw_cast magic_missile", "wait 0.8");                 // all three darts are in the air
+            troll.transform.position += TestGame.Player.transform.right * 4f;
             TestGame.Do("wait 1.5");
             Assert.True(Hurt(troll));
         }
@@ -334,7 +366,7 @@ namespace TenthWorld.Tests
             };
             foreach (var (spell, distance, rider) in cases)
             {
-                TestGame.Do("relog");
+                Relog();
                 Hold("TW_StaffAshwood");
                 Character brute = Spawn("Abomination", distance);
                 player = TestGame.Player;
@@ -580,8 +612,12 @@ namespace TenthWorld.Tests
             for (int i = 0; i < 4; i++) TestGame.Do("tw_cast light", "wait 3.1");
             Assert.Equal(3, SpellAdditions.PlacedLights.Count);              // at most three fixed orbs
             Assert.False(Has(player, "SE_TW_Light"));
-            TestGame.Do("press LeftControl", "tw_longrest");
+            Assert.Equal(3, Lights().Count(l => l.range >= 14f));
+            Relog();                                                           // joining again, the placed orbs are replayed
+            Assert.Equal(3, Lights().Count(l => l.range >= 14f));
+            TestGame.Do("tw_longrest", "wait 0.1");
             Assert.Empty(SpellAdditions.PlacedLights);
+            Assert.Empty(Lights().Where(l => l.range >= 14f));
         }
 
         [Fact]
@@ -603,7 +639,8 @@ namespace TenthWorld.Tests
             Player player = Fresh("Human", "Fighter");
             player.GetSkills().GetSkill(Skills.SkillType.Swords).m_level = 50f;
             player.GetInventory().AddItem("Wood", 5, 1, 0, 0L, "");
-            player.transform.position = new Vector3(30f, 0f, 0f);
+            Vector3 deathPlace = Field + new Vector3(30f, 0f, 0f);
+            player.transform.position = deathPlace;
             TenthWorld.Core.Downed.Enabled.Value = false;
             try
             {
@@ -612,7 +649,8 @@ namespace TenthWorld.Tests
                 Assert.True(player.IsDead());
             }
             finally { TenthWorld.Core.Downed.Enabled.Value = true; }
-            TombStone stone = Resources.FindObjectsOfTypeAll<TombStone>().Where(s => s.gameObject.activeInHierarchy).Single(s => s.GetOwner() == player.GetPlayerID());
+            TombStone stone = Resources.FindObjectsOfTypeAll<TombStone>().Where(s => s.gameObject.activeInHierarchy && s.GetOwner() == player.GetPlayerID())
+                .OrderBy(s => Vector3.Distance(s.transform.position, deathPlace)).First();
             float lost = 50f - player.GetSkills().GetSkillLevel(Skills.SkillType.Swords);
             Assert.True(lost > 0f);
             // A cleric on another peer cast Revivify at the stone: its owner hears the offer.
@@ -623,7 +661,7 @@ namespace TenthWorld.Tests
             string text = TestGame.Text("wait 3");
             Player back = TestGame.Player;
             Assert.False(back.IsDead());
-            Assert.True(Vector3.Distance(back.transform.position, new Vector3(30f, 0f, 0f)) < 5f);
+            Assert.True(Vector3.Distance(back.transform.position, deathPlace) < 5f);
             Assert.Contains("Revivify: your lost skills are restored.", text);
             Assert.Equal(50f, back.GetSkills().GetSkillLevel(Skills.SkillType.Swords), 3);
             Assert.Equal(5, back.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "Wood").Sum(i => i.m_stack));
@@ -684,7 +722,6 @@ namespace TenthWorld.Tests
 
             gui.m_craftRecipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == "TW_StaffFinewood");
             gui.m_craftUpgradeItem = null;
-            string text = TestGame.Text();
             gui.DoCrafting(player);
             Assert.Contains("$msg_missingstation", string.Join("\n", MessageHud.Shown.TakeLast(2)));   // it needs a level-2 bench
             Assert.DoesNotContain(inventory.GetAllItems(), i => i.m_dropPrefab.name == "TW_StaffFinewood");
@@ -741,6 +778,7 @@ namespace TenthWorld.Tests
             float before = player.GetHealth();
             player.Damage(Hit(goblin, 10f));
             float plain = before - player.GetHealth();
+            Assert.True(plain > 0f);
             goblin.GetSEMan().AddStatusEffect("SE_TW_Mocked".GetStableHashCode(), true, 0, SpellMath.Pack(10f, 0));
             player.SetHealth(player.GetMaxHealth());
             player.Damage(Hit(goblin, 10f));
@@ -749,6 +787,7 @@ namespace TenthWorld.Tests
             Character troll = Spawn("Troll", 6f, 3f);
             troll.Damage(Hit(null, 10f));
             float plainHit = troll.GetMaxHealth() - troll.GetHealth();
+            Assert.True(plainHit > 0f);
             troll.SetHealth(troll.GetMaxHealth());
             troll.GetSEMan().AddStatusEffect("SE_TW_Corroded".GetStableHashCode(), true, 0, SpellMath.Pack(10f, 0));
             troll.Damage(Hit(null, 10f));
@@ -763,9 +802,9 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void DefensiveBuffsLowerIncomingDamage()
+        public void BuffsChangeIncomingAndOutgoingDamage()
         {
-            Caster("Cleric", "shield_of_faith", "barkskin");
+            Caster("Cleric", "shield_of_faith", "barkskin", "bless");
             Player player = TestGame.Player;
             Character goblin = Spawn("Goblin", 8f);
             float Taken()
@@ -778,10 +817,26 @@ namespace TenthWorld.Tests
                 return player.GetMaxHealth() - player.GetHealth();
             }
             float plain = Taken();
+            Assert.True(plain > 0f);
             TestGame.Do("tw_cast shield_of_faith", "wait 1");
             Assert.Equal(plain * 0.8f, Taken(), 2);
             TestGame.Do("tw_cast barkskin", "wait 1");                         // concentration: shield of faith ends
             Assert.Equal(plain * 0.75f, Taken(), 2);
+
+            Character troll = Spawn("Troll", 6f);                              // Bless: the blessed hit harder
+            float Dealt()
+            {
+                troll.SetHealth(troll.GetMaxHealth());
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 20f;
+                player.GetSEMan().ModifyAttack(Skills.SkillType.Clubs, ref hit);
+                hit.SetAttacker(player);
+                troll.Damage(hit);
+                return troll.GetMaxHealth() - troll.GetHealth();
+            }
+            float unblessed = Dealt();
+            Assert.Contains("Casting Bless.", Cast("bless"));
+            Assert.Equal(unblessed * 1.15f, Dealt(), 2);
         }
 
         // ---- J58, J59: visuals for all peers; resets ----
