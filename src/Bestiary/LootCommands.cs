@@ -55,7 +55,9 @@ namespace TenthWorld.Bestiary
             var item = LootTables.NewPotion(UnityEngine.Mathf.Clamp(amount, 1, 10));
             if (item == null)
                 return "The potion item is not registered.";
-            return Give(p, item) + " Potion of Healing x" + item.m_stack;
+            // Read before Give: adding to the inventory tops up stacks already there and leaves only the rest in item.
+            int stack = item.m_stack;
+            return Give(p, item) + " Potion of Healing x" + stack;
         }
 
         /// <summary>

@@ -39,6 +39,13 @@ public class Container : MonoBehaviour
 
     public Inventory GetInventory() => m_inventory;
 
+    /// <summary>Opening the chest: there is no container window here, so its items go straight to the character (take all).</summary>
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        return TakeAll(character);
+    }
+
     /// <summary>Moves every item that fits into the character's inventory; true (and m_onTakeAllSuccess) when all did.</summary>
     public bool TakeAll(Humanoid character)
     {
