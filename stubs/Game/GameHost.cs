@@ -160,6 +160,8 @@ public static class GameHost
 
         // Creatures.
         GameObject ragdoll = Prefab("Player_ragdoll");
+        ragdoll.AddComponent<ZNetView>();
+        ragdoll.AddComponent<VisEquipment>();   // the body keeps the look of whoever fell
         ragdoll.AddComponent<Ragdoll>();
         CreatePlayerPrefab(ragdoll);
         CreateDragonPrefab();

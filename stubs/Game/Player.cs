@@ -469,6 +469,8 @@ public class Player : Humanoid
         if (pickable != null) return pickable.Interact(this, hold, alt);
         Fermenter fermenter = go.GetComponentInParent<Fermenter>();
         if (fermenter != null) return fermenter.Interact(this, hold, alt);
+        Container container = go.GetComponentInParent<Container>();
+        if (container != null) return container.Interact(this, hold, alt);
         return false;
     }
 

@@ -16,16 +16,24 @@ namespace TenthWorld.Tests
     public class FeatureTests : IDisposable
     {
         private readonly SpawnSystem _spawner;
+        private readonly HashSet<string> _knownBiomes;
 
-        /// <summary>The world's own spawns stay off while a feature test runs, so no stray creature joins in.</summary>
+        /// <summary>The world's own spawns stay off while a feature test runs, so no stray creature joins in; the
+        /// biomes it visits are forgotten afterwards, so later characters get no discovery XP for them.</summary>
         public FeatureTests()
         {
             Host.Start();
             _spawner = Object.FindFirstObjectByType<SpawnSystem>();
             _spawner.enabled = false;
+            _knownBiomes = new HashSet<string>(TestGame.Player.m_knownBiome);
         }
 
-        public void Dispose() => _spawner.enabled = true;
+        public void Dispose()
+        {
+            _spawner.enabled = true;
+            TestGame.Do("biome Meadows");
+            TestGame.Player.m_knownBiome.IntersectWith(_knownBiomes);
+        }
 
         // ---- setup ----
 
@@ -155,6 +163,7 @@ namespace TenthWorld.Tests
             TestGame.Do("wait 0.2");
             Assert.True(Downed.IsDowned(p));
             Assert.Equal("You are downed.", Refusal(FeatureKey.Feature1));
+            TestGame.Do("relog");
         }
 
         [Fact] // J61
@@ -335,11 +344,28 @@ namespace TenthWorld.Tests
             TestGame.Do("tw_longrest");
             Assert.True(boar.m_nview.GetZDO().GetLong(ZDOVars.s_tameLastFeeding) > 1L);
 
+            // Bonding another lets the first go, back to its own health; bonding it again does not compound.
+            boar.GetComponent<MonsterAI>().enabled = false;             // so it does not go for the other boar
+            Character other = Spawn("Boar", 2.5f, 0.3f);
+            boar.transform.position += Vector3.right * 4f;
+            Assert.Contains("is your companion", TestGame.Text("wait 1.1", "press Z"));
+            Assert.True(other.IsTamed());
+            Assert.False(boar.IsTamed());
+            Assert.Equal(10f, boar.GetMaxHealth(), 2);
+            Object.DestroyImmediate(other.gameObject);
+            boar.transform.position -= Vector3.right * 4f;
+            Assert.Contains("is your companion", TestGame.Text("tw_setlevel 10", "wait 1.1", "press Z"));
+            Assert.Equal(10f * 2f, boar.GetMaxHealth(), 2);
+
             boar.SetHealth(0f);
             Assert.Contains("[message] Your companion has fallen. You cannot bond another until you take a long rest.", TestGame.Text("wait 0.2"));
             Spawn("Boar", 2.5f);
             Assert.Contains("Your companion fell. You cannot bond another until you take a long rest.", TestGame.Text("wait 1", "press Z"));
             Assert.Contains("is your companion", TestGame.Text("tw_longrest", "press Z"));
+            // Another peer that saw the companion die tells its owner by name.
+            Assert.DoesNotContain("fallen", Capture(() => ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TWF_CompLost", "Someone else")));
+            Assert.Contains("[message] Your companion has fallen.", Capture(() => ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TWF_CompLost", p.GetPlayerName())));
+            Assert.Equal("lost", Companion.StatusText());
         }
 
         [Fact] // J72
@@ -604,7 +630,7 @@ namespace TenthWorld.Tests
             p.GetSEMan().RemoveStatusEffect(FeatureStatus.H_Aura, true);
             Assert.Equal(shielded / (1f - percent / 100f), Taken(p, () => Hit(troll, p, Skills.SkillType.Clubs, 20f)), 2);
             Fresh("Human", "Paladin", 5);
-            TestGame.Do("wait 1.1");
+            TestGame.Do("wait 2.6");                                      // what is left of the last pulse runs out
             Assert.False(Has(TestGame.Player, "SE_TWF_Aura"));
         }
 
@@ -718,6 +744,67 @@ namespace TenthWorld.Tests
                 }
             }
             finally { Object.DestroyImmediate(gui.gameObject); }
+        }
+
+        [Fact] // J85: credit from another peer
+        public void FaithCreditFromAnotherPeerIsTrainedOnlyWhenSound()
+        {
+            Fresh("Human", "Cleric");
+            Skills.SkillType faith = TenthWorld.Core.Faith.Skill;
+            double before = Accumulated(faith);
+            foreach (float bad in new[] { float.NaN, float.PositiveInfinity, -5f })
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TWF_FaithCredit", bad);
+            Assert.Equal(before, Accumulated(faith));
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TWF_FaithCredit", 0.5f);
+            Assert.True(Accumulated(faith) > before);
+            TestGame.Do("tw_reset confirm");
+            before = Accumulated(faith);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TWF_FaithCredit", 0.5f);
+            Assert.Equal(before, Accumulated(faith));                     // no character yet
+        }
+
+        [Fact]
+        public void FeatureRulesHoldAtTheirLimits()
+        {
+            Assert.Equal(1.25f, FaithTraining.Duration(50f, 0.5f));
+            Assert.Equal(1.5f, FaithTraining.Duration(150f, 0.5f));
+            Assert.Equal(1f, FaithTraining.Duration(50f, -1f));
+            Assert.Equal(0.75f, FaithTraining.Cooldown(100f, 0.25f));
+            Assert.Equal(0f, FaithTraining.Cooldown(100f, 2f));
+            Assert.Equal(1f, FaithTraining.Cooldown(-5f, 0.25f));
+            Assert.True(FaithTraining.IsHealingBrew("MeadHealthMinor", true));
+            Assert.True(FaithTraining.IsHealingBrew("TW_PotionHealing", true));
+            Assert.False(FaithTraining.IsHealingBrew("MeadBaseHealthMinor", true));
+            Assert.False(FaithTraining.IsHealingBrew("MeadHealthMinor", false));
+            Assert.False(FaithTraining.IsHealingBrew("MeadStaminaMinor", true));
+            Assert.Equal(0f, FaithTraining.Healed(10f, 4f));
+            Assert.Equal(0f, FaithTraining.Healed(float.NaN, 4f));
+            Assert.Equal(11.5f, AbilityRules.SmiteDuration(50f, 8f, 15f));
+            Assert.Equal(15f, AbilityRules.SmiteDuration(150f, 8f, 15f));
+            Assert.Equal(8f, AbilityRules.SmiteDuration(-10f, 8f, 15f));
+            Assert.Equal(1f, AbilityRules.CriticalChance(true, true, 0.6f, 0.5f));
+            Assert.Equal(0.05f, AbilityRules.CriticalChance(false, true, 0.6f, 0.05f));
+            Assert.True(AbilityRules.NoBodyArmor(ArmorCategory.Robes, ArmorCategory.None));
+            Assert.False(AbilityRules.NoBodyArmor(ArmorCategory.Robes, ArmorCategory.Light));
+
+            // Rage uses grow at levels 3 and 6.
+            Fresh("Human", "Barbarian");
+            Assert.Equal("2/2", Active(FeatureKey.Feature1).UsesText);
+            TestGame.Do("tw_setlevel 3", "wait 0.3");
+            Assert.Equal("3/3", Active(FeatureKey.Feature1).UsesText);
+            TestGame.Do("tw_setlevel 6", "wait 0.3");
+            Assert.Equal("4/4", Active(FeatureKey.Feature1).UsesText);
+
+            // The strongest aura holds for two seconds against a weaker one.
+            Player p = TestGame.Player;
+            FeatureStatus.Apply(p, FeatureStatus.H_Aura, 2.5f, 30);
+            FeatureStatus.Apply(p, FeatureStatus.H_Aura, 2.5f, 20);
+            Assert.Equal(30, FeatureStatus.Get<SE_TWF_Aura>(p, FeatureStatus.H_Aura).Param);
+            TestGame.Do("wait 2.1");
+            FeatureStatus.Apply(p, FeatureStatus.H_Aura, 2.5f, 20);
+            Assert.Equal(20, FeatureStatus.Get<SE_TWF_Aura>(p, FeatureStatus.H_Aura).Param);
+            FeatureStatus.Apply(p, FeatureStatus.H_Aura, 2.5f, 95);
+            Assert.Equal(0.9f, FeatureStatus.Get<SE_TWF_Aura>(p, FeatureStatus.H_Aura).Reduction);
         }
 
         // ---- darkvision and the runner ----
