@@ -121,7 +121,7 @@ namespace TenthWorld.Bestiary
             return true;
         }
 
-        private static CustomCreature BuildClone(CreatureDef def)
+        internal static CustomCreature BuildClone(CreatureDef def)
         {
             var config = new CreatureConfig();
             foreach (SpawnRule rule in def.Spawns)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using TenthWorld.Core;
@@ -18,31 +17,12 @@ namespace TenthWorld.Bestiary.Mimic
 
         public static CustomCreature Build(CreatureDef def)
         {
-            // No spawn rules: a mimic appears by chest conversion or from the console, never from
-            // the spawn system.
-            var custom = new CustomCreature(def.Prefab, def.Base, new CreatureConfig());
+            // A clone of the base creature like any other, with coins for loot; its catalogue entry
+            // has no spawn rules, so the spawn system never places one.
+            CustomCreature custom = CreatureBuilder.BuildClone(def);
+            if (custom == null)
+                return null;
             GameObject prefab = custom.Prefab;
-            if (prefab == null)
-            {
-                TWLog.Error("[Bestiary] base prefab '" + def.Base + "' for " + def.Prefab + " not found");
-                return null;
-            }
-            var character = prefab.GetComponent<Character>();
-            if (character == null)
-            {
-                TWLog.Error("[Bestiary] base prefab '" + def.Base + "' has no Character component");
-                return null;
-            }
-
-            character.m_name = "$" + def.NameKey;
-            character.m_health = def.Health;
-            if (def.Group != null)
-                character.m_group = def.Group;
-            if (def.Faction.HasValue)
-                character.m_faction = def.Faction.Value;
-
-            // Coins instead of the Neck's tail and trophy.
-            CreatureBuilder.ApplyDrops(prefab, def);
             // Sticky bite: each damaging hit roots its target for MimicRootSeconds.
             Variants.Hit(prefab, TWHitKind.MimicRoot);
             DressAsChest(prefab);
