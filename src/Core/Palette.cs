@@ -16,9 +16,9 @@ namespace TenthWorld.Core
         public static readonly Color Orange = new Color(1f, 0.62f, 0.22f, 1f);
         public static readonly Color Green = new Color(0.52f, 0.85f, 0.42f, 1f);
         public static readonly Color Red = new Color(0.95f, 0.36f, 0.30f, 1f);
-        /// <summary>Numbers and the selection accent; the XP bar's fill colour.</summary>
+        /// <summary>Numbers, key labels and the selection accent.</summary>
         public static readonly Color Gold = new Color(0.93f, 0.66f, 0.16f, 1f);
-        /// <summary>The XP bar's capped colour.</summary>
+        /// <summary>Concentration tags and the starting-skills and picks lines.</summary>
         public static readonly Color Blue = new Color(0.45f, 0.72f, 1f, 1f);
 
         /// <summary>List row backgrounds: normal, under the pointer, selected.</summary>

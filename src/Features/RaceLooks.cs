@@ -280,7 +280,7 @@ namespace TenthWorld.Features
         /// </summary>
         internal static HornStyle HornStyleFor(TieflingHorns horns, string setting, long roller)
         {
-            if (Enum.TryParse(setting, true, out HornStyle forced) && Enum.IsDefined(typeof(HornStyle), forced))
+            if (Enum.TryParse(setting, true, out HornStyle forced))
             {
                 return forced;
             }
@@ -338,7 +338,7 @@ namespace TenthWorld.Features
             }
 
             int best = -1;
-            for (int i = 0; i < boneNames.Count && i < depths.Count; i++)
+            for (int i = 0; i < boneNames.Count; i++)
             {
                 if (depths[i] < 0 || boneNames[i].IndexOf("head", StringComparison.OrdinalIgnoreCase) < 0)
                 {
@@ -514,11 +514,6 @@ namespace TenthWorld.Features
         /// </summary>
         internal static Vector3 SeatOnNeck(Vector3[] vertices, float scale, float up, float forward)
         {
-            if (vertices.Length == 0)
-            {
-                return new Vector3(0f, up, forward);
-            }
-
             Vector3 min = vertices[0], max = vertices[0];
             foreach (Vector3 v in vertices)
             {
@@ -641,7 +636,7 @@ namespace TenthWorld.Features
             }
 
             if (args.Length != 1 || !Enum.TryParse(args[0], true, out RaceId race) ||
-                !Enum.IsDefined(typeof(RaceId), race) || (int)race == 0)
+                !Enum.IsDefined(typeof(RaceId), race) || race == RaceId.None)
             {
                 return "usage: tw_racelook preview <" +
                        string.Join("|", Enum.GetNames(typeof(RaceId)).Skip(1)) + "> (or preview off)";

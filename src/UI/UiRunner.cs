@@ -104,9 +104,9 @@ namespace TenthWorld.UI
             // ActiveFor holds at most one feature per key.
             foreach (IActiveFeature f in FeatureRegistry.ActiveFor(rec))
             {
-                if (!(f is ActiveBase a) || !UiInput.FeaturePressed(a.Key)) continue;
+                if (!UiInput.FeaturePressed(f.Key)) continue;
                 // An empty reason is a silent failure (cooldown, dead player).
-                if (!a.TryActivate(p, out string fail) && !string.IsNullOrEmpty(fail)) UiApi.Notify(fail);
+                if (!f.TryActivate(p, out string fail) && !string.IsNullOrEmpty(fail)) UiApi.Notify(fail);
                 TwHud.MarkDirty();
             }
         }

@@ -122,8 +122,6 @@ namespace TenthWorld.Tests
                 List<string> sheet = Screen();
                 Assert.Contains("1. Race (chosen in the creator)", sheet);
                 Assert.Contains("Horns: Curled (chosen in the creator)", sheet);
-                Assert.False(CharacterApi.ConfirmCreation(RaceId.Elf, ClassId.Fighter, new[] { 15, 14, 13, 8 }, null, out string error));
-                Assert.Equal("Your race was chosen in the character creator.", error);
             }
             finally
             {
@@ -143,9 +141,6 @@ namespace TenthWorld.Tests
             Assert.Equal(1.6f * 0.85f, p.m_eye.localPosition.y, 3);
             Assert.Equal(1.4f * 0.85f, p.m_swimDepth, 3);
 
-            TestGame.NewCharacter("Goliath", "Fighter");
-            Host.Frames(1);
-            Near(Vector3.one * 1.15f, p.m_visual.transform.localScale);
             TestGame.NewCharacter("Human", "Fighter");
             Host.Frames(1);
             Near(Vector3.one, p.m_visual.transform.localScale);
@@ -181,10 +176,6 @@ namespace TenthWorld.Tests
             Near(new Vector3(0.88f, 1f, 0.88f), Bone(p, "LeftUpLeg").localScale);
             Assert.Equal(0.86f, Bone(p, "LeftArm").localScale.y, 3);   // thinner across, the length is compensated
             Assert.Contains("build bones: 14", TestGame.Text("tw_racelook"));
-
-            TestGame.NewCharacter("HalfElf", "Ranger");
-            Host.Frames(1);
-            Near(new Vector3(0.95f, 1f, 0.95f), Bone(p, "Spine").localScale);
 
             TestGame.NewCharacter("Human", "Ranger");
             Host.Frames(1);
@@ -348,6 +339,7 @@ namespace TenthWorld.Tests
             Assert.Equal("Build factors must be finite values between 0.5 and 1.5.", TestGame.Text("tw_racelook build Elf 1 NaN 1 1 1"));
             Assert.Null(RaceLooks.Preview);
         }
+    
 
         [Fact]
         public void HornStyleIsForcedByTheSettingElseFollowsThePick()

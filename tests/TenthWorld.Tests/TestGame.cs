@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using BepInEx.Configuration;
 using TenthWorld.Example;
 
 namespace TenthWorld.Tests
@@ -17,6 +19,24 @@ namespace TenthWorld.Tests
         }
 
         public static string Text(params string[] lines) => string.Join("\n", Do(lines));
+
+        /// <summary>What the console and messages showed while act ran (plus one frame).</summary>
+        public static string Capture(Action act)
+        {
+            Host.NewOutput();
+            act();
+            Host.Frames(1);
+            return string.Join("\n", Host.NewOutput());
+        }
+
+        /// <summary>Runs act with the setting at that value, then puts the old value back.</summary>
+        public static void WithSetting<T>(ConfigEntry<T> entry, T value, Action act)
+        {
+            T before = entry.Value;
+            entry.Value = value;
+            try { act(); }
+            finally { entry.Value = before; }
+        }
 
         /// <summary>A new confirmed character of this race and class, with cheats on.</summary>
         public static string NewCharacter(string race, string cls)

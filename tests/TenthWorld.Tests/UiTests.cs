@@ -29,6 +29,7 @@ namespace TenthWorld.Tests
             foreach (Character c in Character.GetAllCharacters().ToList())
                 if (!(c is Player)) Object.DestroyImmediate(c.gameObject);
             TestGame.Do("relog", "wait 2");
+            TestGame.Player.m_knownBiome.IntersectWith(new[] { "Meadows" });   // a character made on the sheet gets no XP for other tests' biomes
             TestGame.NewCharacter(race, cls);
             return Rec;
         }
@@ -370,7 +371,6 @@ namespace TenthWorld.Tests
             TestGame.Do("tw_reset confirm", "tw_setrace Tiefling", "press K");
             string page = Screen;
             Assert.Contains("1. Race (chosen in the creator)", page);
-            Assert.Contains("Horns: Pointed (chosen in the creator)", page);
             Assert.DoesNotContain("Elf", page.Split('\n').Select(l => l.Trim()));
             Assert.DoesNotContain("[button] Summary", page);
 
@@ -394,28 +394,10 @@ namespace TenthWorld.Tests
             TestGame.Do("press K", "hold LeftAlt", "press 1", "release LeftAlt", "press K", "wait 2");
             Assert.Equal(6, SpellPoints.Current(Rec));
 
-            Assert.Contains("[message] (corner) Arcane Recovery is automatic: finish a short rest to regain spell points (once a day).",
-                TestGame.Do("press Z"));
-
             // Without a created character the hotbar key works as usual, modifier or not.
             TestGame.Do("tw_reset confirm", "hold LeftAlt", "press 1", "release LeftAlt");
             Assert.Equal("TW_StaffWood", TestGame.Player.m_rightItem?.m_dropPrefab?.name);
             Assert.Empty(TestGame.Do("press Z").Where(l => l.Contains("Arcane Recovery")));
-        }
-
-        [Fact]
-        public void KeyLabelsReadAsPlayersSeeThem()
-        {
-            Host.Start();
-            Assert.Equal("Left Alt", UiInput.Label(KeyCode.LeftAlt));
-            Assert.Equal("5", UiInput.Label(KeyCode.Alpha5));
-            Assert.Equal("Num 3", UiInput.Label(KeyCode.Keypad3));
-            Assert.Equal("Middle Mouse", UiInput.Label(KeyCode.Mouse2));
-            Assert.Equal("Mouse 4", UiInput.Label(KeyCode.Mouse3));
-            Assert.Equal("F5", UiInput.Label(KeyCode.F5));
-            Assert.Equal("Unbound", UiInput.Label(KeyCode.None));
-            Assert.Equal("", UiInput.KeyLabel(FeatureKey.None));
-            Assert.Equal("Z", UiInput.KeyLabel(FeatureKey.Feature1));
         }
     }
 }

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Linq;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using TenthWorld.Core;
+using TenthWorld.Spells;
 using UnityEngine;
 
 namespace TenthWorld.Bestiary.Mimic
@@ -13,7 +15,7 @@ namespace TenthWorld.Bestiary.Mimic
     internal static class MimicBuilder
     {
         /// <summary>The chest the mimic passes itself off as; its meshes become the mimic's body.</summary>
-        public const string ChestPrefab = "TreasureChest_forestcrypt";
+        private const string ChestPrefab = "TreasureChest_forestcrypt";
 
         public static CustomCreature Build(CreatureDef def)
         {
@@ -41,14 +43,9 @@ namespace TenthWorld.Bestiary.Mimic
             if (chest != null)
             {
                 // Renderers of the lower levels of detail would draw on top of the first one.
-                var lowerLods = new HashSet<Renderer>();
-                foreach (LODGroup group in chest.GetComponentsInChildren<LODGroup>(true))
-                {
-                    LOD[] lods = group.GetLODs();
-                    for (int i = 1; i < lods.Length; i++)
-                        foreach (Renderer r in lods[i].renderers)
-                            if (r != null) lowerLods.Add(r);
-                }
+                Renderer[][][] groups = chest.GetComponentsInChildren<LODGroup>(true)
+                    .Select(g => g.GetLODs().Select(l => l.renderers).ToArray()).ToArray();
+                var lowerLods = new HashSet<Renderer>(StaffModelRules.LowerLodOnly(groups));
                 foreach (MeshRenderer r in chest.GetComponentsInChildren<MeshRenderer>(true))
                 {
                     MeshFilter filter = r.GetComponent<MeshFilter>();
