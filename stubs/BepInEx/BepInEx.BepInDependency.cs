@@ -5,7 +5,6 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
-        public string DependencyGUID { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 }

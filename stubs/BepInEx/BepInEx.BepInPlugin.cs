@@ -9,11 +9,9 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.Parse(Version);
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public System.Version Version { get; }
     }
 }

@@ -116,19 +116,6 @@ public class Character : MonoBehaviour
     public Character.Faction GetFaction() => m_faction;
     public int GetLevel() => m_level;
 
-    public void SetLevel(int level)
-    {
-        level = Mathf.Max(1, level);
-        if (level == m_level) return;
-        m_level = level;
-        if (IsOwner())
-        {
-            m_nview.GetZDO().Set(s_levelKey, level);
-            SetMaxHealth(m_health * level);
-            SetHealth(m_maxHealth);
-        }
-    }
-
     public virtual string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
 
     public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;

@@ -5,7 +5,6 @@ public class CraftingStation : MonoBehaviour
 {
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
 
-    public string m_name = "";
     public float m_rangeBuild = 20f;
 
     private void Awake() => s_allStations.Add(this);

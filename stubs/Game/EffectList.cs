@@ -22,14 +22,6 @@ public class EffectList
         return created.ToArray();
     }
 
-    public bool HasEffects()
-    {
-        if (m_effectPrefabs == null) return false;
-        foreach (EffectData effect in m_effectPrefabs)
-            if (effect != null && effect.m_enabled && effect.m_prefab != null) return true;
-        return false;
-    }
-
     [Serializable]
     public class EffectData
     {

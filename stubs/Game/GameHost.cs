@@ -42,11 +42,11 @@ public static class GameHost
             Item(name, ItemDrop.ItemData.ItemType.Ammo, s => { s.m_ammoType = "$ammo_arrows"; s.m_damages.m_pierce = 22f; s.m_maxStackSize = 100; });
 
         // Weapons and their attacks.
-        GameObject fireball = Projectile("Imp_fireball_projectile", fire: 20f);
-        Projectile("staff_thunderblood_projectile", fire: 0f);
-        Projectile("staff_lightning_projectile", fire: 0f);
-        Projectile("projectile_beam", fire: 0f);
-        GameObject staffFireball = Projectile("staff_fireball_projectile", fire: 40f);
+        GameObject fireball = Projectile("Imp_fireball_projectile");
+        Projectile("staff_thunderblood_projectile");
+        Projectile("staff_lightning_projectile");
+        Projectile("projectile_beam");
+        GameObject staffFireball = Projectile("staff_fireball_projectile");
         Weapon("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, blunt: 12f);
         Weapon("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, slash: 10f);
         Weapon("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes, slash: 16f);
@@ -58,7 +58,7 @@ public static class GameHost
         Weapon("MaceBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs, blunt: 35f);
         Weapon("Battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, slash: 60f);
         Weapon("FistFenrirClaw", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Unarmed, slash: 60f);
-        Weapon("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, pierce: 22f, projectile: Projectile("bow_projectile", fire: 0f), ammo: "$ammo_arrows");
+        Weapon("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, pierce: 22f, projectile: Projectile("bow_projectile"), ammo: "$ammo_arrows");
         Weapon("draugr_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, pierce: 25f, projectile: PrefabRootChild("bow_projectile"), ammo: "");
         Weapon("skeleton_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, pierce: 20f, projectile: PrefabRootChild("bow_projectile"), ammo: "");
         Weapon("imp_fireball_attack", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.ElementalMagic, fire: 20f, projectile: fireball, ammo: "");
@@ -96,7 +96,7 @@ public static class GameHost
 
         // Stations and chests.
         foreach (string name in new[] { "piece_workbench", "forge", "piece_magetable", "piece_cauldron" })
-            Prefab(name).AddComponent<CraftingStation>().m_name = "$piece_" + name.Replace("piece_", "");
+            Prefab(name).AddComponent<CraftingStation>();
         GameObject tombstone = Prefab("Player_tombstone");
         tombstone.AddComponent<ZNetView>();
         Container grave = tombstone.AddComponent<Container>();
@@ -587,7 +587,7 @@ public static class GameHost
     private static void Armor(string name, ItemDrop.ItemData.ItemType type, float armor, float movement)
         => Item(name, type, s => { s.m_armor = armor; s.m_movementModifier = movement; s.m_maxQuality = 4; });
 
-    private static GameObject Projectile(string name, float fire)
+    private static GameObject Projectile(string name)
     {
         GameObject go = Prefab(name);
         go.AddComponent<ZNetView>();

@@ -74,7 +74,6 @@ public class Humanoid : Character
         if (drop == null) return;
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
-        item.m_equipped = false;
         if (!m_inventory.AddItem(item)) return;
         if (item.IsWeapon() && HaveWeaponInHand()) return;
         if (item.IsEquipable()) EquipItem(item, false);
@@ -131,7 +130,6 @@ public class Humanoid : Character
             default:
                 return false;
         }
-        item.m_equipped = true;
         UpdateVisEquipment();
         return true;
     }
@@ -145,7 +143,6 @@ public class Humanoid : Character
         if (m_legItem == item) m_legItem = null;
         if (m_helmetItem == item) m_helmetItem = null;
         if (m_shoulderItem == item) m_shoulderItem = null;
-        item.m_equipped = false;
         UpdateVisEquipment();
     }
 
@@ -410,7 +407,6 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 

@@ -3,7 +3,6 @@
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -11,12 +10,10 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;
@@ -91,7 +88,6 @@ public class Inventory
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_durability = item.m_shared.m_maxDurability;
-        item.m_equipped = false;
         return AddItem(item) ? item : null;
     }
 
@@ -131,12 +127,6 @@ public class Inventory
             amount -= take;
             if (item.m_stack <= 0) m_inventory.RemoveAt(i);
         }
-        Changed();
-    }
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
         Changed();
     }
 

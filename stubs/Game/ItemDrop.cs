@@ -28,8 +28,6 @@ public class ItemDrop : MonoBehaviour
         return Localization.instance != null ? Localization.instance.Localize(text) : text;
     }
 
-    public string GetHoverName() => m_itemData.m_shared.m_name;
-
     public void Save()
     {
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) SaveToZDO(m_itemData, m_nview.GetZDO());
@@ -98,7 +96,6 @@ public class ItemDrop : MonoBehaviour
         public long m_crafterID;
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-        public bool m_equipped;
         public GameObject m_dropPrefab;
         public ItemDrop.ItemData.SharedData m_shared = new ItemDrop.ItemData.SharedData();
 

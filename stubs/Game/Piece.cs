@@ -3,16 +3,12 @@
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;

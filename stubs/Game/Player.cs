@@ -204,11 +204,6 @@ public class Player : Humanoid
     public override bool IsDodgeInvincible() => m_dodgeTimer > 0.2f;
     public override bool IsPVPEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("pvp");
 
-    public void SetPVP(bool enabled)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("pvp", enabled);
-    }
-
     /// <summary>Sneaking halves the noise.</summary>
     protected override float GetBaseNoise() => m_crouchToggled ? base.GetBaseNoise() * 0.5f : base.GetBaseNoise();
 

@@ -21,7 +21,6 @@ public class Projectile : MonoBehaviour
     private Character m_owner;
     private HitData m_damage;
     private ItemDrop.ItemData m_weapon;
-    private ItemDrop.ItemData m_ammo;
     private float m_age;
     private bool m_didHit;
 
@@ -31,7 +30,6 @@ public class Projectile : MonoBehaviour
         m_vel = velocity;
         m_damage = hitData;
         m_weapon = item;
-        m_ammo = ammo;
         if (velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(velocity.normalized);
     }
 

@@ -5,7 +5,6 @@ public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
     /// <summary>The station it is crafted at (none: anywhere).</summary>
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;

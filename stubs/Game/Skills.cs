@@ -18,7 +18,7 @@ public class Skills : MonoBehaviour
     {
         if (!m_skillData.TryGetValue(skillType, out Skill skill))
         {
-            skill = new Skill(skillType);
+            skill = new Skill();
             m_skillData[skillType] = skill;
         }
         return skill;
@@ -46,11 +46,8 @@ public class Skills : MonoBehaviour
 
     public class Skill
     {
-        public Skills.SkillType m_type;
         public float m_level;
         public float m_accumulator;
-
-        public Skill(Skills.SkillType type) { m_type = type; }
 
         /// <summary>Adds progress; returns true when that gave a new level.</summary>
         public bool Raise(float factor)

@@ -1,7 +1,8 @@
 // Stand-in for the game's own classes: SpawnSystem, the world's creature spawner. Every m_spawnInterval seconds each
-using System.Linq;
 // enabled entry for the player's biome and time of day rolls its chance and, while fewer than m_maxSpawned of its
 // prefab are alive, spawns a group around the local player.
+
+using System.Linq;
 
 public class SpawnSystem : MonoBehaviour
 {
@@ -49,11 +50,9 @@ public class SpawnSystem : MonoBehaviour
 
     public class SpawnData
     {
-        public string m_name = "";
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
@@ -63,12 +62,5 @@ public class SpawnSystem : MonoBehaviour
         public float m_groupRadius = 3f;
         public bool m_spawnAtNight = true;
         public bool m_spawnAtDay = true;
-        public float m_minAltitude = -1000f;
-        public float m_maxAltitude = 1000f;
-        public float m_maxTilt = 35f;
-        public bool m_inForest = true;
-        public bool m_outsideForest = true;
-        public int m_minLevel = 1;
-        public int m_maxLevel = 1;
     }
 }

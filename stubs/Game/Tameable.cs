@@ -6,7 +6,6 @@ public class Tameable : MonoBehaviour
 {
     public EffectList m_tamedEffect = new EffectList();
     public EffectList m_unSummonEffect = new EffectList();
-    public bool m_commandable = true;
 
     private Character m_character;
     private MonsterAI m_monsterAI;

@@ -1,6 +1,7 @@
 // Stand-in for the game's own classes: Terminal, the console's base. It runs a typed line: the game's own commands
-using System.Linq;
 // (devcommands, spawn) or else the mods' commands through Jotunn, and keeps every line it shows.
+
+using System.Linq;
 
 public class Terminal : MonoBehaviour
 {
@@ -35,7 +36,7 @@ public class Terminal : MonoBehaviour
         for (int i = 0; i < count; i++)
         {
             Vector3 at = player != null ? player.transform.position + player.transform.forward * 2f + Vector3.right * i : Vector3.zero;
-            GameObject go = Object.Instantiate(prefab, at, Quaternion.identity);
+            Object.Instantiate(prefab, at, Quaternion.identity);
             AddString("Spawning object " + prefab.name);
         }
     }

@@ -3,7 +3,6 @@
 
 public class TombStone : MonoBehaviour
 {
-    public string m_text = "$piece_tombstone";
     /// <summary>The effect the player gets on taking everything back.</summary>
     public StatusEffect m_lootStatusEffect;
     public EffectList m_removeEffect = new EffectList();
@@ -32,10 +31,6 @@ public class TombStone : MonoBehaviour
     }
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("owner", 0L) : 0L;
-
-    public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("ownerName", "") : "";
-
-    public string GetHoverText() => Localization.instance != null ? Localization.instance.Localize(m_text + " " + GetOwnerName()) : m_text;
 
     /// <summary>Using the grave takes all its items.</summary>
     public bool Interact(Humanoid character, bool hold, bool alt)

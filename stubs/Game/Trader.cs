@@ -3,7 +3,6 @@
 
 public class Trader : MonoBehaviour
 {
-    public string m_name = "";
     public List<Trader.TradeItem> m_items = new List<Trader.TradeItem>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]

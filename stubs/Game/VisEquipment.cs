@@ -21,7 +21,6 @@ public class VisEquipment : MonoBehaviour
 
     private ZNetView m_nview;
     private Vector3 m_skinColor = Vector3.one;
-    private Vector3 m_hairColor = Vector3.one;
     private int m_hairItem;
     private int m_beardItem;
     private string m_helmetItem = "";
@@ -48,11 +47,7 @@ public class VisEquipment : MonoBehaviour
         Zdo?.Set(ZDOVars.s_skinColor, color);
     }
 
-    public void SetHairColor(Vector3 color)
-    {
-        m_hairColor = color;
-        Zdo?.Set(ZDOVars.s_hairColor, color);
-    }
+    public void SetHairColor(Vector3 color) => Zdo?.Set(ZDOVars.s_hairColor, color);
 
     public void SetHairItem(int hash)
     {
@@ -69,7 +64,6 @@ public class VisEquipment : MonoBehaviour
     public void SetHelmetItem(string name) => m_helmetItem = name ?? "";
 
     public Vector3 GetSkinColor() => m_skinColor;
-    public Vector3 GetHairColor() => m_hairColor;
 
     /// <summary>Applies the look kept in the ZDO: model, hair, beard and helmet.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -80,7 +74,6 @@ public class VisEquipment : MonoBehaviour
         {
             m_modelIndex = zdo.GetInt(ZDOVars.s_modelIndex, m_modelIndex);
             m_skinColor = zdo.GetVec3(ZDOVars.s_skinColor, m_skinColor);
-            m_hairColor = zdo.GetVec3(ZDOVars.s_hairColor, m_hairColor);
             m_hairItem = zdo.GetInt(ZDOVars.s_hairItem, m_hairItem);
             m_beardItem = zdo.GetInt(ZDOVars.s_beardItem, m_beardItem);
         }

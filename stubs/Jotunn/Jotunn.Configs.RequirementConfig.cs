@@ -9,14 +9,12 @@ namespace Jotunn.Configs
             Item = item;
             Amount = amount;
             AmountPerLevel = amountPerLevel;
-            Recover = recover;
         }
 
         /// <summary>Prefab name of the material.</summary>
         public string Item { get; set; }
         public int Amount { get; set; }
         public int AmountPerLevel { get; set; }
-        public bool Recover { get; set; }
 
         /// <summary>The game's requirement, with the material's ItemDrop looked up by prefab name.</summary>
         public Piece.Requirement GetRequirement()
@@ -26,8 +24,7 @@ namespace Jotunn.Configs
             {
                 m_resItem = prefab != null ? prefab.GetComponent<ItemDrop>() : null,
                 m_amount = Amount,
-                m_amountPerLevel = AmountPerLevel,
-                m_recover = Recover
+                m_amountPerLevel = AmountPerLevel
             };
         }
     }

@@ -36,11 +36,9 @@ namespace Jotunn.Entities
             {
                 Spawns.Add(new SpawnSystem.SpawnData
                 {
-                    m_name = spawn.Name,
                     m_enabled = true,
                     m_prefab = Prefab,
                     m_biome = spawn.Biome,
-                    m_biomeArea = spawn.BiomeArea,
                     m_maxSpawned = spawn.MaxSpawned,
                     m_spawnInterval = spawn.SpawnInterval,
                     m_spawnChance = spawn.SpawnChance,
@@ -49,14 +47,7 @@ namespace Jotunn.Entities
                     m_groupSizeMax = spawn.MaxGroupSize,
                     m_groupRadius = spawn.GroupRadius,
                     m_spawnAtDay = spawn.SpawnAtDay,
-                    m_spawnAtNight = spawn.SpawnAtNight,
-                    m_minAltitude = spawn.MinAltitude,
-                    m_maxAltitude = spawn.MaxAltitude,
-                    m_maxTilt = spawn.MaxTilt,
-                    m_inForest = spawn.SpawnInForest,
-                    m_outsideForest = spawn.SpawnOutsideForest,
-                    m_minLevel = spawn.MinLevel,
-                    m_maxLevel = spawn.MaxLevel
+                    m_spawnAtNight = spawn.SpawnAtNight
                 });
             }
         }

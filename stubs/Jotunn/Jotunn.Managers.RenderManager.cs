@@ -11,8 +11,7 @@ namespace Jotunn.Managers
 
         public class RenderRequest
         {
-            public RenderRequest(GameObject target) { Target = target; }
-            public GameObject Target { get; }
+            public RenderRequest(GameObject target) { }
             public bool UseCache { get; set; }
         }
     }

@@ -5,13 +5,6 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
-        {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
     }
 }

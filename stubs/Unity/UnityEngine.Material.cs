@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, Color> m_Colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, Texture> m_Textures = new Dictionary<string, Texture>();
-        private readonly HashSet<string> m_Keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -18,7 +17,7 @@ namespace UnityEngine
             m_Textures["_MainTex"] = null;
         }
 
-        // A copy with the same name, shader, properties, keywords and render queue.
+        // A copy with the same name, shader, properties and render queue.
         public Material(Material source)
         {
             name = source.name;
@@ -26,7 +25,6 @@ namespace UnityEngine
             renderQueue = source.renderQueue;
             foreach (var kv in source.m_Colors) m_Colors[kv.Key] = kv.Value;
             foreach (var kv in source.m_Textures) m_Textures[kv.Key] = kv.Value;
-            m_Keywords.UnionWith(source.m_Keywords);
         }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
@@ -51,14 +49,9 @@ namespace UnityEngine
             m_Textures[name] = value;
         }
 
-        public void EnableKeyword(string keyword)
-        {
-            m_Keywords.Add(keyword);
-        }
+        // Shader keywords pick shader variants; nothing is drawn here, so they change nothing.
+        public void EnableKeyword(string keyword) { }
 
-        public void DisableKeyword(string keyword)
-        {
-            m_Keywords.Remove(keyword);
-        }
+        public void DisableKeyword(string keyword) { }
     }
 }

@@ -56,17 +56,8 @@ namespace UnityEngine
         // There are no scene loads here, so every object already lives until it is destroyed.
         public static void DontDestroyOnLoad(UnityEngine.Object target) { }
 
-        public static T Instantiate<T>(T original) where T : UnityEngine.Object
-        {
-            Transform source = Cloner.TransformOf(original);
-            return Cloner.Clone(original, null, source != null ? source.position : Vector3.zero, source != null ? source.rotation : Quaternion.identity);
-        }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : UnityEngine.Object
             => Cloner.Clone(original, null, position, rotation);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : UnityEngine.Object
-            => Instantiate(original, parent, false);
 
         // worldPositionStays keeps the original's world position and rotation, otherwise its local values are kept
         // under the new parent.

@@ -11,8 +11,7 @@ namespace UnityEngine
         public bool m_ReceiveShadows = true;
         public ShadowCastingMode m_CastShadows;
 
-        // The renderer-wide block, and blocks for single material slots.
-        private MaterialPropertyBlock m_Block;
+        // Blocks for single material slots (GetPropertyBlock reads them back).
         private Dictionary<int, MaterialPropertyBlock> m_SlotBlocks;
         // Copies made by `materials`, which belong to this renderer.
         private HashSet<Material> m_Instances;
@@ -62,14 +61,10 @@ namespace UnityEngine
         public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
         public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
 
-        // The renderer keeps a copy of the block's values; null clears them.
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null) { m_Block = null; return; }
-            m_Block = new MaterialPropertyBlock();
-            m_Block.CopyFrom(properties);
-        }
+        // A renderer-wide block would only change how the renderer draws, and nothing is drawn here.
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
 
+        // The renderer keeps a copy of the block's values for that slot; null clears them.
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             m_SlotBlocks ??= new Dictionary<int, MaterialPropertyBlock>();

@@ -7,7 +7,6 @@ namespace UnityEngine
         // Every shader name resolves: the stand-in draws nothing, so any shader will do.
         private static readonly Dictionary<string, Shader> Shaders = new Dictionary<string, Shader>();
         private static readonly Dictionary<string, int> PropertyIds = new Dictionary<string, int>();
-        private static readonly Dictionary<int, Color> GlobalColors = new Dictionary<int, Color>();
 
         // The same Shader object for the same name; no name gives null.
         public static Shader Find(string name)
@@ -32,9 +31,7 @@ namespace UnityEngine
             return id;
         }
 
-        public static void SetGlobalColor(int nameID, Color value)
-        {
-            GlobalColors[nameID] = value;
-        }
+        // No shader draws here, so a global colour has nothing to reach.
+        public static void SetGlobalColor(int nameID, Color value) { }
     }
 }

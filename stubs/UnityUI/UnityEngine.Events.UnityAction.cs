@@ -2,10 +2,5 @@
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction<T0>(T0 arg0);
-}
-
-namespace UnityEngine.Events
-{
     public delegate void UnityAction();
 }
