@@ -100,7 +100,8 @@ namespace TenthWorld.UI
                 return;
             }
 
-            if (rec == null || CharacterSheet.IsOpen || !UiInput.GameAcceptsInput(p)) return;
+            // A downed player's keys still reach the feature, which refuses them with its reason.
+            if (rec == null || CharacterSheet.IsOpen || !(UiInput.GameAcceptsInput(p) || Downed.IsDowned(p))) return;
             // ActiveFor holds at most one feature per key.
             foreach (IActiveFeature f in FeatureRegistry.ActiveFor(rec))
             {

@@ -465,13 +465,6 @@ namespace TenthWorld.Tests
             Assert.Equal("died", PipelineSeen.Last());
         }
 
-        [Fact] // J32
-        public void FaithIsAJotunnSkillThePlayerCanTrain()
-        {
-            Host.Start();
-            Assert.Contains(ManualLogSource.Lines, l => l.Contains("[Faith] registered telrivik.icewindheim.faith"));
-        }
-
         [Fact] // J33
         public void StartingSkillsAreRaisedOnceAndNeverLowered()
         {

@@ -145,7 +145,7 @@ namespace TenthWorld.Tests
             p.SetHealth(0f);
             TestGame.Do("wait 0.2");
             Assert.True(Downed.IsDowned(p));
-            Assert.Equal("You are downed.", Refusal(FeatureKey.Feature1));
+            Assert.Contains("You are downed.", TestGame.Text("press Z"));
             TestGame.Do("relog");
         }
 
@@ -189,9 +189,10 @@ namespace TenthWorld.Tests
             Assert.True(Has(enemy, "SE_TWF_Mockery"));
             Assert.False(Has(ally, "SE_TWF_Swiftness"));
             Assert.Contains("You are already singing.", TestGame.Text("wait 1", "press Z"));
+            float allySpeed = ally.GetMoveSpeed();
             Assert.Contains("Song: Swiftness", TestGame.Text("press V", "wait 1.1"));
             Assert.True(Has(ally, "SE_TWF_Swiftness"));
-            Assert.True(ally.GetMoveSpeed() > p.GetMoveSpeed() || Has(p, "SE_TWF_Swiftness"));
+            Assert.True(ally.GetMoveSpeed() > allySpeed);
             Assert.Contains("Song: Mockery", TestGame.Text("wait 0.5", "press V"));
             int uses = Math.Max(1, CharacterApi.Mod(CharacterApi.Local, Stat.MAG));
             string shown = "";
@@ -671,7 +672,7 @@ namespace TenthWorld.Tests
 
         // ---- Faith training ----
 
-        [Fact] // J85
+        [Fact] // J32, J85
         public void FaithGrowsFromHealingAlliesPowersRadiantKillsAndHealingMeads()
         {
             Player p = Fresh("Human", "Paladin", 2);

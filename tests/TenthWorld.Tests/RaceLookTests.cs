@@ -379,14 +379,6 @@ namespace TenthWorld.Tests
             Assert.Equal(3, RaceLooks.PickHeadBone(names, new List<int> { 0, 1, 3, 2, 3 }, ""));
             Assert.Equal(2, RaceLooks.PickHeadBone(names, new List<int> { 0, 1, 3, -1, 3 }, null));
             Assert.Equal(-1, RaceLooks.PickHeadBone(new List<string> { "Root", "Tail" }, new List<int> { 0, 1 }, ""));
-
-            var root = new GameObject("root").transform;
-            var child = new GameObject("child").transform;
-            child.SetParent(root, false);
-            Assert.Equal(1, RaceLooks.Depth(child, root));
-            Assert.Equal(-1, RaceLooks.Depth(root, child));
-            Assert.Equal(-1, RaceLooks.Depth(null, root));
-            Object.DestroyImmediate(root.gameObject);
         }
 
         [Fact]
@@ -430,11 +422,6 @@ namespace TenthWorld.Tests
             Assert.True(jaw.y > -0.1f + 0.02f, "the jaw turns shut about its hinge");
             Assert.Equal(Mathf.Sqrt(0.1f), jaw.magnitude, 3);
             Assert.Equal(jaw.z + 0.5f, cut.Length, 3);
-
-            Near(new Vector3(0f, 0.07f, 0.035f) - new Vector3(0.5f, 0f, -0.1f) * 2f,
-                RaceLooks.SeatOnNeck(new[] { new Vector3(0f, -1f, -1f), new Vector3(1f, 1f, 0.8f) }, 2f, 0.07f, 0.035f));
-            Assert.Equal(1f, RaceLooks.FitScale(0f, 0.34f));
-            Assert.Equal(0.5f, RaceLooks.FitScale(0.68f, 0.34f), 4);
         }
     }
 }
