@@ -9,7 +9,7 @@ namespace BepInEx.Configuration
         public ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(configFile, definition, defaultValue, description)
         {
-            m_value = Clamp(defaultValue);
+            m_value = Clamp(configFile.FileValue(definition, defaultValue));
         }
 
         // A new value is first brought into the acceptable values; a real change is announced through the file's

@@ -1,5 +1,8 @@
+using System.IO;
 using System.Linq;
+using BepInEx.Configuration;
 using BepInEx.Logging;
+using TenthWorld.Bestiary;
 using TenthWorld.Core;
 using TenthWorld.Rules;
 using TenthWorld.Example;
@@ -37,6 +40,25 @@ namespace TenthWorld.Tests
                 Assert.Contains($"MaxLevel {before + 2}", TestGame.Text("tw_info"));
             }
             finally { CoreConfig.MaxLevel.Value = before; }
+        }
+
+        [Fact]
+        public void TheSettingsFileWrittenAtStartGivesItsEditedValuesToTheNextStart()
+        {
+            Host.Start();
+            // The plugin's file as a user edits it (a word where a number goes is left unread), bound by the plugin again.
+            string edited = TWConfig.File.ConfigFilePath + ".edited";
+            File.WriteAllText(edited, File.ReadAllText(TWConfig.File.ConfigFilePath)
+                .Replace("GoblinDashChance = 0.3", "GoblinDashChance = 0.5").Replace("MimicChance = 0.1", "MimicChance = often"));
+            ConfigFile started = TWConfig.File;
+            try
+            {
+                TWConfig.File = new ConfigFile(edited, false);
+                Cfg.Bind();
+                Assert.Equal(0.5f, Cfg.GoblinDashChance.Value);
+                Assert.Equal(0.1f, Cfg.MimicChance.Value);
+            }
+            finally { TWConfig.File = started; Cfg.Bind(); }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using BepInEx.Configuration;
 using TenthWorld.Example;
 
@@ -46,5 +47,17 @@ namespace TenthWorld.Tests
         }
 
         public static global::Player Player => global::Player.m_localPlayer;
+    }
+
+    internal static class TestFolder
+    {
+        // Before any test (some start the host themselves): a BepInEx folder of the tests' own, empty, so a settings
+        // file a user left changes nothing here.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Set()
+        {
+            BepInEx.Paths.BepInExRootPath = Path.Combine(AppContext.BaseDirectory, "BepInEx");
+            if (Directory.Exists(BepInEx.Paths.BepInExRootPath)) Directory.Delete(BepInEx.Paths.BepInExRootPath, true);
+        }
     }
 }
