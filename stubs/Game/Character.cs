@@ -197,7 +197,7 @@ public class Character : MonoBehaviour
         else m_nview.InvokeRPC("RPC_Damage", hit);
     }
 
-    /// <summary>The owner's side of a hit: checks, block, push, resistances and armour, then ApplyDamage.</summary>
+    /// <summary>The owner's side of a hit: checks, block, push, resistances and armour, then ApplyDamage and the poison.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_Damage(long sender, HitData hit)
     {
@@ -214,7 +214,15 @@ public class Character : MonoBehaviour
         hit.ApplyResistance(modifiers, out HitData.DamageModifier mod);
         hit.ApplyArmor(GetBodyArmor());
         AddStaggerDamage(hit);
+        // The poison is not dealt at once: it starts (or adds to) the Poison effect, which deals it over its duration.
+        float poison = hit.m_damage.m_poison;
+        hit.m_damage.m_poison = 0f;
         ApplyDamage(hit, true, true, mod);
+        if (poison > 0f && m_seman.AddStatusEffect(SEMan.s_statusEffectPoison, true) is SE_Poison se)
+        {
+            se.AddDamage(poison);
+            se.SetAttacker(attacker);
+        }
     }
 
     /// <summary>Lowers health by the hit (typed damage on players scaled by the damage-taken rate), tells the damage

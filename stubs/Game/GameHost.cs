@@ -23,7 +23,7 @@ public static class GameHost
 
         foreach (string name in new[] { "Rested", "Burning", "Poison", "Wet", "Frost", "Cold", "Freezing", "Spirit", "GP_Eikthyr", "GP_TheElder", "GP_Bonemass", "GP_Moder", "GP_Yagluth" })
         {
-            StatusEffect se = name == "Rested" ? ScriptableObject.CreateInstance<SE_Stats>() : ScriptableObject.CreateInstance<StatusEffect>();
+            StatusEffect se = name == "Rested" ? ScriptableObject.CreateInstance<SE_Stats>() : name == "Poison" ? ScriptableObject.CreateInstance<SE_Poison>() : ScriptableObject.CreateInstance<StatusEffect>();
             se.name = name;
             se.m_name = "$se_" + name.ToLowerInvariant();
             se.m_ttl = name.StartsWith("GP_") ? 300f : name == "Rested" ? 480f : 10f;
@@ -170,7 +170,15 @@ public static class GameHost
         Creature("Greyling", Character.Faction.ForestMonsters, 20f, "KnifeFlint");
         Creature("Greydwarf", Character.Faction.ForestMonsters, 40f, "Club");
         Creature("Greydwarf_Elite", Character.Faction.ForestMonsters, 150f, "Club");
-        Creature("Greydwarf_Shaman", Character.Faction.ForestMonsters, 60f, "imp_fireball_attack");
+        // The poison attacks: a blob's cloud, a leech's bite, a shaman's bolt.
+        void Poisonous(string name, float poison, float pierce = 0f, GameObject projectile = null)
+            => Weapon(name, ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, pierce: pierce, projectile: projectile)
+                .GetComponent<ItemDrop>().m_itemData.m_shared.m_damages.m_poison = poison;
+        Poisonous("blob_attack", 90f);
+        Poisonous("blobelite_attack", 115f);
+        Poisonous("leech_bite", 70f, pierce: 20f);
+        Poisonous("GreydwarfShaman_attack", 30f, projectile: Projectile("GreydwarfShaman_projectile"));
+        Creature("Greydwarf_Shaman", Character.Faction.ForestMonsters, 60f, "GreydwarfShaman_attack");
         Creature("Troll", Character.Faction.ForestMonsters, 600f, "Club");
         Creature("Ghost", Character.Faction.Undead, 60f, "KnifeFlint");
         Creature("Bjorn", Character.Faction.ForestMonsters, 400f, "AxeFlint");
@@ -181,11 +189,11 @@ public static class GameHost
         Creature("Neck", Character.Faction.ForestMonsters, 5f, "KnifeFlint");
         Creature("Draugr", Character.Faction.Undead, 100f, "AxeBronze", "draugr_bow", "ShieldWood");
         Creature("Draugr_Elite", Character.Faction.Undead, 200f, "SwordIron", "draugr_bow", "ShieldBanded");
-        Creature("Blob", Character.Faction.Undead, 50f, "KnifeFlint");
-        Creature("BlobElite", Character.Faction.Undead, 150f, "KnifeFlint");
+        Creature("Blob", Character.Faction.Undead, 50f, "blob_attack");
+        Creature("BlobElite", Character.Faction.Undead, 150f, "blobelite_attack");
         Creature("Abomination", Character.Faction.ForestMonsters, 800f, "Club");
         Creature("Wraith", Character.Faction.Undead, 300f, "SwordIron");
-        Creature("Leech", Character.Faction.ForestMonsters, 60f, "KnifeFlint");
+        Creature("Leech", Character.Faction.ForestMonsters, 60f, "leech_bite");
         Creature("Surtling", Character.Faction.Demon, 30f, "imp_fireball_attack");
         Creature("Skeleton", Character.Faction.Undead, 40f, "AxeStone", "skeleton_bow", "ShieldWood");
         GameObject skeleton = Creature("Skeleton_Friendly", Character.Faction.PlayerSpawned, 40f, "AxeStone");

@@ -65,13 +65,14 @@ namespace TenthWorld.Tests
         private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
         /// <summary>A hit as the game builds one: the attacker's effects modify it, then the target takes it.</summary>
-        private static void Hit(Character attacker, Character target, float slash = 0f, float fire = 0f, float lightning = 0f, float blunt = 0f)
+        private static void Hit(Character attacker, Character target, float slash = 0f, float fire = 0f, float lightning = 0f, float blunt = 0f, float poison = 0f)
         {
             var hit = new HitData { m_skill = Skills.SkillType.Swords, m_point = target.GetCenterPoint() };
             hit.m_damage.m_slash = slash;
             hit.m_damage.m_fire = fire;
             hit.m_damage.m_lightning = lightning;
             hit.m_damage.m_blunt = blunt;
+            hit.m_damage.m_poison = poison;
             hit.m_hitType = attacker is global::Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
             if (attacker != null)
             {
@@ -335,7 +336,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact] // J122
-        public void TrollsRegenerateUnlessBurnt()
+        public void TrollsRegenerateUnlessBurntOrPoisoned()
         {
             Player p = Fresh();
             Character troll = Spawn("TW_Troll");
@@ -350,6 +351,13 @@ namespace TenthWorld.Tests
             TestGame.Do("wait 5");
             Assert.Equal(hurt, troll.GetHealth());
             TestGame.Do("wait 2.5");
+            Assert.True(troll.GetHealth() > hurt);
+            Hit(p, troll, poison: 10f);
+            hurt = troll.GetHealth();
+            TestGame.Do("wait 5");
+            Assert.True(troll.GetHealth() < hurt);      // the poison's ticks, and no regeneration
+            hurt = troll.GetHealth();
+            TestGame.Do("wait 14");                     // the poison's 10 s and 6 s after its last tick
             Assert.True(troll.GetHealth() > hurt);
         }
 

@@ -274,12 +274,16 @@ namespace TenthWorld.Tests
         {
             Player p = Fresh("Human", "Paladin", 2);
             Assert.Contains("You are at full health.", TestGame.Text("press Z"));
-            p.GetSEMan().AddStatusEffect("Poison".GetStableHashCode());
+            Character leech = Spawn("Leech", 2f, still: false);
             TestGame.Do("wait 1.1");
+            Object.DestroyImmediate(leech.gameObject);
             Assert.True(p.m_nview.GetZDO().GetBool("TWF_poisoned"));
+            p.SetHealth(p.GetMaxHealth());
             Assert.Contains("Lay on Hands: +1 (39 left)", TestGame.Text("press Z"));
             Assert.False(Has(p, "Poison"));
             Assert.False(p.m_nview.GetZDO().GetBool("TWF_poisoned"));
+            TestGame.Do("wait 1.1");
+            Assert.Equal(p.GetMaxHealth(), p.GetHealth());     // the cure ended the poison's damage
 
             Player ally = (Player)Spawn("Player", 2f);
             ally.SetHealth(5f);
@@ -444,6 +448,8 @@ namespace TenthWorld.Tests
         [Fact] // J77
         public void PassiveTraitsShapeResistancesArmourCarrySkillsSpeedStaminaAndNoise()
         {
+            Fresh("Human", "Fighter");
+            Assert.Contains("[message] (floating) 9", TestGame.Do("spawn Blob", "wait 1.1"));     // a Blob's 90 poison over 10 s
             Player p = Fresh("Dwarf", "Fighter");
             Assert.Equal(HitData.DamageModifier.Resistant, p.GetDamageModifiers().m_poison);
             var pick = new HitData();
@@ -452,6 +458,7 @@ namespace TenthWorld.Tests
             Assert.Equal(12.5f, pick.m_damage.m_pierce, 3);
             var raise = Passive(() => { double a = Accumulated(Skills.SkillType.Pickaxes); p.RaiseSkill(Skills.SkillType.Pickaxes, 0.1f); return (float)(Accumulated(Skills.SkillType.Pickaxes) - a); });
             Assert.Equal(raise.without * 1.25f, raise.with, 3);
+            Assert.Contains("[message] (floating) 4.5", TestGame.Do("spawn Blob", "wait 1.1"));   // the Dwarf takes half
 
             p = Fresh("Goliath", "Fighter");
             var carry = Passive(p.GetMaxCarryWeight);
