@@ -75,7 +75,7 @@ namespace TenthWorld.Example
                 case "use": Use(parts[1]); Frames(1); return;
                 case "give": Player.m_localPlayer.GetInventory().AddItem(parts[1], parts.Length > 2 ? int.Parse(parts[2]) : 1, 1, 0, 0L, ""); Frames(1); return;
                 case "attack": ZInput.HostPress(KeyCode.Mouse0); Frames(1); ZInput.HostRelease(KeyCode.Mouse0); Frames(1); return;
-                case "interact": case "interact-hold": Interact(rest, parts[0].EndsWith("hold")); Frames(1); return;
+                case "interact": case "interact-hold": Interact(parts[1], parts[0].EndsWith("hold"), parts.Length > 2 ? int.Parse(parts[2]) : 1); Frames(1); return;
                 case "power": Player.m_localPlayer.StartGuardianPower(); Frames(1); return;
                 case "relog": case "enterworld": GameHost.SpawnLocalPlayer(); Frames(1); return;
                 case "newcharacter": GameHost.OpenCharacterCreator(); Frames(1); return;
@@ -101,14 +101,14 @@ namespace TenthWorld.Example
             else player.ConsumeItem(inventory, item);
         }
 
-        /// <summary>Interacts with the nearest instance of that prefab (other than the player).</summary>
-        private static void Interact(string prefab, bool hold)
+        /// <summary>Interacts with the nearest (or n-th nearest) instance of that prefab (other than the player).</summary>
+        private static void Interact(string prefab, bool hold, int nth)
         {
             Player player = Player.m_localPlayer;
             GameObject go = ZNetScene.instance.m_instances.Values
                 .Where(v => v != null && v.gameObject != player.gameObject && Utils.GetPrefabName(v.gameObject) == prefab)
                 .OrderBy(v => Vector3.Distance(v.transform.position, player.transform.position))
-                .Select(v => v.gameObject).FirstOrDefault();
+                .Select(v => v.gameObject).Skip(nth - 1).FirstOrDefault();
             if (go == null) System.Console.WriteLine($"(no '{prefab}' nearby)");
             else player.Interact(go, hold, false);
         }

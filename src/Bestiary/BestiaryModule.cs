@@ -26,10 +26,11 @@ namespace TenthWorld.Bestiary
                 // A failed hook only loses creature scroll and potion drops. The rest of the
                 // module still loads.
                 Core.DamagePipeline.OnCharacterDied += LootTables.OnDied;
+                Core.DamagePipeline.OnCharacterDied += Mimic.MimicChest.OnDied;
             }
             catch (System.Exception ex)
             {
-                Core.TWLog.Warn("[Bestiary] could not hook DamagePipeline.OnCharacterDied (no creature scroll/potion drops): " + ex.Message);
+                Core.TWLog.Warn("[Bestiary] could not hook DamagePipeline.OnCharacterDied (no creature scroll/potion drops, no mimic chest items): " + ex.Message);
             }
             try
             {

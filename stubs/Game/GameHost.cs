@@ -119,6 +119,8 @@ public static class GameHost
         var chestBody = new GameObject("chest", typeof(MeshFilter), typeof(MeshRenderer));
         chestBody.transform.SetParent(ZNetScene.instance.GetPrefab("TreasureChest_forestcrypt").transform, false);
         chestBody.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "chest" };
+        // Its treasure (a mimic made from it drops this).
+        ZNetScene.instance.GetPrefab("TreasureChest_forestcrypt").GetComponent<Container>().m_defaultItems.AddRange(new[] { ZNetScene.instance.GetPrefab("BoneFragments"), ZNetScene.instance.GetPrefab("ArrowFlint") });
         foreach (string name in new[] { "HairNone", "Hair1", "Hair2", "BeardNone", "Beard1", "Beard2" }) Item(name, ItemDrop.ItemData.ItemType.Customization, s => { });
 
         // Farm and field: a turnip sapling that grows into a pickable turnip, a raspberry bush that refills, a mead

@@ -732,6 +732,26 @@ namespace TenthWorld.Tests
             Assert.InRange(Dropped("Coins").Sum(d => d.m_itemData.m_stack), 10, 35);   // the chest's gold
         }
 
+        [Fact] // J140
+        public void AForestCryptChestThatIsAMimicTurnsWhenOpenedAndDropsItsItems()
+        {
+            Player p = Fresh();
+            TestGame.WithSetting(Cfg.MimicChance, 1f, () => Sturdy(() =>
+            {
+                List<string> said = TestGame.Do("spawn TreasureChest_forestcrypt 2", "interact TreasureChest_forestcrypt 2", "interact TreasureChest_forestcrypt 1");
+                Assert.Equal(2, said.Count(l => l == "[message] The chest bares its teeth!"));
+                Assert.Equal(2, Alive("TW_Mimic").Count);
+                Assert.Equal(0, Count("BoneFragments"));
+                Hit(p, Alive("TW_Mimic")[0], fire: 10000f);
+                TestGame.Do("wait 0.1");
+                Assert.Single(Dropped("BoneFragments"));
+                Assert.Single(Dropped("ArrowFlint"));
+                Clear();
+                TestGame.WithSetting(Catalog.ById("Mimic").Enabled, false, () => TestGame.Do("spawn TreasureChest_forestcrypt", "interact TreasureChest_forestcrypt"));
+                Assert.Equal(1, Count("BoneFragments"));   // it opened
+            }));
+        }
+
         // ---------------------------------------------------------------- the rules the jobs rest on
 
         [Fact]

@@ -20,7 +20,7 @@ namespace TenthWorld.Bestiary.Mimic
         public static CustomCreature Build(CreatureDef def)
         {
             // A clone of the base creature like any other, with coins for loot; its catalogue entry
-            // has no spawn rules, so the spawn system never places one.
+            // has no spawn rules: it appears in play when a forest-crypt chest turns (MimicChest).
             CustomCreature custom = CreatureBuilder.BuildClone(def);
             if (custom == null)
                 return null;
