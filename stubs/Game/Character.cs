@@ -13,6 +13,8 @@ public class Character : MonoBehaviour
     public string m_group = "";
     public Character.Faction m_faction;
     public bool m_boss;
+    /// <summary>A boss's key: its death sets it in the world and for the players near.</summary>
+    public string m_defeatSetGlobalKey = "";
     public bool m_tamed;
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
@@ -314,7 +316,7 @@ public class Character : MonoBehaviour
         if (GetHealth() <= 0f) OnDeath();
     }
 
-    /// <summary>Death effects (and the ragdoll), the CharacterDrop loot, m_onDeath, then the character is removed.</summary>
+    /// <summary>Death effects (and the ragdoll), the CharacterDrop loot, a boss's key, m_onDeath, then the character is removed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
@@ -322,6 +324,13 @@ public class Character : MonoBehaviour
         Ragdoll ragdoll = CreateDeathEffects();
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath(ragdoll);
+        if (m_defeatSetGlobalKey.Length > 0)
+        {
+            ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
+            var players = new List<Player>();
+            Player.GetPlayersInRange(transform.position, 100f, players);
+            foreach (Player player in players) player.AddUniqueKey(m_defeatSetGlobalKey);
+        }
         m_onDeath?.Invoke();
         if (IsOwner() && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Object.Destroy(gameObject);

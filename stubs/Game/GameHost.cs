@@ -96,7 +96,11 @@ public static class GameHost
 
         // Stations and chests.
         foreach (string name in new[] { "piece_workbench", "forge", "piece_magetable", "piece_cauldron" })
-            Prefab(name).AddComponent<CraftingStation>();
+        {
+            GameObject station = Prefab(name);
+            station.AddComponent<ZNetView>();
+            station.AddComponent<CraftingStation>();
+        }
         GameObject tombstone = Prefab("Player_tombstone");
         tombstone.AddComponent<ZNetView>();
         Container grave = tombstone.AddComponent<Container>();
@@ -195,6 +199,15 @@ public static class GameHost
             summon.GetComponent<Character>().m_tamed = true;
             summon.AddComponent<Tameable>();
         }
+        // The bosses, each with the key its death sets (the dragon's body on its look, built above).
+        foreach (var (name, key, health) in new[] { ("Eikthyr", "defeated_eikthyr", 500f), ("gd_king", "defeated_gdking", 2500f),
+            ("Bonemass", "defeated_bonemass", 5000f), ("Dragon", "defeated_dragon", 7500f), ("GoblinKing", "defeated_goblinking", 10000f),
+            ("SeekerQueen", "defeated_queen", 12500f), ("Fader", "defeated_fader", 20000f), ("FrozenKing_p3", "defeated_frozenking_p3", 20000f) })
+        {
+            Character boss = Creature(name, Character.Faction.ForestMonsters, health, "Club").GetComponent<Character>();
+            boss.m_boss = true;
+            boss.m_defeatSetGlobalKey = key;
+        }
     }
 
     /// <summary>The world session: its singletons, then a first frame that runs Game.Start (whose postfixes register the routed RPCs).</summary>
@@ -213,6 +226,7 @@ public static class GameHost
         s_world.AddComponent<Console>();
         s_world.AddComponent<DamageText>();
         s_world.AddComponent<UnifiedPopup>();
+        s_world.AddComponent<InventoryGui>();
         GameCamera.instance = new GameObject("_GameCamera").AddComponent<GameCamera>();   // its own object: it moves with the player
         Object.DontDestroyOnLoad(GameCamera.instance.gameObject);
 
@@ -375,12 +389,12 @@ public static class GameHost
         vis.m_bodyModel = body;
     }
 
-    // The dragon (Moder): only its look, a skeleton with a head and jaw and a skinned placeholder mesh of two
-    // submeshes (body, head) that the Dragonborn head is cut from. It faces +z; spikes run back from the head.
+    // The dragon (Moder): its look (the boss's body is added with the bosses), a skeleton with a head and jaw and a
+    // skinned placeholder mesh of two submeshes (body, head) that the Dragonborn head is cut from. It faces +z; spikes
+    // run back from the head.
     private static void CreateDragonPrefab()
     {
         GameObject go = Prefab("Dragon");
-        go.AddComponent<ZNetView>();
         var visual = new GameObject("Visual").transform;
         visual.SetParent(go.transform, false);
         var bones = new List<Transform>();
@@ -502,7 +516,7 @@ public static class GameHost
 
     private static GameObject Creature(string name, Character.Faction faction, float health, string weapon, string bow = null, string shield = null)
     {
-        GameObject go = Prefab(name);
+        GameObject go = ZNetScene.instance.GetPrefab(name) ?? Prefab(name);
         go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>().mass = 10f;   // a body a hit pushes back a little, not across the field

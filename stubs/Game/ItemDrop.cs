@@ -1,19 +1,20 @@
 // Stand-in for the game's own classes: ItemDrop, an item lying in the world, and ItemData, an item (in an inventory
 // or on the ground) with the SharedData that every item of its kind shares. A dropped item keeps its data in its ZDO.
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Hoverable
 {
     public ItemDrop.ItemData m_itemData = new ItemDrop.ItemData();
     private ZNetView m_nview;
 
-    /// <summary>Takes the item's data from its ZDO when one was saved there, else saves the prefab's data to it.</summary>
+    /// <summary>Takes the item's data from its ZDO when one was saved there, else saves the prefab's data to it. The data
+    /// names the item's prefab, found by this instance's name (a copy of a prefab's data names the copy itself).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_itemData = m_itemData.Clone();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null)
+            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) ?? m_itemData.m_dropPrefab;
         if (m_nview == null || !m_nview.IsValid()) return;
         ZDO zdo = m_nview.GetZDO();
         if (zdo.GetBool("itemSaved")) LoadFromZDO(m_itemData, zdo);

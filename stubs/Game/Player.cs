@@ -3,7 +3,7 @@
 // regenerates after a short delay. The player is driven through SetControls and PlayerAttackInput, and on death
 // loses skill, leaves a tombstone with its items and asks the game for a respawn.
 
-public class Player : Humanoid
+public class Player : Humanoid, Hoverable
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
@@ -37,6 +37,8 @@ public class Player : Humanoid
     public StatusEffect m_guardianSE;
     public bool m_isDead;
     public float m_maxAirAltitude;
+    /// <summary>Degrees the view looks down from the body's facing (up when negative), as the mouse turns it.</summary>
+    public float m_lookPitch;
 
     private Skills m_skills;
     private VisEquipment m_playerVis;

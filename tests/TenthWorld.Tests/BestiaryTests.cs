@@ -595,53 +595,38 @@ namespace TenthWorld.Tests
         }
 
         [Fact] // J135
-        public void ScrollsShowTheirSpellInTooltipNameAndHoverText()
+        public void AScrollFromTheGroundShowsItsSpellAndIsLearnedWhenPickedUp()
         {
-            Player p = Fresh();
-            TestGame.Do("tw_scroll fireball");
-            ItemDrop.ItemData scroll = Scroll();
-            string tip = ItemDrop.ItemData.GetTooltip(scroll, 1, false, 0f);
-            Assert.StartsWith("<color=orange>Scroll of Fireball</color>  (level 3 wizard spell)\n", tip);
-            Assert.Contains("$tw_spellscroll_desc", tip);
-            var tooltip = new GameObject("tip").AddComponent<UITooltip>();
-            new GameObject("grid").AddComponent<InventoryGrid>().CreateItemTooltip(scroll, tooltip);
-            Assert.Equal("Scroll of Fireball", tooltip.m_topic);
-
-            ItemDrop dropped = ItemDrop.DropItem(scroll, 0, new Vector3(5f, 0f, 0f), Quaternion.identity);
-            Assert.StartsWith("Scroll of Fireball\n", dropped.GetHoverText());
-            Assert.Contains("Spawning object TW_SpellScroll", TestGame.Text("spawn TW_SpellScroll"));
-            ItemDrop blank = Dropped("TW_SpellScroll").Single(d => d != dropped);
-            string spell = blank.m_itemData.m_customData["tw_spell"];
+            Fresh("Human", "Wizard");
+            TestGame.Do("tw_setlevel 5", "spawn TW_SpellScroll");              // scrolls hold spells of levels 1-3
+            string spell = Dropped("TW_SpellScroll").Single().m_itemData.m_customData["tw_spell"];
+            string name = "Scroll of " + LootTables.SpellName(spell);
             Assert.Contains(LootTables.Pool(), kv => kv.Key == spell);
-            Assert.StartsWith("Scroll of " + LootTables.SpellName(spell), blank.GetHoverText());
-            Assert.True(p.Interact(blank.gameObject, false, false));
-            Assert.Contains(p.GetInventory().GetAllItems(), i => ScrollItem.IsScroll(i) && ScrollItem.SpellIdOf(i) == spell);
+            Assert.StartsWith(name + "\n", TestGame.Text("look TW_SpellScroll"));
+            TestGame.Do("interact TW_SpellScroll");
+            string tip = TestGame.Text("tooltip TW_SpellScroll");
+            Assert.StartsWith(name + "\n<color=orange>" + name + "</color>  (level " + LootTables.LevelOf(spell) + " wizard spell)\n", tip);
+            Assert.Contains("A wizard can copy the spell on this scroll", tip);
+            Assert.Contains("[message] Learned " + LootTables.SpellName(spell) + ".", TestGame.Do("use TW_SpellScroll"));
+            Assert.Equal(0, Count("TW_SpellScroll"));
         }
 
         [Fact] // J136
         public void APotionOfHealingIsBrewedAtTheCauldronAndHealsWhenDrunk()
         {
             Player p = Fresh();
-            if (InventoryGui.instance == null) new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            InventoryGui gui = InventoryGui.instance;
-            gui.m_craftRecipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == "TW_PotionHealing");
-            gui.m_craftUpgradeItem = null;
-            TestGame.Do("give Raspberry 4", "give Blueberries 4", "give Honey 1");
-            gui.DoCrafting(p);
-            Assert.Equal(0, Count("TW_PotionHealing"));   // no cauldron near
-            TestGame.Do("spawn piece_cauldron");
-            gui.DoCrafting(p);
+            TestGame.Do("give Raspberry 8", "give Blueberries 8", "give Honey 1");
+            Assert.Contains("[message] $msg_missingstation", TestGame.Do("craft TW_PotionHealing"));   // no cauldron near
+            TestGame.Do("spawn piece_cauldron", "craft TW_PotionHealing");
             Assert.Equal(1, Count("TW_PotionHealing"));
-            Assert.Equal(0, Count("Raspberry") + Count("Blueberries") + Count("Honey"));
-
-            ItemDrop.ItemData potion = p.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "TW_PotionHealing");
-            Assert.StartsWith("A bright red draught. Restores 12–30 health at once.", ItemDrop.ItemData.GetTooltip(potion, 1, false, 0f));
+            Assert.Equal(4 + 4 + 0, Count("Raspberry") + Count("Blueberries") + Count("Honey"));
+            Assert.Contains("[message] $msg_missingrequirement", TestGame.Do("craft TW_PotionHealing"));   // no honey left
+            Assert.StartsWith("Potion of Healing\nA bright red draught. Restores 12–30 health at once.", TestGame.Text("tooltip TW_PotionHealing"));
             p.SetHealth(1f);
             TestGame.Do("use TW_PotionHealing");
             Assert.InRange(p.GetHealth() - 1f, Mathf.Min(12f, p.GetMaxHealth() - 1f), 30f);
             Assert.Equal(0, Count("TW_PotionHealing"));
-            foreach (CraftingStation c in Resources.FindObjectsOfTypeAll<CraftingStation>().Where(c => c.gameObject.activeInHierarchy))
-                UnityEngine.Object.DestroyImmediate(c.gameObject);
+            UnityEngine.Object.DestroyImmediate(UnityEngine.Object.FindFirstObjectByType<CraftingStation>().gameObject);
         }
 
         [Fact] // J137

@@ -29,6 +29,13 @@ namespace TenthWorld.Tests
             return TestGame.NewCharacter(race, cls);
         }
 
+        /// <summary>The world and the player forget that this boss fell.</summary>
+        private static void ForgetBoss(string key)
+        {
+            ZoneSystem.instance.m_globalKeys.Remove(key);
+            TestGame.Player.m_uniques.Remove(key);
+        }
+
         private static string LogSince(int from) => string.Join("\n", ManualLogSource.Lines.Skip(from));
 
         private static Character Spawn(string prefab, Vector3 at)
@@ -234,7 +241,8 @@ namespace TenthWorld.Tests
             CharacterApi.OnLevelUp += onLevelUp;
             try
             {
-                ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                Hit(null, Spawn("Eikthyr", new Vector3(0f, 0f, 30f)), Skills.SkillType.None, 5000f);   // the first boss falls (to no one's credit)
+                TestGame.Do("wait 0.1");
                 Assert.Contains("Level 3!", TestGame.Text("tw_addxp 1000"));
                 Assert.Equal((3, 1899), (Rec.Level, Rec.Xp));
                 Assert.Equal((2, 3), levelUps.Single());
@@ -243,7 +251,7 @@ namespace TenthWorld.Tests
             finally
             {
                 CharacterApi.OnLevelUp -= onLevelUp;
-                ZoneSystem.instance.m_globalKeys.Remove("defeated_eikthyr");
+                ForgetBoss("defeated_eikthyr");
             }
         }
 
@@ -603,19 +611,15 @@ namespace TenthWorld.Tests
         public void BossXpWaitsBrieflyForTheBossKeyToRaiseTheCap()
         {
             Fresh("Human", "Fighter");
-            Character boss = Spawn("Troll", new Vector3(0f, 0f, 30f));
-            boss.m_boss = true;
             try
             {
-                Hit(TestGame.Player, boss, Skills.SkillType.Swords, 5000f);
-                Assert.DoesNotContain("XP", TestGame.Text("wait 1"));
-                ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");   // the game marks the boss defeated
+                Hit(TestGame.Player, Spawn("gd_king", new Vector3(0f, 0f, 30f)), Skills.SkillType.Swords, 5000f);   // its key is set as it dies
                 string shown = TestGame.Text("wait 1.1");
-                Assert.Contains("+1800 XP (", shown);
+                Assert.Contains("+2300 XP (", shown);
                 Assert.DoesNotContain("banked", shown);
-                Assert.Equal((3, 1800), (Rec.Level, Rec.Xp));
+                Assert.Equal((3, 2300), (Rec.Level, Rec.Xp));
             }
-            finally { ZoneSystem.instance.m_globalKeys.Remove("defeated_eikthyr"); }
+            finally { ForgetBoss("defeated_gdking"); }
 
             Character second = Spawn("Troll", new Vector3(0f, 0f, 30f));
             second.m_boss = true;

@@ -713,20 +713,17 @@ namespace TenthWorld.Tests
             Assert.True(Accumulated(faith) > before);
 
             // Crafting healing meads (mead bases do not count).
-            InventoryGui gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            try
+            InventoryGui gui = InventoryGui.instance;
+            foreach (string item in new[] { "MeadBaseHealthMinor", "MeadHealthMinor" })
             {
-                foreach (string item in new[] { "MeadBaseHealthMinor", "MeadHealthMinor" })
-                {
-                    gui.m_craftRecipe = ScriptableObject.CreateInstance<Recipe>();
-                    gui.m_craftRecipe.m_item = ZNetScene.instance.GetPrefab(item).GetComponent<ItemDrop>();
-                    before = Accumulated(faith);
-                    gui.DoCrafting(p);
-                    if (item.Contains("Base")) Assert.Equal(before, Accumulated(faith));
-                    else Assert.True(Accumulated(faith) > before);
-                }
+                gui.m_craftRecipe = ScriptableObject.CreateInstance<Recipe>();
+                gui.m_craftRecipe.m_item = ZNetScene.instance.GetPrefab(item).GetComponent<ItemDrop>();
+                gui.m_craftUpgradeItem = null;
+                before = Accumulated(faith);
+                gui.DoCrafting(p);
+                if (item.Contains("Base")) Assert.Equal(before, Accumulated(faith));
+                else Assert.True(Accumulated(faith) > before);
             }
-            finally { Object.DestroyImmediate(gui.gameObject); }
         }
 
         [Fact] // J85: credit from another peer

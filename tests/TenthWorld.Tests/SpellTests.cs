@@ -617,13 +617,14 @@ namespace TenthWorld.Tests
         public void RevivifyOffersAFallenAllyTheWayBack()
         {
             Player player = Caster("Cleric", "revivify");
+            TestGame.Do("spawn Player_tombstone");                            // on the ground, below the crosshair
             Assert.Contains("Aim at a fallen ally's tombstone.", TestGame.Text("tw_cast revivify"));
-            GameObject stone = Object.Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), player.GetEyePoint() + player.transform.forward * 3f, Quaternion.identity);
-            stone.GetComponent<TombStone>().Setup(player.GetPlayerName(), player.GetPlayerID());
-            Assert.Contains("Revivify needs a fallen ally.", TestGame.Text("tw_cast revivify"));
-            stone.GetComponent<TombStone>().Setup("Ally", 4242L);
+            TombStone stone = Object.FindFirstObjectByType<TombStone>();
+            stone.Setup(player.GetPlayerName(), player.GetPlayerID());
+            Assert.Contains("Revivify needs a fallen ally.", TestGame.Text("aim Player_tombstone", "tw_cast revivify"));
+            stone.Setup("Ally", 4242L);
             Assert.Contains("Casting Revivify.", TestGame.Text("tw_cast revivify", "wait 1.5"));
-            Object.DestroyImmediate(stone);
+            Object.DestroyImmediate(stone.gameObject);
         }
 
         [Fact]
@@ -689,35 +690,28 @@ namespace TenthWorld.Tests
         public void StaffsAreCraftedAndUpgradedForThePerLevelAmount()
         {
             Player player = Fresh("Human", "Wizard");
-            if (InventoryGui.instance == null) new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            TestGame.Do("spawn piece_workbench");
-            GameObject bench = Resources.FindObjectsOfTypeAll<CraftingStation>().Last(b => b.gameObject.activeInHierarchy).gameObject;
             Inventory inventory = player.GetInventory();
-            inventory.AddItem("Wood", 20, 1, 0, 0L, "");
-            inventory.AddItem("Resin", 10, 1, 0, 0L, "");
-            inventory.AddItem("LeatherScraps", 5, 1, 0, 0L, "");
             int Count(string prefab) => inventory.GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-            InventoryGui gui = InventoryGui.instance;
-            gui.m_craftRecipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == "TW_StaffWood");
-            gui.m_craftUpgradeItem = null;
-            gui.DoCrafting(player);
+            TestGame.Do("give Wood 20", "give Resin 10", "give LeatherScraps 5");
+            Assert.Contains("[message] $msg_missingstation", TestGame.Do("craft TW_StaffWood"));   // no workbench near
+            TestGame.Do("spawn piece_workbench", "craft TW_StaffWood");
             ItemDrop.ItemData staff = inventory.GetAllItems().Single(i => i.m_dropPrefab.name == "TW_StaffWood");
             Assert.Equal(10, Count("Wood"));
-            gui.m_craftUpgradeItem = staff;
-            gui.DoCrafting(player);                                            // a level-1 bench suffices at every quality
+            TestGame.Do("craft TW_StaffWood 2");                               // a level-1 bench suffices at every quality
             Assert.Equal(2, staff.m_quality);
             Assert.Equal(5, Count("Wood"));
             Assert.Equal(4, Count("Resin"));
-            gui.DoCrafting(player);
+            TestGame.Do("craft TW_StaffWood 3");
             Assert.Equal(3, staff.m_quality);
             Assert.Equal(0, Count("Wood"));                                    // 5 again, not twice 5
+            Assert.Contains("[message] $msg_missingrequirement", TestGame.Do("craft TW_StaffWood 4"));
+            Assert.Equal(3, staff.m_quality);
+            TestGame.Do("use TW_StaffWood");
+            Assert.Same(staff, player.m_rightItem);
 
-            gui.m_craftRecipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == "TW_StaffFinewood");
-            gui.m_craftUpgradeItem = null;
-            gui.DoCrafting(player);
-            Assert.Contains("$msg_missingstation", string.Join("\n", MessageHud.Shown.TakeLast(2)));   // it needs a level-2 bench
+            Assert.Contains("[message] $msg_missingstation", TestGame.Do("craft TW_StaffFinewood"));   // it needs a level-2 bench
             Assert.DoesNotContain(inventory.GetAllItems(), i => i.m_dropPrefab.name == "TW_StaffFinewood");
-            Object.DestroyImmediate(bench);
+            Object.DestroyImmediate(Object.FindFirstObjectByType<CraftingStation>().gameObject);
         }
 
         [Fact]
