@@ -619,7 +619,8 @@ namespace TenthWorld.Tests
             Player player = Caster("Cleric", "revivify");
             TestGame.Do("spawn Player_tombstone");                            // on the ground, below the crosshair
             Assert.Contains("Aim at a fallen ally's tombstone.", TestGame.Text("tw_cast revivify"));
-            TombStone stone = Object.FindFirstObjectByType<TombStone>();
+            TombStone stone = Resources.FindObjectsOfTypeAll<TombStone>().Where(s => s.gameObject.activeInHierarchy)   // the one aim turns to
+                .OrderBy(s => Vector3.Distance(s.transform.position, player.transform.position)).First();
             stone.Setup(player.GetPlayerName(), player.GetPlayerID());
             Assert.Contains("Revivify needs a fallen ally.", TestGame.Text("aim Player_tombstone", "tw_cast revivify"));
             stone.Setup("Ally", 4242L);
