@@ -832,12 +832,12 @@ namespace TenthWorld.Tests
         public void SpellVisualsAreRoutedToEveryPeerAsInertCopies()
         {
             Caster("Wizard", "light");
-            int before = Lights().Length;
+            Light[] before = Lights();                                          // a race's darkvision light among them
             TestGame.Do("tw_cast light", "wait 0.5");
-            Light orb = Lights().Single(l => l.range >= 14f);
+            Light orb = Lights().Except(before).Single(l => l.range >= 14f);
             Assert.Null(orb.GetComponent<ZNetView>()?.GetZDO());                // a local copy, never replicated
             Assert.Null(orb.GetComponent<Projectile>());                        // stripped of its gameplay
-            Assert.Equal(before + 1, Lights().Length);
+            Assert.Equal(before.Length + 1, Lights().Length);
         }
 
         [Fact]
