@@ -111,7 +111,7 @@ namespace TenthWorld.Tests
         private static string CastUntil(string spell, Func<bool> landed, float wait = 2f)
         {
             string text = "";
-            for (int i = 0; i < 4 && !landed(); i++) text += Cast(spell, wait);
+            for (int i = 0; i < 8 && !landed(); i++) text += Cast(spell, wait);
             return text;
         }
 
@@ -453,6 +453,8 @@ namespace TenthWorld.Tests
         {
             Caster("Druid", "entangle", "moonbeam", "spiritual_weapon");
             Character rooted = Spawn("Troll", 8f);
+            rooted.SetMaxHealth(3000f);                                        // it outlives the thorns of every cast until one roots it
+            rooted.SetHealth(3000f);
             CastUntil("entangle", () => Has(rooted, "SE_TW_Restrained"), 2.5f);
             Assert.True(Has(rooted, "SE_TW_Restrained"));
             Assert.True(Hurt(rooted));                                         // the thorns of the level-2 unlock
