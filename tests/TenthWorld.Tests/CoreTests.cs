@@ -12,9 +12,20 @@ namespace TenthWorld.Tests
 {
     /// <summary>Core: the character, its commands, save and load, XP and levels, stats, armour, rests, downed, damage
     /// pipeline, Faith, self-test (J5-J35).</summary>
-    public class CoreTests
+    public class CoreTests : IDisposable
     {
         private static CharacterRecord Rec => CharacterApi.Local;
+        private readonly SpawnSystem _spawner;
+
+        /// <summary>The world's own spawns stay off while a core test runs, so no stray creature breaks a rest.</summary>
+        public CoreTests()
+        {
+            Host.Start();
+            _spawner = UnityEngine.Object.FindFirstObjectByType<SpawnSystem>();
+            _spawner.enabled = false;
+        }
+
+        public void Dispose() => _spawner.enabled = true;
 
         /// <summary>A newly spawned player (full health, empty inventory, no creatures about) with a new confirmed
         /// character.</summary>
