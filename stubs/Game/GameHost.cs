@@ -269,8 +269,10 @@ public static class GameHost
         HashSet<string> biomes = null, uniques = null;
         Dictionary<Skills.SkillType, Skills.Skill> skills = null;
         Player old = Player.m_localPlayer;
+        long id = 0L;
         if (old != null)
         {
+            id = old.GetPlayerID();
             saved = old.m_customData;
             biomes = old.m_knownBiome;
             uniques = old.m_uniques;
@@ -281,7 +283,8 @@ public static class GameHost
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
         if (saved != null) foreach (var kv in saved) player.m_customData[kv.Key] = kv.Value;
-        // A character just made on the new-character screen enters with what its profile keeps, once.
+        if (id != 0L && FejdStartup.m_profile == null) player.SetPlayerID(id, player.GetPlayerName());
+        // A character just made on the new-character screen enters with what its profile keeps, and its own id, once.
         if (FejdStartup.m_profile != null)
         {
             foreach (var kv in FejdStartup.m_profile.m_customData) player.m_customData[kv.Key] = kv.Value;

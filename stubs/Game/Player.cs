@@ -7,6 +7,7 @@ public class Player : Humanoid, Hoverable
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
+    private static long s_made;
     private const int MaxFoods = 3;
     private const float FoodRegenInterval = 10f;
 
@@ -80,9 +81,9 @@ public class Player : Humanoid, Hoverable
         m_uniques = new HashSet<string>();
         m_maxStamina = m_baseStamina;
         m_stamina = m_maxStamina;
-        // Without a profile id (SetPlayerID) the id comes from this peer and the player's name, so a respawned player
-        // keeps it.
-        if (IsOwner() && GetPlayerID() == 0L) SetPlayerID(Math.Abs(ZNet.GetUID() * 397L + m_name.GetStableHashCode()) + 1L, m_name);
+        // Each character gets its own id: the first from this peer and the player's name, each made after it the next.
+        // The local character's respawns and relogs keep theirs (GameHost.SpawnLocalPlayer).
+        if (IsOwner() && GetPlayerID() == 0L) SetPlayerID(Math.Abs(ZNet.GetUID() * 397L + m_name.GetStableHashCode()) + 1L + s_made++, m_name);
     }
 
     /// <summary>Takes the saved character's custom data.</summary>

@@ -623,11 +623,16 @@ namespace TenthWorld.Tests
             Assert.Contains("Aim at a fallen ally's tombstone.", TestGame.Text("tw_cast revivify"));
             TombStone stone = Resources.FindObjectsOfTypeAll<TombStone>().Where(s => s.gameObject.activeInHierarchy)   // the one aim turns to
                 .OrderBy(s => Vector3.Distance(s.transform.position, player.transform.position)).First();
+            Assert.Contains("This tombstone is outside Revivify's return window.", TestGame.Text("aim Player_tombstone", "tw_cast revivify"));   // no one's
             stone.Setup(player.GetPlayerName(), player.GetPlayerID());
-            Assert.Contains("Revivify needs a fallen ally.", TestGame.Text("aim Player_tombstone", "tw_cast revivify"));
-            stone.Setup("Ally", 4242L);
-            Assert.Contains("Casting Revivify.", TestGame.Text("tw_cast revivify", "wait 1.5"));
+            Assert.Contains("Revivify needs a fallen ally.", TestGame.Text("tw_cast revivify"));
             Object.DestroyImmediate(stone.gameObject);
+            TestGame.Do("spawn Player");                                         // another player, who falls
+            Player ally = Player.GetAllPlayers().Last();
+            ally.SetHealth(0f);
+            Assert.Contains("Casting Revivify.", TestGame.Text("wait 0.2", "aim Player_tombstone", "tw_cast revivify", "wait 1.5"));
+            foreach (TombStone s in Resources.FindObjectsOfTypeAll<TombStone>().Where(s => s.GetOwner() == ally.GetPlayerID())) Object.DestroyImmediate(s.gameObject);
+            Object.DestroyImmediate(ally.gameObject);
         }
 
         [Fact]
