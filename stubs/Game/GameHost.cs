@@ -283,14 +283,15 @@ public static class GameHost
         Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
         if (saved != null) foreach (var kv in saved) player.m_customData[kv.Key] = kv.Value;
-        if (id != 0L && FejdStartup.m_profile == null) player.SetPlayerID(id, player.GetPlayerName());
-        // A character just made on the new-character screen enters with what its profile keeps, and its own id, once.
+        // A character just made on the new-character screen enters with what its profile keeps, and its own id, once;
+        // any other keeps the id it had.
         if (FejdStartup.m_profile != null)
         {
             foreach (var kv in FejdStartup.m_profile.m_customData) player.m_customData[kv.Key] = kv.Value;
             player.SetSkinColor(FejdStartup.m_profile.m_skinColor);
             FejdStartup.m_profile = null;
         }
+        else if (id != 0L) player.SetPlayerID(id, player.GetPlayerName());
         if (biomes != null) player.m_knownBiome.UnionWith(biomes);
         if (uniques != null) player.m_uniques.UnionWith(uniques);
         if (skills != null) player.GetSkills().m_skillData = skills;
