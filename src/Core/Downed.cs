@@ -25,7 +25,6 @@ namespace TenthWorld.Core
         private static DownedClock _clock = new DownedClock();
         private static Player _player;
         private static readonly ReviveHold Hold = new ReviveHold();
-        private static ZDOID _helper;
         private static float _syncAt, _messageAt;
 
         internal static void Init()
@@ -68,13 +67,7 @@ namespace TenthWorld.Core
                 Player h;
                 if (!ValidHelper(player, sender, id, InteractRange.Value, out h))
                 {
-                    Hold.Reset();
                     return;
-                }
-                if (_helper != id)
-                {
-                    _helper = id;
-                    Hold.Reset();
                 }
                 if (Hold.Pulse(Time.timeAsDouble, HoldSeconds.Value)) ReviveOwned(player);
             });

@@ -448,6 +448,18 @@ namespace TenthWorld.Tests
             p.m_nview.InvokeRPC("TWF_Revive", ally.GetZDOID());
             Assert.False(Downed.IsDowned(p));
 
+            // Two allies holding interact at once both count toward the one hold.
+            global::Player ally2 = Spawn("Player", new Vector3(-1.5f, 0f, 0f)) as global::Player;
+            p.SetHealth(0f);
+            TestGame.Text("wait 0.2");
+            for (int i = 0; i < 80 && Downed.IsDowned(p); i++)
+            {
+                global::Player helper = i % 2 == 0 ? ally : ally2;
+                TestGame.Capture(() => p.m_nview.InvokeRPC("TWF_ReviveHold", helper.GetZDOID()));
+            }
+            Assert.False(Downed.IsDowned(p));
+            UnityEngine.Object.DestroyImmediate(ally2.gameObject);
+
             // A downed ally (its client marks it on its ZDO) shows how to revive it.
             ally.m_nview.GetZDO().Set("TWF_downed", true);
             ally.m_nview.GetZDO().Set("TWF_downed_left", 12.5f);
