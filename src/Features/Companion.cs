@@ -265,6 +265,10 @@ namespace TenthWorld.Features
                 // creature found is kept. Later extras are released.
                 if (mark == null || c == _current)
                 {
+                    if (mark != null)
+                    {
+                        Release(mark);
+                    }
                     mark = c;
                     continue;
                 }
