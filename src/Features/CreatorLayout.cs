@@ -62,14 +62,14 @@ namespace TenthWorld.Features
                 float y = rects[i].center.y;
                 // Flags take precedence over position. The y tests assume skinBottom >= hairBottom
                 // >= beardBottom.
-                bands[i] = (f & HasTop) != 0 ? CreatorBand.Below
+                bands[i] = (f & HasTop) != 0 ? CreatorBand.Ignore
                     : (f & HasHair) != 0 ? CreatorBand.Hair
                     : (f & HasBeard) != 0 ? CreatorBand.Beard
-                    : (f & HasBelow) != 0 ? CreatorBand.Ignore
-                    : y >= skinBottom ? CreatorBand.Below
+                    : (f & HasBelow) != 0 ? CreatorBand.Below
+                    : y >= skinBottom ? CreatorBand.Ignore
                     : y >= hairBottom ? CreatorBand.Hair
                     : y >= beardBottom ? CreatorBand.Beard
-                    : CreatorBand.Ignore;
+                    : CreatorBand.Below;
             }
             // The layout counts as unclean unless it has both a hair row and a beard row.
             if (!bands.Contains(CreatorBand.Hair) || !bands.Contains(CreatorBand.Beard)) clean = false;

@@ -60,6 +60,8 @@ namespace TenthWorld.Tests
             {
                 Player preview = OpenCreator(0);
                 Assert.Contains("Human", Screen());
+                PlayerCustomizaton cust = FejdStartup.instance.GetComponentInChildren<PlayerCustomizaton>();
+                float skinY = cust.m_skinHue.transform.position.y, toneY = cust.m_hairTone.transform.position.y;
                 TestGame.Do(RaceRight);
                 Assert.Contains("Elf", Screen());
                 Assert.Equal(2, Parts(preview).Count);   // the preview wears the pick: ears
@@ -70,6 +72,7 @@ namespace TenthWorld.Tests
                 Assert.Contains("Horns", screen);
                 Assert.Contains("Pointed", screen);
                 Assert.Contains("Skin color (Tiefling)", screen);
+                Assert.Equal(skinY, cust.m_skinHue.transform.position.y, 2);   // the horns push only the rows from hair down
                 Near(new Vector3(0.62f, 0.25f, 0.25f), preview.GetComponent<VisEquipment>().GetSkinColor());
 
                 TestGame.Do(RaceRight);
@@ -79,6 +82,7 @@ namespace TenthWorld.Tests
                 Assert.DoesNotContain("Hair1", screen);
                 Assert.DoesNotContain("Beard1", screen);
                 Assert.Contains("Skin color: Bronze", screen);
+                Assert.True(cust.m_hairTone.transform.position.y > toneY);   // the hair colour rows rise into the hair's place
                 Assert.Equal("HairNone", preview.GetHair());
                 Assert.Equal("BeardNone", preview.GetBeard());
                 Assert.Contains("dragon head: 32 verts", Look(preview));
