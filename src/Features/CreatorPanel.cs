@@ -90,7 +90,7 @@ internal sealed class CreatorPanel {
             var rt = t as RectTransform;
             var img = t.GetComponent<Image>();
             if (rt != null && img != null && img.enabled
-                && interesting.All(c => Contains(Local(rt, c as RectTransform), Local(rt, rt), 2f))) _bg = rt;
+                && interesting.All(c => Contains(Local(rt, rt), Local(rt, c as RectTransform), 2f))) _bg = rt;
         }
         if (_bg == null) _bg = _root as RectTransform;
         if (_bg == null) throw new InvalidOperationException("no panel rect");
