@@ -452,6 +452,7 @@ namespace TenthWorld.Spells
 
                         // Smoke scale is half the radius, at least 1. A radius of 8 gives a scale
                         // of 4.
+                        Remove("dark/" + key);
                         GameObject smoke = SpawnLocal("vfx_Smoked", pos + Vector3.up * 0.5f, Quaternion.identity, Mathf.Max(1f, radius / 2f));
                         if (smoke != null)
                         {
