@@ -179,7 +179,7 @@ namespace TenthWorld.UI
                 }
                 if (!_open) return;
                 // If the overlay object is gone, the open flag is dropped without touching it.
-                if (_overlay == null) { _open = false; return; }
+                if (_overlay == null) { _open = false; _unblockFrame = Time.frameCount + 2; return; }
 
                 Player p = Player.m_localPlayer;
                 // A missing player, a missing character or a dead player closes the sheet.
