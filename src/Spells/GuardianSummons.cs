@@ -16,7 +16,7 @@ namespace TenthWorld.Spells
             {
                 var spec = new HumanoidNpcSpec {
                     PrefabName = Prefab, NameToken = "$tw_spirit_guardians", Group = "SpiritGuardians",
-                    Faction = Character.Faction.PlayerSpawned, Health = Step4Config.Get("GuardianHealth"),
+                    Faction = Character.Faction.PlayerSpawned, Health = SpellTuning.Get("GuardianHealth"),
                     AiTemplate = "Skeleton_Friendly",
                     AlwaysEquip = new[] { "SwordIron", "ShieldBanded", "ArmorBronzeChest", "ArmorBronzeLegs", "HelmetBronze" },
                     Drops = new HumanoidNpcDrop[0],
@@ -34,11 +34,11 @@ namespace TenthWorld.Spells
             // These ZDO keys are read by GuardianBehaviour and the radiant patch; their names must
             // match.
             z.Set("TW_guardian_owner", c.P.GetZDOID());
-            z.Set("TW_guardian_power", SpellMath.Scale(c, Step4Config.Get("GuardianPower") * c.Tier, true));
+            z.Set("TW_guardian_power", SpellMath.Scale(c, SpellTuning.Get("GuardianPower") * c.Tier, true));
             // The end is stored as network ticks. A 60 s duration lies 600,000,000 ticks ahead.
             z.Set("TW_guardian_end", ZNet.instance.GetTime().Ticks + (long)(c.Duration * System.TimeSpan.TicksPerSecond));
             // Health scales with both tier and skill and replaces the spec's base health.
-            float health = Step4Config.Get("GuardianHealth") * c.Tier * Scaling.Factor(c.Skill);
+            float health = SpellTuning.Get("GuardianHealth") * c.Tier * Scaling.Factor(c.Skill);
             character.SetMaxHealth(health); character.SetHealth(health);
         }
     }
@@ -69,7 +69,7 @@ namespace TenthWorld.Spells
             // Unsummoned when the caster is missing or dead, or the end tick has passed.
             if (owner == null || owner.IsDead() || ZNet.instance.GetTime().Ticks > z.GetLong("TW_guardian_end"))
             { GetComponent<Tameable>()?.UnSummon(); return; }
-            if (Vector3.Distance(owner.transform.position, transform.position) > Step4Config.Get("GuardianLeash"))
+            if (Vector3.Distance(owner.transform.position, transform.position) > SpellTuning.Get("GuardianLeash"))
             {
                 var ai = GetComponent<MonsterAI>(); if (ai != null) { ai.m_targetCreature = null; ai.SetFollowTarget(owner.gameObject); }
                 // Past the leash range, the guardian drops its target, follows the caster again,
@@ -92,7 +92,7 @@ namespace TenthWorld.Spells
             // All weapon damage is discarded and replaced by a fire/spirit split. With power 40
             // and share 0.25, that is 10 fire and 30 spirit.
             hit.m_damage = default;
-            float share = Mathf.Clamp01(Step4Config.Get("GuardianFireShare"));
+            float share = Mathf.Clamp01(SpellTuning.Get("GuardianFireShare"));
             hit.m_damage.m_fire = power * share; hit.m_damage.m_spirit = power * (1f - share);
             // The hit is credited to the Faith skill.
             hit.m_skill = Faith.Skill;

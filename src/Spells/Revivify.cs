@@ -35,13 +35,13 @@ internal static class Revivify {
     internal static bool Check(CastCtx ctx,out string fail){fail=null;TombStone stone=Aimed(ctx);
         if(stone==null){fail="Aim at a fallen ally's tombstone.";return false;}var nview=stone.GetComponent<ZNetView>();var z=nview.GetZDO();
         if(stone.GetOwner()==ctx.P.GetPlayerID()){fail="Revivify needs a fallen ally.";return false;}
-        if(!InWindow(ZNet.instance.GetTime().Ticks,z.GetLong(ZDOVars.s_timeOfDeath,0),Step4Config.Get("RevivifyWindowSeconds"))){fail="This tombstone is outside Revivify's return window.";return false;}
+        if(!InWindow(ZNet.instance.GetTime().Ticks,z.GetLong(ZDOVars.s_timeOfDeath,0),SpellTuning.Get("RevivifyWindowSeconds"))){fail="This tombstone is outside Revivify's return window.";return false;}
         return true;
     }
     internal static bool Cast(CastCtx ctx,out string fail){if(!Check(ctx,out fail))return false;
         TombStone stone=Aimed(ctx);var nview=stone.GetComponent<ZNetView>();
         // This only asks; the stone's owner checks everything again before any offer.
-        nview.InvokeRPC(RequestRpc,new object[]{ctx.P.GetZDOID(),Step4Config.Get("RevivifyWindowSeconds")});
+        nview.InvokeRPC(RequestRpc,new object[]{ctx.P.GetZDOID(),SpellTuning.Get("RevivifyWindowSeconds")});
         return true;}
     internal static void RegisterStone(TombStone stone){var v=stone.GetComponent<ZNetView>();if(v==null||!v.IsValid())return;
         v.Register<ZDOID,float>(RequestRpc,(sender,casterId,window)=>{
@@ -56,7 +56,7 @@ internal static class Revivify {
             bool ok=cls==ClassId.Cleric&&lvl>=5 || cls==ClassId.Paladin&&lvl>=9;
             if(!ok)return;
             // The caster's window can shorten the local setting but never extend it.
-            float requested=Mathf.Min(window,Step4Config.Get("RevivifyWindowSeconds"));
+            float requested=Mathf.Min(window,SpellTuning.Get("RevivifyWindowSeconds"));
             if(!InWindow(ZNet.instance.GetTime().Ticks,v.GetZDO().GetLong(ZDOVars.s_timeOfDeath,0),requested))return;
             ZRoutedRpc.instance.InvokeRoutedRPC(0L,OfferRpc,v.GetZDO().m_uid,stone.GetOwner(),stone.transform.position,requested);
         });

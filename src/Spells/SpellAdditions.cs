@@ -68,7 +68,7 @@ namespace TenthWorld.Spells
         /// 1.
         /// </summary>
         internal static float WetMultiplier(bool unlocked, bool wet, float bonus) { return unlocked && wet ? 1f + Math.Max(0f, bonus) : 1f; }
-        internal static void SpiritualStagger(bool unlocked, Action send) { if (unlocked && Step4Config.Get("SpiritualWeaponStagger") > 0f) send(); }
+        internal static void SpiritualStagger(bool unlocked, Action send) { if (unlocked && SpellTuning.Get("SpiritualWeaponStagger") > 0f) send(); }
         /// <summary>
         /// A negative block counts as 0, and the result never drops below 0.
         /// </summary>
@@ -170,7 +170,7 @@ namespace TenthWorld.Spells
             if (ctx == null || id != SpellRuntime.MarkTarget || Time.time >= SpellRuntime.MarkUntil || !Has(ctx, "jump")) return;
             // The next target is the nearest other enemy in line of sight within MarkJumpRadius of
             // where the marked one died.
-            Character next = SpellAim.EnemiesInSphere(ctx.P, position, Step4Config.Get("MarkJumpRadius"), true).Where(c => c.GetZDOID() != id).OrderBy(c => Vector3.Distance(c.transform.position, position)).FirstOrDefault();
+            Character next = SpellAim.EnemiesInSphere(ctx.P, position, SpellTuning.Get("MarkJumpRadius"), true).Where(c => c.GetZDOID() != id).OrderBy(c => Vector3.Distance(c.transform.position, position)).FirstOrDefault();
             // With no one to jump to, the mark ends.
             if (next == null) { SpellRuntime.MarkTarget = ZDOID.None; return; }
             SpellRuntime.MarkTarget = next.GetZDOID();
@@ -222,14 +222,14 @@ namespace TenthWorld.Spells
             // The heal is spread at one tick per second. Example: Param 30 over 10 seconds heals 3
             // per tick for 10 ticks. The last tick is capped by what remains, and a divisor floor
             // of 1 avoids division by zero.
-            float amount = Mathf.Min(_remaining, Param / Mathf.Max(1f, Step4Config.Get("CureRegenerationSeconds")));
+            float amount = Mathf.Min(_remaining, Param / Mathf.Max(1f, SpellTuning.Get("CureRegenerationSeconds")));
             _remaining -= amount; m_character.Heal(amount, true);
         }
     }
 
     public class SE_TW_RestoringBerry : SE_TW_Goodberry
     {
-        public override void Setup(Character character) { base.Setup(character); (character as Player)?.AddStamina(Step4Config.Get("GoodberryStamina")); }
+        public override void Setup(Character character) { base.Setup(character); (character as Player)?.AddStamina(SpellTuning.Get("GoodberryStamina")); }
     }
 
     public class SE_TW_Restoration : SE_TW
@@ -250,7 +250,7 @@ namespace TenthWorld.Spells
             }
             // With no ward, a tiny positive ttl makes the effect end almost at once rather than
             // never.
-            m_ttl = Param > 0 ? Mathf.Max(0.1f, Step4Config.Get("RestorationWardSeconds")) : 0.1f;
+            m_ttl = Param > 0 ? Mathf.Max(0.1f, SpellTuning.Get("RestorationWardSeconds")) : 0.1f;
         }
     }
 
@@ -264,7 +264,7 @@ namespace TenthWorld.Spells
             hp += aid.Health;
             // Example: AidStaminaBonus 0.2 turns 100 stamina into 120. Health gets a flat add
             // instead.
-            if (aid.Stamina) stamina *= 1f + Step4Config.Get("AidStaminaBonus");
+            if (aid.Stamina) stamina *= 1f + SpellTuning.Get("AidStaminaBonus");
         }
     }
 
@@ -288,7 +288,7 @@ namespace TenthWorld.Spells
             // Also reached when a warded ailment was skipped and so never added.
             if (effect == null) return;
             if (nameHash == SpellStatus.H_Held || nameHash == SpellStatus.H_Rooted || nameHash == SpellStatus.H_Frightened || nameHash == SpellStatus.H_Slowed || nameHash == SpellStatus.H_Asleep || nameHash == SpellStatus.H_Incap)
-                effect.m_ttl *= Mathf.Max(0.01f, Step4Config.Get("BlessControlDurationMultiplier"));
+                effect.m_ttl *= Mathf.Max(0.01f, SpellTuning.Get("BlessControlDurationMultiplier"));
         }
     }
 

@@ -27,7 +27,7 @@ namespace TenthWorld.Spells
         {
             if (target.IsBoss()) return;
             FrostSequence seq = Frost.GetValue(target, _ => new FrostSequence());
-            if (seq.Hit(Time.time, Step4Config.Count("FreezeHitCount"), C("FreezeWindow")))
+            if (seq.Hit(Time.time, SpellTuning.Count("FreezeHitCount"), C("FreezeWindow")))
                 SpellStatus.Apply(target, SpellStatus.H_Rooted, C("FreezeSeconds"), c.Dc);
         }
         /// <summary>
@@ -194,7 +194,7 @@ namespace TenthWorld.Spells
                 case ("barkskin"): return AllyBuff(c, SpellStatus.H_Barkskin);
                 case ("fireball"): return Fireball(c);
                 case ("lightning_bolt"): return LightningBolt(c);
-                case ("spirit_guardians"): return Summon(c, "TW_SpiritGuardian", Step4Config.Count("GuardianCount"), Step4Config.Count("GuardianCount"), null, out fail);
+                case ("spirit_guardians"): return Summon(c, "TW_SpiritGuardian", SpellTuning.Count("GuardianCount"), SpellTuning.Count("GuardianCount"), null, out fail);
                 case ("call_lightning"): return CallLightning(c);
                 case ("counterspell"): return Counterspell(c);
                 case ("haste"): return AllyBuff(c, SpellStatus.H_Haste);
@@ -348,7 +348,7 @@ namespace TenthWorld.Spells
                 if (targets.Count == before) ExtraNotFound(c);
             }
             Action<Character, Vector3> onHit = null;
-            if (c.S.Id == "guiding_bolt") onHit = (t, pt) => SpellStatus.Apply(t, SpellStatus.H_Guided, c.Duration, 0, U(c, "two_hits") ? Step4Config.Count("GuidingBoltUnlockHits") : 1);
+            if (c.S.Id == "guiding_bolt") onHit = (t, pt) => SpellStatus.Apply(t, SpellStatus.H_Guided, c.Duration, 0, U(c, "two_hits") ? SpellTuning.Count("GuidingBoltUnlockHits") : 1);
             // At least one bolt is launched, flying along aim.Dir when nothing is targeted.
             int made = Math.Max(1, targets.Count);
             for (int i = 0; i < made; i++)
@@ -369,9 +369,9 @@ namespace TenthWorld.Spells
             int darts = 3;
             List<Character> targets = new List<Character>();
             if (aim.Target != null) targets.Add(aim.Target);
-            else targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius")).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(U(c, "spread") ? Step4Config.Count("SplitTargets") : 1));
+            else targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius")).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(U(c, "spread") ? SpellTuning.Count("SplitTargets") : 1));
             if (U(c, "spread") && aim.Target != null)
-                targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius")).Where(e => (Object)e != (Object)aim.Target).Take(Math.Max(0, Step4Config.Count("SplitTargets") - 1)));
+                targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius")).Where(e => (Object)e != (Object)aim.Target).Take(Math.Max(0, SpellTuning.Count("SplitTargets") - 1)));
             for (int i = 0; i < darts; i++)
             {
                 // Darts cycle over the targets; with two targets they go to 0, 1, 0.
@@ -413,7 +413,7 @@ namespace TenthWorld.Spells
                         // Candidates are re-queried each shot around the first aim point. Without
                         // the spread addition, each shot follows the current crosshair.
                         List<Character> candidates = U(c, "spread")
-                            ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius")).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(Step4Config.Count("SplitTargets")).ToList()
+                            ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius")).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList()
                             : new List<Character>();
                         Character target = candidates.Count > 0 ? candidates[shot % candidates.Count] : now.Target;
                         Vector3 dir = target != null ? (target.GetCenterPoint() - now.Muzzle).normalized : now.Dir;
@@ -442,7 +442,7 @@ namespace TenthWorld.Spells
                         if (c.P == null || c.P.IsDead()) return;
                         AimInfo now = SpellAim.Compute(c.P, c.Range, true);
                         List<Character> candidates = U(c, c.S.Id == "eldritch_blast" ? "split" : "spread")
-                            ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius")).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(Step4Config.Count("SplitTargets")).ToList()
+                            ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius")).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList()
                             : new List<Character>();
                         Character target = candidates.Count > 0 ? candidates[shot % candidates.Count] : now.Target;
                         Vector3 dir = target != null ? (target.GetCenterPoint() - now.Muzzle).normalized : now.Dir;
@@ -712,7 +712,7 @@ namespace TenthWorld.Spells
             if (U(c, "place") && c.P.IsCrouching())
             {
                 // When the cap is reached, the oldest placed light, at index 0, is removed first.
-                if (SpellAdditions.PlacedLights.Count >= Step4Config.Count("PlacedLightMaximum"))
+                if (SpellAdditions.PlacedLights.Count >= SpellTuning.Count("PlacedLightMaximum"))
                 {
                     SpellFx.Stop(SpellAdditions.PlacedLights[0]);
                     SpellAdditions.ForgetLight(SpellAdditions.PlacedLights[0]);
@@ -779,12 +779,12 @@ namespace TenthWorld.Spells
             if (!SpellAdditions.IsHumanoid(aim.Target)) return Fail("Hold Person needs a humanoid target.");
             int extra = Extra(c);
             // The limit is the base count plus extra targets.
-            int limit = (U(c, "two") ? Step4Config.Count("HoldUnlockTargets") : 1) + extra;
+            int limit = (U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + extra;
             List<Character> targets = new List<Character> { aim.Target };
             targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius")).Where(e => (Object)e != (Object)aim.Target && SpellAdditions.IsHumanoid(e)).Take(Math.Max(0, limit - 1)));
             // Reports unused extras when nothing was found beyond the base count, for example
             // fewer than 2 targets without "two".
-            if (extra > 0) { if (targets.Count < (U(c, "two") ? Step4Config.Count("HoldUnlockTargets") : 1) + 1) ExtraNotFound(c); }
+            if (extra > 0) { if (targets.Count < (U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + 1) ExtraNotFound(c); }
             foreach (Character t in targets)
                 if (!SpellMath.TargetSaves(c, t)) { SpellStatus.Apply(t, SpellStatus.H_Held, c.Duration, c.Dc, c.Nonce); SpellFx.OneShot(c.S.Vfx, t.GetCenterPoint()); }
             return true;
@@ -884,7 +884,7 @@ namespace TenthWorld.Spells
         }
         private static bool Fail(string text) { _lastFail = text; return false; }
         private static bool U(CastCtx c, string key) { return SpellAdditions.Has(c, key); }
-        private static float C(string key) { return Step4Config.Get(key); }
+        private static float C(string key) { return SpellTuning.Get(key); }
         private static bool SacredFlame(CastCtx c)
         {
             // Uses the definition's range, c.S.Range, rather than c.Range.
@@ -911,7 +911,7 @@ namespace TenthWorld.Spells
             // example, a scale of 7.4 rounds to 7, giving 14, or 15 with stamina.
             int bonus = Mathf.RoundToInt(SpellMath.Scale(c, C("AidMaximumHealth") * c.Tier, false)) * 2 + (U(c, "stamina") ? 1 : 0);
             // Only players within the definition's range, nearest first, up to AidTargets.
-            List<Character> targets = SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.S.Range).Where(a => a.IsPlayer()).OrderBy(a => Vector3.Distance(a.transform.position, c.P.transform.position)).Take(Step4Config.Count("AidTargets")).ToList();
+            List<Character> targets = SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.S.Range).Where(a => a.IsPlayer()).OrderBy(a => Vector3.Distance(a.transform.position, c.P.transform.position)).Take(SpellTuning.Count("AidTargets")).ToList();
             foreach (Character ally in targets)
                 ally.GetSEMan().AddStatusEffect(SpellAdditions.AidHash, true, bonus);
             return true;

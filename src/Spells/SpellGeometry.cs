@@ -14,7 +14,7 @@ namespace TenthWorld.Spells
                 return spell.Range;
             }
 
-            return Step4Config.Get("MistyStepUnlockRange");
+            return SpellTuning.Get("MistyStepUnlockRange");
         }
 
         // Radius unlocks either replace the base radius or add to it.
@@ -29,12 +29,12 @@ namespace TenthWorld.Spells
             // multiplier of 1.5, entangle reaches 6.
             switch (spell.Id)
             {
-                case "acid_splash": return Step4Config.Get("AcidUnlockRadius");
-                case "thunderwave": return spell.Radius + Step4Config.Get("ThunderwaveRadiusBonus");
-                case "sleep": return spell.Radius + Step4Config.Get("SleepRadiusBonus");
-                case "bless": return Step4Config.Get("BlessUnlockRadius");
-                case "entangle": return spell.Radius * Step4Config.Get("EntangleRadiusMultiplier");
-                case "moonbeam": return spell.Radius + Step4Config.Get("MoonbeamRadiusBonus");
+                case "acid_splash": return SpellTuning.Get("AcidUnlockRadius");
+                case "thunderwave": return spell.Radius + SpellTuning.Get("ThunderwaveRadiusBonus");
+                case "sleep": return spell.Radius + SpellTuning.Get("SleepRadiusBonus");
+                case "bless": return SpellTuning.Get("BlessUnlockRadius");
+                case "entangle": return spell.Radius * SpellTuning.Get("EntangleRadiusMultiplier");
+                case "moonbeam": return spell.Radius + SpellTuning.Get("MoonbeamRadiusBonus");
             }
 
             return spell.Radius;

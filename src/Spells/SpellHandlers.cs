@@ -81,7 +81,7 @@ namespace TenthWorld.Spells
 
                     if (SpellUnlocks.Has(rec, "shillelagh", "stagger"))
                     {
-                        hit.m_staggerMultiplier *= Step4Config.Get("ShillelaghStaggerMultiplier");
+                        hit.m_staggerMultiplier *= SpellTuning.Get("ShillelaghStaggerMultiplier");
                     }
                 }
             }
@@ -116,7 +116,7 @@ namespace TenthWorld.Spells
 
             if (hit.m_itemLevel == -31101) // Grasp marker: wet targets take the bonus
             {
-                hit.m_damage.Modify(SpellAdditions.WetMultiplier(true, sem.HaveStatusEffect(StringExtensionMethods.GetStableHashCode("Wet")), Step4Config.Get("GraspWetBonus")));
+                hit.m_damage.Modify(SpellAdditions.WetMultiplier(true, sem.HaveStatusEffect(StringExtensionMethods.GetStableHashCode("Wet")), SpellTuning.Get("GraspWetBonus")));
                 // Cleared so the marker can't trigger the bonus again.
                 hit.m_itemLevel = 0;
             }
@@ -156,7 +156,7 @@ namespace TenthWorld.Spells
             // target.
             if (asleep != null && !asleep.IsDone() && asleep.Param > 0 && hit.GetTotalDamage() > 0f)
             {
-                mult *= Step4Config.Get("SleepAmbushMultiplier");
+                mult *= SpellTuning.Get("SleepAmbushMultiplier");
                 asleep.End();
             }
 

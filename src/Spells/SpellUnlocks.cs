@@ -436,7 +436,7 @@ namespace TenthWorld.Spells
                         if (z.Kind == "entangle" && SpellAdditions.Has(c, "thorns"))
                         {
                             var hit = SpellMath.MakeHit(c, DndDamage.Piercing,
-                                SpellMath.Scale(c, Step4Config.Get("ThornPower") * c.Tier, true), t.GetCenterPoint(), Vector3.up, 0f);
+                                SpellMath.Scale(c, SpellTuning.Get("ThornPower") * c.Tier, true), t.GetCenterPoint(), Vector3.up, 0f);
                             t.Damage(hit);
                             // The slow is a whole percentage: a slow factor of 0.3 gives 30. The
                             // thorns reuse the spike growth slow setting.

@@ -23,7 +23,7 @@ namespace TenthWorld.Spells {
             // These three run outside Step, so an exception here leaves Init and skips everything
             // after it, and _inited stays true.
             SpellCfg.Init();
-            Step4Config.Init();
+            SpellTuning.Init();
             SpellFocus.Init();
             // Each Step catches and logs its own failure so later steps still run.
             Step("approved additions", SpellAdditions.Init);
@@ -379,7 +379,7 @@ namespace TenthWorld.Spells {
             if (!SpellUnlocks.Has(CharacterApi.Local, "mage_armor", "nimble")) return;
             // Subtracts a fraction of the base cost, e.g. base 10 with a reduction of 0.3 leaves 7
             // less 3 = 7 if staminaUse started at 10.
-            staminaUse -= baseStaminaUse * Step4Config.Get("MageArmorDodgeReduction");
+            staminaUse -= baseStaminaUse * SpellTuning.Get("MageArmorDodgeReduction");
         }
         public override void ModifyArmorMods(ref float armor) {
             var pl = m_character as Player;

@@ -8,7 +8,7 @@ namespace TenthWorld.Spells
     /// <summary>
     /// Float tuning values for spells, one entry per key in the "Spells" section.
     /// </summary>
-    internal static class Step4Config
+    internal static class SpellTuning
     {
         private static readonly Dictionary<string, ConfigEntry<float>> Entries = new Dictionary<string, ConfigEntry<float>>();
         private static readonly Dictionary<string, float> Defaults = new Dictionary<string, float>
