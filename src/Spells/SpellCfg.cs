@@ -221,7 +221,7 @@ namespace TenthWorld.Spells
             {
                 // Takes the values as loaded, so edits already in the file go through the
                 // migration as well.
-                Change4Migration migration = Change4Migration.Apply(ConfigRevision.Value, StaminaBase.Value,
+                ConfigMigration migration = ConfigMigration.Apply(ConfigRevision.Value, StaminaBase.Value,
                     MageArmorArmor.Value, MageArmorAnchors.Value, MageArmorCaps.Value);
                 StaminaBase.Value = migration.Stamina;
                 MageArmorArmor.Value = migration.LegacyMageArmor;

@@ -33,4 +33,4 @@ public static class MageArmorRules {
 /// <summary>
 /// Revision becomes at least 2, and stamina is migrated only below revision 1.
 /// </summary>
-public sealed class Change4Migration { public int Revision; public float Stamina, LegacyMageArmor; public string Anchors, Caps; public static Change4Migration Apply(int revision,float stamina,float legacyArmor,string anchors,string caps)=>new Change4Migration{Revision=Math.Max(2,revision),Stamina=revision<1?CantripRules.MigrateDefault(stamina,5f,6f):stamina,LegacyMageArmor=legacyArmor,Anchors=anchors??MageArmorRules.DefaultAnchors,Caps=caps??MageArmorRules.DefaultCaps}; }
+public sealed class ConfigMigration { public int Revision; public float Stamina, LegacyMageArmor; public string Anchors, Caps; public static ConfigMigration Apply(int revision,float stamina,float legacyArmor,string anchors,string caps)=>new ConfigMigration{Revision=Math.Max(2,revision),Stamina=revision<1?CantripRules.MigrateDefault(stamina,5f,6f):stamina,LegacyMageArmor=legacyArmor,Anchors=anchors??MageArmorRules.DefaultAnchors,Caps=caps??MageArmorRules.DefaultCaps}; }
