@@ -337,7 +337,7 @@ namespace TenthWorld.Spells
     }
 
     [HarmonyPatch(typeof(Game), "Start")]
-    internal static class Patch_Step4_Rpc
+    internal static class Patch_Game_Start_SpellAdditionsRpc
     {
         static void Postfix() { SpellAdditions.RegisterRpc(); }
     }
