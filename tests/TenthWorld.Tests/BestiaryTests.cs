@@ -12,7 +12,7 @@ using Xunit;
 
 namespace TenthWorld.Tests
 {
-    /// <summary>Bestiary: creature registration, spawning, behaviours, loot, scrolls and potions (J110-J140).</summary>
+    /// <summary>Bestiary: creature registration, spawning, behaviours, loot, scrolls and potions.</summary>
     public class BestiaryTests : IDisposable
     {
         /// <summary>No creatures are left behind to fight the next test's player.</summary>
@@ -113,7 +113,7 @@ namespace TenthWorld.Tests
 
         // ---------------------------------------------------------------- one test a job
 
-        [Fact] // J110
+        [Fact]
         public void EveryCatalogCreatureIsRegisteredAndSpawnsFromTheConsole()
         {
             Fresh();
@@ -131,7 +131,7 @@ namespace TenthWorld.Tests
             Assert.Equal(30, Catalog.All.Count(d => d.Registered));
         }
 
-        [Fact] // J111
+        [Fact]
         public void BestiaryListsTheCreaturesAndDescribesOne()
         {
             Fresh();
@@ -146,7 +146,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Unknown creature 'nosuch'. Try: Bandit, BanditArcher", TestGame.Text("tw_bestiary nosuch"));
         }
 
-        [Fact] // J112
+        [Fact]
         public void ScrollCommandGivesAScrollOfTheSpell()
         {
             Fresh();
@@ -156,7 +156,7 @@ namespace TenthWorld.Tests
             Assert.Matches(@"Added: Scroll of .+ \(level [1-3]\)", TestGame.Text("tw_scroll"));
         }
 
-        [Fact] // J113
+        [Fact]
         public void PotionCommandGivesPotions()
         {
             Fresh();
@@ -164,7 +164,7 @@ namespace TenthWorld.Tests
             Assert.Equal(3, Count("TW_PotionHealing"));
         }
 
-        [Fact] // J114
+        [Fact]
         public void SpawnRulesFollowTheConfigAndTheSpawnSystemHonoursThem()
         {
             Fresh();
@@ -203,7 +203,7 @@ namespace TenthWorld.Tests
             finally { rule.m_spawnInterval = interval; Heightmap.HostBiome = Heightmap.Biome.Meadows; }
         }
 
-        [Fact] // J115
+        [Fact]
         public void ANaturallySpawnedLeaderBringsItsPack()
         {
             Fresh();
@@ -228,7 +228,7 @@ namespace TenthWorld.Tests
             Assert.Single(Alive("TW_Goblin"));
         }
 
-        [Fact] // J116
+        [Fact]
         public void TenthWorldCreaturesFightOnlyThePlayerSide()
         {
             Player p = Fresh();
@@ -241,7 +241,7 @@ namespace TenthWorld.Tests
             TestGame.WithSetting(Cfg.FactionRulesEnabled, false, () => Assert.True(BaseAI.IsEnemy(cultist, goblin)));
         }
 
-        [Fact] // J117
+        [Fact]
         public void HealthAndDamageFollowTheCreatureConfig()
         {
             Fresh();
@@ -257,7 +257,7 @@ namespace TenthWorld.Tests
             });
         }
 
-        [Fact] // J118
+        [Fact]
         public void CreatureHitsCarryTheirStatusEffects()
         {
             var riders = new (string prefab, string effect, string message)[]
@@ -282,7 +282,7 @@ namespace TenthWorld.Tests
             });
         }
 
-        [Fact] // J119
+        [Fact]
         public void GoblinsDashBackAfterAMeleeHit()
         {
             Player p = Fresh();
@@ -302,7 +302,7 @@ namespace TenthWorld.Tests
             }));
         }
 
-        [Fact] // J120
+        [Fact]
         public void ACaptainRalliesNearbyBandits()
         {
             Player p = Fresh();
@@ -319,7 +319,7 @@ namespace TenthWorld.Tests
             });
         }
 
-        [Fact] // J121
+        [Fact]
         public void ADryadCharmsThePlayerItFights()
         {
             Player p = Fresh();
@@ -335,7 +335,7 @@ namespace TenthWorld.Tests
             });
         }
 
-        [Fact] // J122
+        [Fact]
         public void TrollsRegenerateUnlessBurntOrPoisoned()
         {
             Player p = Fresh();
@@ -361,7 +361,7 @@ namespace TenthWorld.Tests
             Assert.True(troll.GetHealth() > hurt);
         }
 
-        [Fact] // J123
+        [Fact]
         public void ZombiesShrugOffAKillingBlowUnlessItBurns()
         {
             Player p = Fresh();
@@ -379,7 +379,7 @@ namespace TenthWorld.Tests
             });
         }
 
-        [Fact] // J124
+        [Fact]
         public void GhoulParalysisFreezesThePlayerButNotElves()
         {
             TestGame.WithSetting(SwampCfg.GhoulParalyzeChance, 1f, () => Sturdy(() =>
@@ -407,7 +407,7 @@ namespace TenthWorld.Tests
             }));
         }
 
-        [Fact] // J125
+        [Fact]
         public void WightsDrainLifeAndRaiseZombies()
         {
             Player p = Fresh();
@@ -429,7 +429,7 @@ namespace TenthWorld.Tests
             }));
         }
 
-        [Fact] // J126
+        [Fact]
         public void NecromancersKeepTheirDistanceAndTheirSkeletonsCrumbleWithThem()
         {
             Player p = Fresh();
@@ -447,7 +447,7 @@ namespace TenthWorld.Tests
             }));
         }
 
-        [Fact] // J127
+        [Fact]
         public void ASlashSplitsABlackPuddingIntoTwoHalves()
         {
             Player p = Fresh();
@@ -466,7 +466,7 @@ namespace TenthWorld.Tests
             }
         }
 
-        [Fact] // J128
+        [Fact]
         public void AGelatinousCubeHoldsThePlayerUntilItIsHurtEnough()
         {
             Player p = Fresh();
@@ -485,7 +485,7 @@ namespace TenthWorld.Tests
             Assert.False(Has(p, "SE_TW_Engulfed"));
         }
 
-        [Fact] // J129
+        [Fact]
         public void LightningHealsAShamblingMound()
         {
             Player p = Fresh();
@@ -497,7 +497,7 @@ namespace TenthWorld.Tests
             Assert.True(mound.GetHealth() < 350f);
         }
 
-        [Fact] // J130
+        [Fact]
         public void AMagminBurstsIntoFlameWhenItDies()
         {
             Player p = Fresh();
@@ -516,7 +516,7 @@ namespace TenthWorld.Tests
             Assert.DoesNotContain(hits, h => h.attacker == null);
         }
 
-        [Fact] // J131
+        [Fact]
         public void AGreenHagConjuresDecoysThatVanishWhenHit()
         {
             Player p = Fresh();
@@ -540,7 +540,7 @@ namespace TenthWorld.Tests
             }));
         }
 
-        [Fact] // J132
+        [Fact]
         public void DrainedStacksLowerMaxHealthUntilALongRest()
         {
             Player p = Fresh();
@@ -563,7 +563,7 @@ namespace TenthWorld.Tests
             Assert.Equal(full, p.GetMaxHealth(), 2);
         }
 
-        [Fact] // J133
+        [Fact]
         public void HumanoidNpcsGetARandomLookThatTheirRagdollKeeps()
         {
             Player p = Fresh();
@@ -586,7 +586,7 @@ namespace TenthWorld.Tests
 
         private static ItemDrop.ItemData Scroll() => TestGame.Player.GetInventory().GetAllItems().Single(i => i.m_shared.m_name == "$tw_spellscroll_name");
 
-        [Fact] // J134
+        [Fact]
         public void AWizardLearnsFromAScrollAndOthersAreRefused()
         {
             Fresh("Human", "Wizard");
@@ -602,7 +602,7 @@ namespace TenthWorld.Tests
             Assert.DoesNotContain("magic_missile", CharacterApi.Local.KnownSpells);
         }
 
-        [Fact] // J135
+        [Fact]
         public void AScrollFromTheGroundShowsItsSpellAndIsLearnedWhenPickedUp()
         {
             Fresh("Human", "Wizard");
@@ -619,7 +619,7 @@ namespace TenthWorld.Tests
             Assert.Equal(0, Count("TW_SpellScroll"));
         }
 
-        [Fact] // J136
+        [Fact]
         public void APotionOfHealingIsBrewedAtTheCauldronAndHealsWhenDrunk()
         {
             Player p = Fresh();
@@ -637,7 +637,7 @@ namespace TenthWorld.Tests
             UnityEngine.Object.DestroyImmediate(UnityEngine.Object.FindFirstObjectByType<CraftingStation>().gameObject);
         }
 
-        [Fact] // J137
+        [Fact]
         public void NecromancersAndHagsDropScrollsAndPotions()
         {
             Player p = Fresh();
@@ -659,7 +659,7 @@ namespace TenthWorld.Tests
             });
         }
 
-        [Fact] // J138
+        [Fact]
         public void CryptChestsHoldAScrollAndAPotion()
         {
             Player p = Fresh();
@@ -685,7 +685,7 @@ namespace TenthWorld.Tests
             }));
         }
 
-        [Fact] // J139
+        [Fact]
         public void MinionsDecoysAndSplitPuddingsGiveLessXp()
         {
             Player p = Fresh();
@@ -709,7 +709,7 @@ namespace TenthWorld.Tests
             return Host.NewOutput();
         }
 
-        [Fact] // J140
+        [Fact]
         public void MimicWearsTheChestBodyAndItsBiteRoots()
         {
             Player p = Fresh();
@@ -725,7 +725,7 @@ namespace TenthWorld.Tests
             Assert.InRange(Dropped("Coins").Sum(d => d.m_itemData.m_stack), 10, 35);   // the chest's gold
         }
 
-        [Fact] // J140
+        [Fact]
         public void AForestCryptChestThatIsAMimicTurnsWhenOpenedAndDropsItsItems()
         {
             Player p = Fresh();

@@ -11,7 +11,7 @@ using Xunit;
 namespace TenthWorld.Tests
 {
     /// <summary>Core: the character, its commands, save and load, XP and levels, stats, armour, rests, downed, damage
-    /// pipeline, Faith, self-test (J5-J35).</summary>
+    /// pipeline, Faith, self-test.</summary>
     public class CoreTests : IDisposable
     {
         private static CharacterRecord Rec => CharacterApi.Local;
@@ -77,7 +77,7 @@ namespace TenthWorld.Tests
 
         // ---------------------------------------------------------------- one test a job
 
-        [Fact] // J5
+        [Fact]
         public void ConfirmCreationMakesALevelOneCharacterAndPaysForKnownBiomes()
         {
             Fresh("Human", "Fighter");
@@ -99,7 +99,7 @@ namespace TenthWorld.Tests
             Assert.Contains("TenthWorld: Dwarf Cleric  level 1", TestGame.Text("tw_info"));
         }
 
-        [Fact] // J6
+        [Fact]
         public void AbilityPointsComeAtLevelFourAndRaiseAScore()
         {
             Fresh("Human", "Fighter");
@@ -113,7 +113,7 @@ namespace TenthWorld.Tests
             Assert.Contains("pending ASI 0", TestGame.Text("tw_info"));
         }
 
-        [Fact] // J7
+        [Fact]
         public void ChooseSetsABuildChoice()
         {
             Fresh("Human", "Fighter");
@@ -122,7 +122,7 @@ namespace TenthWorld.Tests
             Assert.Equal("invocations = agonizing_blast,devils_sight", TestGame.Text("tw_choose invocations agonizing_blast devils_sight"));
         }
 
-        [Fact] // J8
+        [Fact]
         public void SetRaceAndClassConfirmWithDefaultScoresAndDefaultChoices()
         {
             Fresh("Human", "Fighter");
@@ -141,7 +141,7 @@ namespace TenthWorld.Tests
             Assert.Equal("Defense", Rec.Choices["fighting_style"]);
         }
 
-        [Fact] // J9
+        [Fact]
         public void ResetStartsABlankCharacterAndKeepsDiscoveredBiomes()
         {
             Fresh("Human", "Fighter");
@@ -153,7 +153,7 @@ namespace TenthWorld.Tests
             Assert.StartsWith("TenthWorld: (not created) no race no class", TestGame.Text("tw_info"));
         }
 
-        [Fact] // J10
+        [Fact]
         public void EverySaveMirrorsRaceClassAndLevelOnThePlayersZdo()
         {
             Fresh("Dwarf", "Paladin");
@@ -174,7 +174,7 @@ namespace TenthWorld.Tests
             UnityEngine.Object.DestroyImmediate(other.gameObject);
         }
 
-        [Fact] // J11, J13
+        [Fact]
         public void InfoSummarisesTheCharacterInTheConsole()
         {
             Fresh("Dwarf", "Wizard");
@@ -186,7 +186,7 @@ namespace TenthWorld.Tests
             Assert.Contains("features: arcane_mastery", info);
         }
 
-        [Fact] // J12
+        [Fact]
         public void CreditsNameTheSrdLicence()
         {
             Host.Start();
@@ -196,7 +196,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Creative Commons Attribution 4.0", credits);
         }
 
-        [Fact] // J14, J15
+        [Fact]
         public void TheRecordIsSavedInTheCharacterAndLoadedOnSpawn()
         {
             Fresh("Gnome", "Druid");
@@ -208,7 +208,7 @@ namespace TenthWorld.Tests
             Assert.Equal(120, Rec.Xp);
         }
 
-        [Fact] // J16
+        [Fact]
         public void LeavingTheWorldUnloadsTheRecord()
         {
             Fresh("Gnome", "Druid");
@@ -218,7 +218,7 @@ namespace TenthWorld.Tests
             Assert.NotNull(CharacterApi.Local);
         }
 
-        [Fact] // J17
+        [Fact]
         public void KillingACreaturePaysXpByChallengeRating()
         {
             Fresh("Human", "Fighter");
@@ -228,7 +228,7 @@ namespace TenthWorld.Tests
             Assert.Equal(25, Rec.Xp);
         }
 
-        [Fact] // J18
+        [Fact]
         public void DiscoveringABiomePaysXpByItsIndex()
         {
             Fresh("Human", "Fighter");
@@ -239,7 +239,7 @@ namespace TenthWorld.Tests
             Assert.DoesNotContain("XP", TestGame.Text("biome Meadows", "biome Plains"));
         }
 
-        [Fact] // J19
+        [Fact]
         public void LevelsFollowTheBossesDefeated()
         {
             Fresh("Human", "Fighter");
@@ -266,7 +266,7 @@ namespace TenthWorld.Tests
             }
         }
 
-        [Fact] // J20
+        [Fact]
         public void AddXpAddsUpToTheCap()
         {
             Fresh("Human", "Fighter");
@@ -276,7 +276,7 @@ namespace TenthWorld.Tests
             Assert.Equal("Create your character first (or use tw_setrace / tw_setclass).", TestGame.Text("tw_addxp 50"));
         }
 
-        [Fact] // J21
+        [Fact]
         public void SetLevelIgnoresTheCapAndGrantsPicks()
         {
             Fresh("Human", "Wizard");
@@ -285,7 +285,7 @@ namespace TenthWorld.Tests
             Assert.Equal("usage: tw_setlevel <1-20>", TestGame.Text("tw_setlevel 21"));
         }
 
-        [Fact] // J22
+        [Fact]
         public void CrLooksUpChallengeRatingAndXp()
         {
             Host.Start();
@@ -295,7 +295,7 @@ namespace TenthWorld.Tests
             Assert.StartsWith("usage: tw_cr", TestGame.Text("tw_cr"));
         }
 
-        [Fact] // J23
+        [Fact]
         public void AbilityScoresShapeHealthCarryDamageAndPrices()
         {
             Fresh("Human", "Paladin");   // STR 15 (+2), CON 13 (+1), hit die 10
@@ -323,7 +323,7 @@ namespace TenthWorld.Tests
             UnityEngine.Object.DestroyImmediate(trader.gameObject);
         }
 
-        [Fact] // J24
+        [Fact]
         public void ArmourProficiencyFollowsTheClass()
         {
             Fresh("Human", "Druid");
@@ -339,7 +339,7 @@ namespace TenthWorld.Tests
             Assert.Equal(0.7f / 1.1f, ArmorFit.SpellMultiplier(TestGame.Player), 3);
         }
 
-        [Fact] // J25
+        [Fact]
         public void ArmorListsWhatIsWornAndTheProficiency()
         {
             Fresh("Human", "Druid");
@@ -353,7 +353,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Shield  ShieldWood", TestGame.Text("tw_armor all"));
         }
 
-        [Fact] // J26
+        [Fact]
         public void WakingFromSleepTakesALongRest()
         {
             Fresh("Human", "Wizard");
@@ -375,7 +375,7 @@ namespace TenthWorld.Tests
             Assert.Equal("Long rest taken. spell points: 6/6, spells up to 1st level", TestGame.Text("tw_longrest"));
         }
 
-        [Fact] // J27
+        [Fact]
         public void SittingByAFireWhileRestedTakesAShortRest()
         {
             Fresh("Human", "Warlock");
@@ -392,7 +392,7 @@ namespace TenthWorld.Tests
             TestGame.Player.StopEmote();
         }
 
-        [Fact] // J28
+        [Fact]
         public void SlotsShowsTheSpellPointPool()
         {
             Fresh("Human", "Fighter");
@@ -401,7 +401,7 @@ namespace TenthWorld.Tests
             Assert.Equal("spell points: 2/2, spells up to 1st level (pact: refills on a short rest)", TestGame.Text("tw_slots"));
         }
 
-        [Fact] // J29
+        [Fact]
         public void AtZeroHealthThePlayerGoesDownAndBleedsOut()
         {
             Fresh("Human", "Fighter");
@@ -424,7 +424,7 @@ namespace TenthWorld.Tests
             Assert.False(TestGame.Player.IsDead());
         }
 
-        [Fact] // J30
+        [Fact]
         public void AnAllyRevivesADownedPlayer()
         {
             Fresh("Human", "Cleric");
@@ -471,7 +471,7 @@ namespace TenthWorld.Tests
         private static Character _pipelineTarget;
         private static bool _pipelineHooked;
 
-        [Fact] // J31
+        [Fact]
         public void DamageHooksRunInOrderAndCanChangeTheDamage()
         {
             Fresh("Human", "Wizard");
@@ -496,7 +496,7 @@ namespace TenthWorld.Tests
             Assert.Equal("died", PipelineSeen.Last());
         }
 
-        [Fact] // J33
+        [Fact]
         public void StartingSkillsAreRaisedOnceAndNeverLowered()
         {
             Fresh("Human", "Fighter");
@@ -511,7 +511,7 @@ namespace TenthWorld.Tests
             Assert.True(Rec.SkillsSeeded);
         }
 
-        [Fact] // J34
+        [Fact]
         public void SelfTestPassesWhereTheJobsWork()
         {
             Fresh("Gnome", "Wizard");
@@ -524,7 +524,7 @@ namespace TenthWorld.Tests
                 Assert.Contains(must, lines);
         }
 
-        [Fact] // J35
+        [Fact]
         public void FeatureUsesAndCountersAreKeptUntilTheirRest()
         {
             Fresh("Human", "Fighter");

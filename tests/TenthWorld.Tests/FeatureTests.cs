@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace TenthWorld.Tests
 {
-    /// <summary>The class and race features (J60-J87): the abilities on their keys, the passive rules, the damage
+    /// <summary>The class and race features: the abilities on their keys, the passive rules, the damage
     /// handlers, companion and familiar, Faith training, darkvision and the feature runner.</summary>
     public class FeatureTests : IDisposable
     {
@@ -125,7 +125,7 @@ namespace TenthWorld.Tests
 
         // ---- the abilities on their keys ----
 
-        [Fact] // J60
+        [Fact]
         public void FeatureTilesShowKeyUsesAndCooldownAndRefusalsSayWhy()
         {
             Player p = Fresh("HalfOrc", "Barbarian");
@@ -149,7 +149,7 @@ namespace TenthWorld.Tests
             TestGame.Do("relog");
         }
 
-        [Fact] // J61
+        [Fact]
         public void RageRaisesMeleeHalvesPhysicalDamageAndRunsOutOfUses()
         {
             Player p = Fresh("Human", "Barbarian");
@@ -165,7 +165,7 @@ namespace TenthWorld.Tests
             Assert.Contains("You have no rage left until you rest.", TestGame.Text("wait 31", "press Z"));
         }
 
-        [Fact] // J62
+        [Fact]
         public void RecklessAttackTogglesHarderHitsBothWays()
         {
             Player p = Fresh("Human", "Barbarian");
@@ -179,7 +179,7 @@ namespace TenthWorld.Tests
             Assert.False(Has(p, "SE_TWF_Reckless"));
         }
 
-        [Fact] // J63, J64
+        [Fact]
         public void BardicSongMocksEnemiesOrSpeedsAlliesAndRunsOut()
         {
             Player p = Fresh("Human", "Bard");
@@ -200,7 +200,7 @@ namespace TenthWorld.Tests
             Assert.Contains("You are out of songs until you rest.", shown + TestGame.Text("wait 31", "press Z"));
         }
 
-        [Fact] // J65
+        [Fact]
         public void TurnUndeadFrightensOrDestroysTheUndeadNearby()
         {
             Player p = Fresh("Human", "Cleric", 2);
@@ -223,7 +223,7 @@ namespace TenthWorld.Tests
             if (m.Groups[1].Success) Assert.Equal(int.Parse(m.Groups[1].Value), skeletons.Count(s => s.GetHealth() < s.GetMaxHealth()));
         }
 
-        [Fact] // J66
+        [Fact]
         public void WildGrowthGrowsPlantsAndRefillsPickedBushesForTwoPoints()
         {
             Player p = Fresh("Human", "Druid");
@@ -245,7 +245,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Wild Growth needs 2 spell points.", TestGame.Text("press Z"));
         }
 
-        [Fact] // J67, J68
+        [Fact]
         public void SecondWindHealsAndActionSurgeMakesAttacksFreeAndHarder()
         {
             Player p = Fresh("Human", "Fighter", 2);
@@ -270,7 +270,7 @@ namespace TenthWorld.Tests
             Assert.True(p.GetAttackStamina(attack) > 0f);
         }
 
-        [Fact] // J69, J86
+        [Fact]
         public void LayOnHandsHealsAnAllyOrCuresPoisonFromItsPool()
         {
             Player p = Fresh("Human", "Paladin", 2);
@@ -297,7 +297,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Your Lay on Hands pool is empty until a long rest.", TestGame.Text("wait 1", "press Z"));
         }
 
-        [Fact] // J70
+        [Fact]
         public void DivineSmiteSpendsPointsForRadiantMeleeHitsThatStaggerMore()
         {
             Player p = Fresh("Human", "Paladin", 2);
@@ -315,7 +315,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Divine Smite needs 2 spell points.", TestGame.Text("press V"));
         }
 
-        [Fact] // J71
+        [Fact]
         public void AnimalCompanionTamesTheCreatureAimedAtAndItsDeathBarsANewBond()
         {
             Player p = Fresh("Human", "Ranger", 5);
@@ -356,7 +356,7 @@ namespace TenthWorld.Tests
             Assert.Equal("lost", Companion.StatusText());
         }
 
-        [Fact] // J72
+        [Fact]
         public void MetamagicCyclesModesAndPaysForQuickenedAndTwinnedSpells()
         {
             Player p = Fresh("Human", "Sorcerer", 3);
@@ -384,7 +384,7 @@ namespace TenthWorld.Tests
             Assert.Equal(3, Metamagic.PointsLeft());
         }
 
-        [Fact] // J72: Blessed Healer
+        [Fact] // Blessed Healer
         public void ClericHealingSpellsHealHalfAgainAsMuch()
         {
             Fresh("Human", "Cleric");
@@ -394,7 +394,7 @@ namespace TenthWorld.Tests
             Assert.Equal(1f, TenthWorld.Spells.SpellEngine.HealMultiplier(cure));
         }
 
-        [Fact] // J73
+        [Fact]
         public void PactFamiliarCallsAFollowingHoundWithFireBites()
         {
             Player p = Fresh("Human", "Warlock", 3);
@@ -411,14 +411,14 @@ namespace TenthWorld.Tests
             Assert.Contains("Pact Familiar is used up until you take a short rest.", TestGame.Text("wait 1", "press Z"));
         }
 
-        [Fact] // J74
+        [Fact]
         public void ArcaneRecoveryTileOnlyExplains()
         {
             Fresh("Human", "Wizard");
             Assert.Contains("Arcane Recovery is automatic: finish a short rest to regain spell points (once a day).", TestGame.Text("press Z"));
         }
 
-        [Fact] // J75
+        [Fact]
         public void BreathWeaponBurnsEnemiesInTheConeOncePerShortRest()
         {
             Player p = Fresh("Dragonborn", "Fighter");
@@ -431,7 +431,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Breath Weapon is used up until you take a short rest.", TestGame.Text("wait 1", "press G"));
         }
 
-        [Fact] // J76
+        [Fact]
         public void StonesEnduranceSoftensOneBigHitPerShortRest()
         {
             Player p = Fresh("Goliath", "Fighter");
@@ -446,7 +446,7 @@ namespace TenthWorld.Tests
         }
         // ---- passive rules ----
 
-        [Fact] // J77
+        [Fact]
         public void PassiveTraitsShapeResistancesArmourCarrySkillsSpeedStaminaAndNoise()
         {
             Fresh("Human", "Fighter");
@@ -494,7 +494,7 @@ namespace TenthWorld.Tests
             TestGame.Do("biome Meadows");
         }
 
-        [Fact] // J78
+        [Fact]
         public void DamageHandlersApplyTheClassAndRaceCombatRules()
         {
             // Martial Arts: unarmed hits add blunt damage.
@@ -561,7 +561,7 @@ namespace TenthWorld.Tests
             Assert.True(Downed.IsDowned(p));
         }
 
-        [Fact] // J79
+        [Fact]
         public void FeyAncestryAndBraveBlockTheirConditions()
         {
             int asleep = "SE_TW_Asleep".GetStableHashCode(), frightened = "SE_TW_Frightened".GetStableHashCode();
@@ -573,7 +573,7 @@ namespace TenthWorld.Tests
             Assert.NotNull(p.GetSEMan().AddStatusEffect(asleep, true, 0, 10f));
         }
 
-        [Fact] // J80
+        [Fact]
         public void RacePatchesForArmourSlowdownMaxHpRestAndWeather()
         {
             Player p = Fresh("Dwarf", "Fighter");
@@ -605,7 +605,7 @@ namespace TenthWorld.Tests
             Assert.Contains("[message] Short rest complete", shown);
         }
 
-        [Fact] // J81
+        [Fact]
         public void AuraOfProtectionShieldsThePaladinAndAlliesNearby()
         {
             Player p = Fresh("Human", "Paladin", 6);
@@ -625,7 +625,7 @@ namespace TenthWorld.Tests
             Assert.False(Has(TestGame.Player, "SE_TWF_Aura"));
         }
 
-        [Fact] // J82
+        [Fact]
         public void DivineSenseReportsUndeadAndFiendsNearby()
         {
             Fresh("Human", "Paladin");
@@ -637,7 +637,7 @@ namespace TenthWorld.Tests
             Assert.DoesNotContain("Divine Sense", TestGame.Text("wait 5"));
         }
 
-        [Fact] // J83
+        [Fact]
         public void SongOfRestHealsAlliesAndLengthensTheirRest()
         {
             Player p = Fresh("Human", "Bard", 2);
@@ -655,7 +655,7 @@ namespace TenthWorld.Tests
             Assert.DoesNotContain("Song of Rest", TestGame.Text("tw_shortrest"));
         }
 
-        [Fact] // J84
+        [Fact]
         public void DwarvesSeeOreGlowNearby()
         {
             Fresh("Dwarf", "Fighter");
@@ -679,7 +679,7 @@ namespace TenthWorld.Tests
 
         // ---- Faith training ----
 
-        [Fact] // J32, J85
+        [Fact]
         public void FaithGrowsFromHealingAlliesPowersRadiantKillsAndHealingMeads()
         {
             Player p = Fresh("Human", "Paladin", 2);
@@ -734,7 +734,7 @@ namespace TenthWorld.Tests
             }
         }
 
-        [Fact] // J85: credit from another peer
+        [Fact] // credit from another peer
         public void FaithCreditFromAnotherPeerIsTrainedOnlyWhenSound()
         {
             Fresh("Human", "Cleric");
@@ -793,7 +793,7 @@ namespace TenthWorld.Tests
 
         // ---- darkvision and the runner ----
 
-        [Fact] // J87
+        [Fact]
         public void DarkvisionBrightensTheDarkForItsRacesOnly()
         {
             Player p = Fresh("Dwarf", "Fighter");
@@ -822,7 +822,7 @@ namespace TenthWorld.Tests
             finally { TestGame.Player.transform.position = Vector3.zero; }
         }
 
-        [Fact] // J77, J86, J71: the runner's ticks
+        [Fact] // the runner's ticks
         public void RunnerKeepsThePassiveOnAndOneCompanionBonded()
         {
             Player p = Fresh("Human", "Ranger");

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace TenthWorld.Tests
 {
-    /// <summary>Race looks on player bodies, tw_racelook and the race row of the new-character screen (J102-J109).</summary>
+    /// <summary>Race looks on player bodies, tw_racelook and the race row of the new-character screen.</summary>
     public class RaceLookTests
     {
         private const string RaceRight = "click tw_race_Hair/HairRight";

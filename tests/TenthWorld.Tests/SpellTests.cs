@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 
 namespace TenthWorld.Tests
 {
-    /// <summary>The spells (J36-J59): casting every archetype through tw_cast, learning, picks, foci and the spell rules.</summary>
+    /// <summary>The spells: casting every archetype through tw_cast, learning, picks, foci and the spell rules.</summary>
     public class SpellTests : IDisposable
     {
         private static readonly Skills.SkillType[] MagicSkills = { Skills.SkillType.ElementalMagic, Skills.SkillType.BloodMagic, TenthWorld.Core.Faith.Skill };
@@ -118,7 +118,7 @@ namespace TenthWorld.Tests
         /// <summary>Spell points left, as tw_slots shows them.</summary>
         private static int Points() => int.Parse(TestGame.Text("tw_slots").Split("spell points: ")[1].Split('/')[0]);
 
-        // ---- J36: the cast pipeline ----
+        // ---- the cast pipeline ----
 
         [Fact]
         public void CastResolvesOnALaterFrameAndCostsStamina()
@@ -172,7 +172,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Casting Hold Person.", TestGame.Text("tw_cast hold_person"));   // no cooldown left either
         }
 
-        // ---- J37, J38: learning and picks ----
+        // ---- learning and picks ----
 
         [Fact]
         public void LearnCheatAddsAnySpell()
@@ -203,7 +203,7 @@ namespace TenthWorld.Tests
             Assert.Equal(new[] { "magic_missile", "shield", "sleep" }, TenthWorld.Core.CharacterApi.Local.SpellBar.Take(3));
         }
 
-        // ---- J39-J41: balance printout, staff reference and fit ----
+        // ---- balance printout, staff reference and fit ----
 
         [Fact]
         public void PowerPrintoutGrowsWithSkillAndLevel()
@@ -252,7 +252,7 @@ namespace TenthWorld.Tests
             TestGame.Do("tw_focus fit Wood 0 0 0 0 0 0 1");
         }
 
-        // ---- J42, J43: spell points and concentration ----
+        // ---- spell points and concentration ----
 
         [Fact]
         public void SpellPointsPayByLevelFromTheSlotPool()
@@ -302,7 +302,7 @@ namespace TenthWorld.Tests
             finally { SpellCfg.ConcMax.Value = 0.95f; SpellCfg.ConcMin.Value = 0.1f; }
         }
 
-        // ---- J44-J47: the damage and control archetypes ----
+        // ---- the damage and control archetypes ----
 
         [Fact]
         public void BoltsAndProjectilesFlyAndHit()
@@ -480,7 +480,7 @@ namespace TenthWorld.Tests
             Assert.True(near.GetHealth() < struck);
         }
 
-        // ---- J48-J54: buffs, heals, items, summons, movement, light, revivify ----
+        // ---- buffs, heals, items, summons, movement, light, revivify ----
 
         [Fact]
         public void BuffsPutTheirStatusOnTheCaster()
@@ -669,7 +669,7 @@ namespace TenthWorld.Tests
             Assert.Equal(5, back.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "Wood").Sum(i => i.m_stack));
         }
 
-        // ---- J55, J56: foci and unlocks ----
+        // ---- foci and unlocks ----
 
         [Fact]
         public void FociCapSpellLevelAndScalePower()
@@ -737,7 +737,7 @@ namespace TenthWorld.Tests
             Assert.Contains("Costs 2 spell points", tip);
         }
 
-        // ---- J57: the spell rules on creatures ----
+        // ---- the spell rules on creatures ----
 
         [Fact]
         public void StatusRulesChangeHitsHealsAndSenses()
@@ -833,7 +833,7 @@ namespace TenthWorld.Tests
             Assert.Equal(unblessed * 1.15f, Dealt(), 2);
         }
 
-        // ---- J58, J59: visuals for all peers; resets ----
+        // ---- visuals for all peers; resets ----
 
         [Fact]
         public void SpellVisualsAreRoutedToEveryPeerAsInertCopies()

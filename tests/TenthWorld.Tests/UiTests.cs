@@ -11,7 +11,7 @@ using Xunit;
 namespace TenthWorld.Tests
 {
     /// <summary>UI: the character sheet, tooltips, the HUD, the selected-spell panel, the radial, spell keys and the
-    /// attack-button cast, the Controls page rows, messages and level-up notices (J88-J101).</summary>
+    /// attack-button cast, the Controls page rows, messages and level-up notices.</summary>
     public class UiTests
     {
         private static CharacterRecord Rec => CharacterApi.Local;
@@ -41,7 +41,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J88_SheetOpensByKeyAndCommandClosesOnXAndEscapeAndReleasesInput()
+        public void SheetOpensByKeyAndCommandClosesOnXAndEscapeAndReleasesInput()
         {
             Ready("Dwarf", "Cleric");
             TestGame.Do("press K");
@@ -72,7 +72,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J89_CreationPageMakesTheCharacterThroughPointBuyAndStartingSpells()
+        public void CreationPageMakesTheCharacterThroughPointBuyAndStartingSpells()
         {
             Ready("Human", "Fighter");
             TestGame.Do("tw_reset confirm", "press K");
@@ -102,7 +102,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J90_SummaryShowsTheCharacterAndSpendsOwedAbilityPoints()
+        public void SummaryShowsTheCharacterAndSpendsOwedAbilityPoints()
         {
             Ready("Human", "Wizard");
             TestGame.Do("tw_setlevel 4", "press K");
@@ -119,7 +119,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J91_LearnTabLearnsTheChosenSpells()
+        public void LearnTabLearnsTheChosenSpells()
         {
             Ready("Human", "Wizard");
             TestGame.Do("press K", "click Learn (6)", "click Fire Bolt", "click Light", "click Magic Missile");
@@ -133,7 +133,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J92_SpellBarEditorAssignsClearsAndAutoFills()
+        public void SpellBarEditorAssignsClearsAndAutoFills()
         {
             Ready("Human", "Wizard");
             TestGame.Do("tw_pick fire_bolt", "tw_pick magic_missile", "tw_learn misty_step", "press K", "click Spells");
@@ -156,7 +156,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J93_HoveringASpellShowsItsTooltipUntilThePointerLeaves()
+        public void HoveringASpellShowsItsTooltipUntilThePointerLeaves()
         {
             Ready("Human", "Wizard");
             TestGame.Do("press K", "click Learn (6)", "hover Shield");
@@ -171,7 +171,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J94_HudShowsXpFeaturesSpellPointsRestConcentrationPicksAndTheSpellBar()
+        public void HudShowsXpFeaturesSpellPointsRestConcentrationPicksAndTheSpellBar()
         {
             Ready("Human", "Fighter");
             string hud = Screen;
@@ -198,7 +198,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J95_SelectedSpellPanelShowsTheSlotAndWhyItCannotBeCast()
+        public void SelectedSpellPanelShowsTheSlotAndWhyItCannotBeCast()
         {
             Ready("Human", "Cleric");
             TestGame.Do("tw_pick bless", "tw_pick cure_wounds", "tw_longrest", "hold LeftAlt", "press 2", "release LeftAlt");
@@ -213,7 +213,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J96_RadialSelectsThePointedSpellAndCancelsOnEscapeOrRightClick()
+        public void RadialSelectsThePointedSpellAndCancelsOnEscapeOrRightClick()
         {
             Ready("Dwarf", "Cleric");
             TestGame.Do("tw_pick bless", "tw_pick cure_wounds", "hold T");
@@ -235,7 +235,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J97_ModifierAndSlotKeySelectsAndCastsThatSlotForAFewSeconds()
+        public void ModifierAndSlotKeySelectsAndCastsThatSlotForAFewSeconds()
         {
             Ready("Human", "Cleric");
             TestGame.Do("tw_pick bless", "tw_pick cure_wounds", "tw_longrest", "hold LeftAlt", "press 2", "release LeftAlt");
@@ -247,7 +247,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J98_AttackButtonCastsTheSelectedSpellWithAStaffOrTheCastModifier()
+        public void AttackButtonCastsTheSelectedSpellWithAStaffOrTheCastModifier()
         {
             Ready("Dwarf", "Cleric");
             Assert.Contains("[message] (corner) Select a spell on your spell bar first.", TestGame.Do("hold LeftAlt", "attack", "release LeftAlt"));
@@ -262,7 +262,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J99_ControlsPageRowsApplyBackAndReset()
+        public void ControlsPageRowsApplyBackAndReset()
         {
             Ready("Human", "Fighter");
             try
@@ -305,7 +305,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J100_ToastAndNotifyShowMessagesAndAreDroppedWithoutAMessageHud()
+        public void ToastAndNotifyShowMessagesAndAreDroppedWithoutAMessageHud()
         {
             Host.Start();
             int before = MessageHud.Shown.Count;
@@ -325,7 +325,7 @@ namespace TenthWorld.Tests
         }
 
         [Fact]
-        public void J101_LevelUpNoticesNameFeaturesSpellLevelsUnlocksAndWhatIsOwed()
+        public void LevelUpNoticesNameFeaturesSpellLevelsUnlocksAndWhatIsOwed()
         {
             Ready("Human", "Cleric");
             var notices = TestGame.Do("tw_pick bless", "tw_pick cure_wounds", "tw_setlevel 3");
