@@ -47,13 +47,13 @@ namespace TenthWorld.Features
         /// <summary>
         /// Chest and legs must both fall in categories 0 or 1 to count as unarmored.
         /// </summary>
-        internal static bool NoBodyArmor(ArmorCategory chest, ArmorCategory legs) => (int)chest <= 1 && (int)legs <= 1;
+        internal static bool NoBodyArmor(ArmorCategory chest, ArmorCategory legs) => chest <= ArmorCategory.Robes && legs <= ArmorCategory.Robes;
         internal static bool BarbarianDefense(Player p)
         {
             // If the config entry is not bound yet, the feature is treated as enabled.
             return FeatureState.UnarmoredCon
                 && (BarbarianUnarmored?.Value ?? true)
-                && (UnityEngine.Object)p != null
+                && p != null
                 && NoBodyArmor(ArmorClassifier.Classify(p.m_chestItem), ArmorClassifier.Classify(p.m_legItem));
         }
         internal static float CriticalChance(bool fighter, bool halfOrc, float fighterChance, float racialChance)

@@ -343,7 +343,7 @@ namespace TenthWorld.Spells
             {
                 int before = targets.Count;
                 // The casts to Object make the comparison use Unity's equality.
-                targets.AddRange(SpellAim.EnemiesInSphere(c.P, c.P.transform.position, c.Range).Where(e => (Object)e != (Object)aim.Target)
+                targets.AddRange(SpellAim.EnemiesInSphere(c.P, c.P.transform.position, c.Range).Where(e => e != aim.Target)
                     .OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(extra));
                 if (targets.Count == before) ExtraNotFound(c);
             }
@@ -371,7 +371,7 @@ namespace TenthWorld.Spells
             if (aim.Target != null) targets.Add(aim.Target);
             else targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius")).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(U(c, "spread") ? SpellTuning.Count("SplitTargets") : 1));
             if (U(c, "spread") && aim.Target != null)
-                targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius")).Where(e => (Object)e != (Object)aim.Target).Take(Math.Max(0, SpellTuning.Count("SplitTargets") - 1)));
+                targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius")).Where(e => e != aim.Target).Take(Math.Max(0, SpellTuning.Count("SplitTargets") - 1)));
             for (int i = 0; i < darts; i++)
             {
                 // Darts cycle over the targets; with two targets they go to 0, 1, 0.
@@ -509,7 +509,7 @@ namespace TenthWorld.Spells
             if (extra > 0)
             {
                 int before = targets.Count;
-                targets.AddRange(SpellAim.EnemiesInSphere(c.P, c.P.transform.position, c.Range + 1.5f, false).Where(e => (Object)e != (Object)aim.Target).Take(extra));
+                targets.AddRange(SpellAim.EnemiesInSphere(c.P, c.P.transform.position, c.Range + 1.5f, false).Where(e => e != aim.Target).Take(extra));
                 if (targets.Count == before) ExtraNotFound(c);
             }
             if (targets.Count == 0) return Fail("No creature within reach.");
@@ -659,7 +659,7 @@ namespace TenthWorld.Spells
             Character first = PickAlly(c, out AimInfo _);
             if (c.S.Id == "invisibility" && U(c, "two"))
             {
-                List<Character> nearby = SpellAim.AlliesInSphere(c.P, c.P.transform.position, C("InvisibilityAllyRadius")).Where(a => (Object)a != (Object)c.P).ToList();
+                List<Character> nearby = SpellAim.AlliesInSphere(c.P, c.P.transform.position, C("InvisibilityAllyRadius")).Where(a => a != c.P).ToList();
                 // With "two", the first target must be a nearby ally other than the caster.
                 // Otherwise the first nearby ally is used, then the caster.
                 first = nearby.Contains(first) ? first : nearby.FirstOrDefault() ?? c.P;
@@ -670,7 +670,7 @@ namespace TenthWorld.Spells
             int extra = Extra(c);
             if (extra > 0)
             {
-                all.AddRange(SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.Range).Where(a => (Object)a != (Object)first)
+                all.AddRange(SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.Range).Where(a => a != first)
                     .OrderBy(a => Vector3.Distance(a.transform.position, first.transform.position)).Take(extra));
                 if (all.Count == 1) ExtraNotFound(c);
             }
@@ -781,7 +781,7 @@ namespace TenthWorld.Spells
             // The limit is the base count plus extra targets.
             int limit = (U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + extra;
             List<Character> targets = new List<Character> { aim.Target };
-            targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius")).Where(e => (Object)e != (Object)aim.Target && SpellAdditions.IsHumanoid(e)).Take(Math.Max(0, limit - 1)));
+            targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius")).Where(e => e != aim.Target && SpellAdditions.IsHumanoid(e)).Take(Math.Max(0, limit - 1)));
             // Reports unused extras when nothing was found beyond the base count, for example
             // fewer than 2 targets without "two".
             if (extra > 0) { if (targets.Count < (U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + 1) ExtraNotFound(c); }
